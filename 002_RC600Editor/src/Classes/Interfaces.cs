@@ -1,0 +1,37 @@
+namespace RC600_Editor.Classes
+{
+    /// <summary>
+    /// Interfaces are nested in this class, so implementers refer to them as Interfaces.IRcFile and
+    /// so on, not as namespace-level types.
+    /// </summary>
+    public class Interfaces
+    {
+        public interface IInvalidateLayout
+        {
+            void InvalidateLayout();
+        }
+        public interface IRcFile
+        {
+            string Name { get; set; }
+            string MemoryName { get; set; }
+            string HardwareName { get; set; }
+            string FileName { get; set; }
+            string WavDir { get; set; }
+            int MemoryId { get; set; }
+            bool IsBeingDragged { get; set; }
+            bool IsBeingDraggedOver { get; set; }
+            bool IsSelected { get; set; }
+            void Save();
+        }
+
+        public interface IUsbDriverHelper
+        {
+            void Connect();
+            /// <summary>
+            /// Implementations must use this spelling to satisfy the interface.
+            /// </summary>
+            void Diconnect();
+            bool IsConnected { get; }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using RC600_Editor.RCDrummer.Models;
+using RC600_Editor.RCDrummer.ViewModels;
+
+namespace RC600_Editor.RCDrummer.Views;
+
+public partial class InstrumentRowCellView : ContentView
+{
+	/// <summary>
+	/// Builds the cell's layout from its XAML markup when created.
+	/// </summary>
+	public InstrumentRowCellView()
+	{
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,41 @@
+using Microsoft.Maui.Graphics;
+using Syncfusion.TreeView.Engine;
+using System;
+
+namespace Syncfusion.Maui.TreeView
+{
+    /// <summary>
+    /// Represents the ItemTappedEventArgs.
+    /// </summary>
+    public class ItemTappedEventArgs : EventArgs
+    {
+        /// <summary>
+        /// Node and position are only written from inside the assembly; Handled has no setter, so
+        /// it always stays false.
+        /// </summary>
+        private TreeViewNode node;
+
+        private Point position;
+
+        /// <summary>
+        /// Sets the tree node.
+        /// </summary>
+        internal TreeViewNode Node
+        {
+            set { this.node = value; }
+        }
+
+        /// <summary>
+        /// Sets the position.
+        /// </summary>
+        internal Point Position
+        {
+            set { this.position = value; }
+        }
+
+        /// <summary>
+        /// Gets the value indicating whether the item tapped event is handled or not.
+        /// </summary>
+        public bool Handled { get; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Syncfusion.Maui.TreeView
+{
+    /// <summary>
+    /// Represents the TreeViewLoadedEventArgs.
+    /// </summary>
+    public class TreeViewLoadedEventArgs : EventArgs
+    {
+    }
+}
