@@ -4,15 +4,8 @@ namespace RC600_Editor
 {
     public partial class AppShell : Shell
     {
-        public AppShell()
-        {
-            InitializeComponent();
-
-            // Applies to every flyout entry, replacing the default item look.
-            ItemTemplate = CreateFlyoutItemTemplate();
-        }
-
-        // Flyout entry: icon in the narrow first column, title in the wide second column.
+        // Flyout entry: icon in the narrow first column, title in the wide second column. Applies to
+        // every flyout entry, replacing the default item look (the cb loader builds it).
         private static DataTemplate CreateFlyoutItemTemplate()
         {
             return new DataTemplate(() =>

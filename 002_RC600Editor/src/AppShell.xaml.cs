@@ -1,6 +1,7 @@
 namespace RC600_Editor;
 
 using CommunityToolkit.Mvvm.Messaging;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Xaml;
 using RC600_Editor.Classes;
 using RC600_Editor.ViewModels;
@@ -175,8 +176,11 @@ public partial class AppShell : Shell
         var content = new ShellContent();
         content.SetBinding(BaseShellItem.TitleProperty, Translate(titleKey));
         content.SetDynamicResource(BaseShellItem.IconProperty, iconKey);
-        // Pages are built lazily from the type when first shown.
-        content.ContentTemplate = new DataTemplate(pageType);
+        // Pages are views resolved lazily when first shown: the same instance NavigationService gives.
+        content.ContentTemplate = new DataTemplate(() => new ContentPage
+        {
+            Content = (View)IPlatformApplication.Current!.Services.GetRequiredService(pageType)
+        });
         content.Route = route;
         return content;
     }

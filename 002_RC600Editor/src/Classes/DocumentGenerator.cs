@@ -1,6 +1,8 @@
 using System.Reflection;
 using RC600_Editor.Services;
 using Syncfusion.XlsIO;
+using IApplication = Syncfusion.XlsIO.IApplication;
+using IRange = Syncfusion.XlsIO.IRange;
 
 namespace RC600_Editor.Classes;
 

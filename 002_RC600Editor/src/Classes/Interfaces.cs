@@ -1,3 +1,5 @@
+global using static RC600_Editor.Classes.Interfaces;
+
 namespace RC600_Editor.Classes
 {
     /// <summary>
@@ -21,7 +23,7 @@ namespace RC600_Editor.Classes
             bool IsBeingDragged { get; set; }
             bool IsBeingDraggedOver { get; set; }
             bool IsSelected { get; set; }
-            void Save();
+            Task Save();
         }
 
         public interface IUsbDriverHelper

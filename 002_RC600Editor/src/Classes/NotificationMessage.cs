@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging.Messages;
-using RC600_Editor.Enums;
 using RC600_Editor.Services;
 
 namespace RC600_Editor.Classes

@@ -1444,7 +1444,7 @@ public sealed class RcDrive : INotifyPropertyChanged
 
         // Up to 6 attempts, 500 ms apart, run synchronously on the calling thread. This covers a
         // drive that is still mounting.
-        if (!CommonObjectService.DirectoryExistsWithRetry(locationPath, maxAttempts: 6, delayMs: 500))
+        if (!CommonObjectService.DirectoryExistsWithRetry(locationPath, maxRetries: 6, delayMs: 500))
         {
             LastException = new Exception($"{locationPath} directory does not exist!");
             CommonObjectService.LogMessage(NotifyMessageLevel.Error, "ValidatePaths failed", LastException);

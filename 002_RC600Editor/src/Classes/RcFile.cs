@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using MetroLog.Maui;
-using RC600_Editor.Controls;
 using RC600_Editor.Dialogs;
 using RC600_Editor.EventClasses;
 using RC600_Editor.Services;

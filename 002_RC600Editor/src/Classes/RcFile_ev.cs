@@ -13,7 +13,6 @@ using RC600_Editor.ViewModels;
 using System.ComponentModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.Messaging;
-using RC600_Editor.Interfaces;
 using System.Runtime.CompilerServices;
 
 // ReSharper disable AssignNullToNotNullAttribute

@@ -1,9 +1,6 @@
 using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Mvvm.Messaging;
 using Newtonsoft.Json.Linq;
-using RC600_Editor.Messaging;
-using RC600_Editor.Messaging.Payloads;
-using RC600_Editor.Messaging.Messages;
 using RC600_Editor.Services;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

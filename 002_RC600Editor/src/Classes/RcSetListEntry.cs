@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using RC600_Editor.Utilities;
 using System.IO;
 using System.Security.Cryptography;
 using System.Windows.Input;

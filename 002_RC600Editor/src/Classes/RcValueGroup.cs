@@ -33,9 +33,9 @@ namespace RC600_Editor.Classes
                 // Setting the display name overwrites GroupDisplayName on every value currently in
                 // the list; values added later do not get it until the name is set again.
                 if (Values != null)
-                    foreach (var value in Values)
+                    foreach (var rcValue in Values)
                     {
-                        value.GroupDisplayName = _displayName;
+                        rcValue.GroupDisplayName = _displayName;
                     }
             }
         }

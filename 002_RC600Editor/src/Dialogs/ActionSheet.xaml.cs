@@ -2,7 +2,9 @@ using Microsoft.Maui.Controls.Shapes;
 using Syncfusion.Maui.Buttons;
 using Syncfusion.Maui.Popup;
 using System.Collections.ObjectModel;
+#if MACCATALYST
 using UIKit;
+#endif
 
 namespace RC600_Editor.Dialogs
 {
@@ -15,7 +17,9 @@ namespace RC600_Editor.Dialogs
         private ObservableCollection<string> _buttons = new();
         private double _declineButtonStrokeThickness;
         private SfButton _declineButton;
+#if MACCATALYST
         private KeyInterceptView _keyInterceptView;
+#endif
 
         public ActionSheet()
         {
@@ -129,6 +133,7 @@ namespace RC600_Editor.Dialogs
         private void AttachWindowKeyHandler()
         {
             DeclineButtonStrokeThickness = ShowDeclineButton ? 3 : 0;
+#if MACCATALYST
             if (Application.Current?.Windows is { Count: > 0 } && 
                 Application.Current.Windows[0].Handler?.PlatformView is UIView uiView)
             {
@@ -139,6 +144,7 @@ namespace RC600_Editor.Dialogs
                 uiView.AddSubview(_keyInterceptView);
                 _keyInterceptView.BecomeFirstResponder();
             }
+#endif
         }
 
         private void DetachWindowKeyHandler()
@@ -146,6 +152,7 @@ namespace RC600_Editor.Dialogs
             DeclineButtonStrokeThickness = 0;
             // Resigns first responder before removal so focus leaves the view; null checks keep a
             // repeated close or a close without a prior attach harmless.
+#if MACCATALYST
             if (_keyInterceptView != null)
             {
                 _keyInterceptView.ResignFirstResponder();
@@ -153,6 +160,7 @@ namespace RC600_Editor.Dialogs
                 _keyInterceptView.Dispose();
                 _keyInterceptView = null;
             }
+#endif
         }
 
         private void DeclineButton_Focused(object sender, FocusEventArgs e)

@@ -2,7 +2,6 @@ using Microsoft.Maui.Controls;
 
 namespace RC600_Editor.Dialogs;
 
-[Microsoft.Maui.Controls.Xaml.XamlFilePath("Dialogs/Alert.xaml")]
 public partial class Alert : Syncfusion.Maui.Popup.SfPopup
 {
     /// <summary>
@@ -82,7 +81,9 @@ public partial class Alert : Syncfusion.Maui.Popup.SfPopup
     bool _focusOnAccept = true;
     Syncfusion.Maui.Buttons.SfButton? _acceptButton = null;
     Syncfusion.Maui.Buttons.SfButton? _declineButton = null;
+#if MACCATALYST || IOS
     KeyInterceptView? _keyInterceptView = null;
+#endif
 
     public Alert()
     {
@@ -138,6 +139,7 @@ public partial class Alert : Syncfusion.Maui.Popup.SfPopup
         _focusOnAccept = AcceptButtonIsDefault;
         UpdateFocusVisuals();
 
+#if MACCATALYST || IOS
         // Only the first window gets the key interceptor; with no window or no UIView handler the
         // popup opens without keyboard handling.
         if (Microsoft.Maui.Controls.Application.Current?.Windows is { Count: > 0 }
@@ -149,6 +151,7 @@ public partial class Alert : Syncfusion.Maui.Popup.SfPopup
             // the buttons or the page beneath.
             _keyInterceptView.BecomeFirstResponder();
         }
+#endif
     }
 
     void DetachWindowKeyHandler()
@@ -158,6 +161,7 @@ public partial class Alert : Syncfusion.Maui.Popup.SfPopup
         AcceptButtonStrokeThickness = 0;
         DeclineButtonStrokeThickness = 0;
 
+#if MACCATALYST || IOS
         if (_keyInterceptView is not null)
         {
             // Resign before removing so the responder chain does not keep pointing at a detached
@@ -167,6 +171,7 @@ public partial class Alert : Syncfusion.Maui.Popup.SfPopup
             _keyInterceptView.Dispose();
             _keyInterceptView = null;
         }
+#endif
     }
 
     void CycleFocus()

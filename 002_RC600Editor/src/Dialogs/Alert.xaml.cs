@@ -1,9 +1,11 @@
+#if MACCATALYST || IOS
 using CoreGraphics;
 using Foundation;
 using ObjCRuntime;
+using UIKit;
+#endif
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
-using UIKit;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui;
 using Syncfusion.Maui.Popup;
@@ -12,24 +14,7 @@ namespace RC600_Editor.Dialogs
 {
     public partial class Alert : SfPopup
     {
-        public bool ShowAcceptButton
-        {
-            get;
-            set;
-        }
-
-        public bool ShowDeclineButton
-        {
-            get;
-            set;
-        }
-
-        public Brush BackgroundBrush
-        {
-            get;
-            set;
-        }
-
+#if MACCATALYST || IOS
         /// <summary>
         /// Invisible 1x1 view that becomes first responder so hardware key presses reach the alert;
         /// Alpha 0 hides it while it still accepts interaction.
@@ -82,5 +67,6 @@ namespace RC600_Editor.Dialogs
                 base.PressesBegan(presses, evt);
             }
         }
+#endif
     }
 }

@@ -1,13 +1,13 @@
 using RC600_Editor.Classes;
-using RC600_Editor.Classes.UTube;
-using RC600_Editor.Properties;
 using RC600_Editor.Services;
 using RC600_Editor.ViewModels;
 using Syncfusion.Maui.Buttons;
 using Syncfusion.Maui.Inputs;
 using Syncfusion.Maui.Popup;
 using System.Runtime.CompilerServices;
+#if MACCATALYST || IOS
 using UIKit;
+#endif
 
 namespace RC600_Editor.Dialogs;
 
@@ -193,7 +193,9 @@ public partial class BpmPickerDialog : SfPopup
     Syncfusion.Maui.Buttons.SfButton _acceptButton;
     Syncfusion.Maui.Buttons.SfButton _declineButton;
     bool _focusOnAccept = false;
+#if MACCATALYST || IOS
     KeyInterceptView _keyInterceptView;
+#endif
 
     /// <summary>
     /// Popup for picking a tempo for a WavInfo clip. Suggestions come from WavInfo for the current
@@ -383,6 +385,7 @@ public partial class BpmPickerDialog : SfPopup
         _focusOnAccept = false;
         UpdateFocusVisuals();
 
+#if MACCATALYST || IOS
         // Add a native view to the top of the window's view hierarchy to intercept key events.
         var nsWindow = Microsoft.Maui.Controls.Application.Current?.Windows is { Count: > 0 } windows
             ? windows[0].Handler?.PlatformView as UIView
@@ -395,12 +398,14 @@ public partial class BpmPickerDialog : SfPopup
             // whatever control had focus.
             _keyInterceptView.BecomeFirstResponder();
         }
+#endif
     }
 
     void DetachWindowKeyHandler()
     {
         AcceptButtonStrokeThickness = 0;
         DeclineButtonStrokeThickness = 0;
+#if MACCATALYST || IOS
         if (_keyInterceptView is not null)
         {
             // Resign first, then remove and dispose, so the window does not hold a responder that
@@ -410,6 +415,7 @@ public partial class BpmPickerDialog : SfPopup
             _keyInterceptView.Dispose();
             _keyInterceptView = null;
         }
+#endif
     }
 
     void CycleFocus()

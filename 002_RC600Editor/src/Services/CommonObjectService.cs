@@ -9,7 +9,9 @@ using System.Security.Authentication;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+#if MACCATALYST || IOS
 using Foundation; // for NSProcessInfo
+#endif
 using MetroLog.Maui;
 using MetroLog.MicrosoftExtensions;
 using Microsoft.Extensions.DependencyInjection;
@@ -294,8 +296,12 @@ internal static class CommonObjectService
 
     internal static string GetOsVersion()
     {
+#if MACCATALYST || IOS
         var v = NSProcessInfo.ProcessInfo.OperatingSystemVersion;
         return $"{v.Major}.{v.Minor}.{v.PatchVersion}";
+#else
+        return Environment.OSVersion.Version.ToString(3);
+#endif
     }
 
     /// <summary>

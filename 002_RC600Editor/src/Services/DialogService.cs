@@ -6,7 +6,6 @@ using RC600_Editor.Dialogs;
 
 using Syncfusion.Maui.Popup;
 
-using SkiaSharp;
 
 using System.Collections;
 using System.Globalization;

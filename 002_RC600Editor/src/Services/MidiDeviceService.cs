@@ -45,6 +45,7 @@ public class MidiDeviceService : IMidiDeviceService
             Capabilities = null
         });
 
+#if MACCATALYST
         try
         {
             // Device ids are CoreMIDI destination indexes, so an id is only meaningful until
@@ -140,6 +141,7 @@ public class MidiDeviceService : IMidiDeviceService
                 // If there's any error, at least return internal player
             }
         }
+#endif
 
         // Filter to show only RC devices if enabled
         if (ShowOnlyRcDevices)

@@ -22,6 +22,7 @@ namespace RC600_Editor.Services
                 fileStream.Flush();
                 fileStream.Dispose();
 
+#if MACCATALYST
                 UIViewController controller = UIApplication.SharedApplication.KeyWindow.RootViewController;
 
                 while (controller.PresentedViewController != null)
@@ -35,6 +36,7 @@ namespace RC600_Editor.Services
                 QLPreviewItem item = new QLPreviewItemBundle(filename, filePath);
                 qlPreview.DataSource = new PreviewControllerDS(item);
                 controller.PresentViewController(qlPreview, true, null);
+#endif
             }
         }
     }

@@ -1,6 +1,9 @@
 using RC600_Editor.Classes;
 using System.IO.Compression;
+using RC600_Editor.ViewModels;
+#if IOS
 using Foundation;
+#endif
 using static System.Net.Mime.MediaTypeNames;
 
 #if ANDROID
@@ -29,6 +32,39 @@ namespace RC600_Editor.Views;
 /// </summary>
 public partial class HomePage : ContentView
 {
+    private readonly MainViewModel _mainViewModel;
+    private bool pageLoaded;
+
+    public HomePage(MainViewModel mainViewModel)
+    {
+        _mainViewModel = mainViewModel;
+        InitializeComponent();
+        BindingContext = _mainViewModel;
+        LocationPathEntry.Text = Preferences.Default.Get(nameof(LocationPathEntry), string.Empty);
+        Loaded += HomePage_Loaded;
+    }
+
+    /// <summary>
+    /// Reports what went wrong before the page could show: the last failure the app kept.
+    /// </summary>
+    private async Task ShowStartupErrors()
+    {
+        if (_mainViewModel.LastException is { } ex)
+            await _mainViewModel.DisplayAlert("Startup error", ex.Message, "OK");
+    }
+
+    /// <summary>
+    /// Connects to the folder typed into the location entry, and keeps it for the next start.
+    /// </summary>
+    private async void ConnectButton_Clicked(object? sender, EventArgs e)
+    {
+        var location = LocationPathEntry.Text?.Trim();
+        if (string.IsNullOrEmpty(location))
+            return;
+        Preferences.Default.Set(nameof(LocationPathEntry), location);
+        await _mainViewModel.ConnectAsync(location);
+    }
+
     /// <summary>
     /// Makes sure a community session exists and fetches the community resources.
     /// </summary>

@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using RC600_Editor.Classes;
 using Syncfusion.Maui.Buttons;
 

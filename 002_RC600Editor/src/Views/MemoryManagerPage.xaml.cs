@@ -6,7 +6,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using CommunityToolkit.Maui;
-using CommunityToolkit.Maui.Core.Extensions;
 using RC600_Editor.Classes;
 using RC600_Editor.ViewModels;
 

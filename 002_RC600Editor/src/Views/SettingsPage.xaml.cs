@@ -1,4 +1,3 @@
-using RC600_Editor.Converters;
 using RC600_Editor.Services;
 using Microsoft.Extensions.DependencyInjection;
 

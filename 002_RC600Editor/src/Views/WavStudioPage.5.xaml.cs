@@ -1,4 +1,3 @@
-using Plugin.Maui.Audio;
 using RC600_Editor.Classes;
 using System.Collections.Concurrent;
 using Syncfusion.Maui.Inputs;

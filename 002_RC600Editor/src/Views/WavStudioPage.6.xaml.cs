@@ -5,16 +5,9 @@ using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using CommunityToolkit.Maui.Views;
-using Plugin.Maui.Audio;
 using RC600_Editor.Classes;
-using RC600_Editor.Controls;
-using RC600_Editor.Pages.Dialogs;
 using RC600_Editor.ViewModels;
-using Syncfusion.Maui.Core.Carousel;
 using Syncfusion.Maui.Popup;
-using SkiaSharp;
-using SkiaSharp.Views.Maui;
 namespace RC600_Editor.Views;
 
 public partial class WavStudioPage : ContentView, IHostedView

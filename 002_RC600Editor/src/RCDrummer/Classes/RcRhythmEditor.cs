@@ -259,6 +259,16 @@ public partial class RcRhythmEditor : INotifyPropertyChanged
             return SelectedTrack != null && SelectedTrack.SelectedTrackPart != null;
         });
 
+        RenameTrackCommand = new Command<RcRhythmTrack?>(
+            async track =>
+            {
+                string? name = await DialogService.DisplayPromptAsync("Rename Track", $"New name for track {track!.TrackNo}", initialValue: track.TrackName.Trim(), maxLength: rhythmFileTrackNameSize);
+                if (string.IsNullOrWhiteSpace(name)) return;
+                track.TrackName = name;
+                await UpdateTrackNames();
+            },
+            track => track != null);
+
         SyncPullCommand = new Command(() => SyncPull(), () => true);
         SyncPushCommand = new Command(() => SyncPush(), () => true);
 
@@ -1519,6 +1529,15 @@ public partial class RcRhythmEditor : INotifyPropertyChanged
     public void OnPropertyChanged([CallerMemberName] string name = "")
     {
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
+
+    private void DebounceSaveAllTracks()
+    {
+        // Each change restarts the wait, so a burst of changes is saved once.
+        _saveDebounceTimer?.Dispose();
+        _saveDebounceTimer = new System.Timers.Timer(_debounceDelay) { AutoReset = false };
+        _saveDebounceTimer.Elapsed += SaveDebounceTimer_Elapsed;
+        _saveDebounceTimer.Start();
     }
 
     private void SaveDebounceTimer_Elapsed(object? sender, System.Timers.ElapsedEventArgs e)

@@ -21,7 +21,9 @@ namespace Syncfusion.Maui.TreeView
     using System.ComponentModel;
     using System.Linq;
     using System.Windows.Input;
+#if IOS
     using UIKit;
+#endif
     using Syncfusion.Maui.GridCommon.ScrollAxis;
     using System.Collections.Specialized;
     using Syncfusion.Maui.GridCommon.Utility;
@@ -411,7 +413,7 @@ namespace Syncfusion.Maui.TreeView
         /// Identifies the <see cref="TargetNodeBackgroundColor"/> bindable property.
         /// </summary>
         internal static readonly BindableProperty TargetNodeBackgroundProperty =
-            BindableProperty.Create(nameof(TargetNodeBackground), typeof(Brush), typeof(SfTreeView), new SolidColorBrush(Color.FromArgb("#F7F2FB")));
+            BindableProperty.Create(nameof(TargetNodeBackgroundColor), typeof(Brush), typeof(SfTreeView), new SolidColorBrush(Color.FromArgb("#F7F2FB")));
 
         /// <summary>
         /// Holds the semantic description of the tree.
@@ -3023,6 +3025,7 @@ namespace Syncfusion.Maui.TreeView
         {
             SfTreeView treeView = bindable as SfTreeView;
             // The glass effect is applied only on system version 26 and later.
+#if IOS
             if (treeView != null && UIDevice.CurrentDevice.CheckSystemVersion(26, 0))
             {
                 if (treeView.SelectedItems != null && treeView.Nodes.Count > 0 && treeView.SelectedItems.Count > 0 && treeView.LayoutManager != null)
@@ -3040,6 +3043,7 @@ namespace Syncfusion.Maui.TreeView
                 
                 treeView.TreeNodeContainer.InvalidateForceLayout();
             }
+#endif
         }
 
         private static void OnFilterPropertyChanged(BindableObject bindable, object oldValue, object newValue)

@@ -61,7 +61,7 @@ namespace Syncfusion.TreeView.Engine
         /// <param name="nodes">The nodes.</param>
         /// <param name="sortDescriptors">The sort descriptors.</param>
         /// <param name="view">The view.</param>
-        internal static void Sort(this TreeViewNodeCollection nodes, ObservableCollection<SortDescriptor> sortDescriptors, TreeCollectionView view, bool isMultiLevelSorting = false)
+        internal static void Sort(this TreeViewNodeCollection nodes, ObservableCollection<SortDescriptor> sortDescriptors, TreeCollectionView view, bool isMultiLevelSorting = false, bool ignoreCustomSorting = false)
         {
             if (nodes == null || !(nodes.Count > 0))
             {

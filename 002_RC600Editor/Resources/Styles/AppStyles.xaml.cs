@@ -1,0 +1,6 @@
+namespace RC600_Editor.Resources.Styles;
+
+public partial class AppStyles : ResourceDictionary
+{
+    public AppStyles() => InitializeComponent();
+}

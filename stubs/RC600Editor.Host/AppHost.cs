@@ -1,0 +1,321 @@
+// Stand-in for the platform MAUI runs on: boots the app's MauiProgram on a UI thread of its own, opens the App's
+// window, shows the shown page (and an open popup) as text, and plays a user's actions given as command lines.
+using System.Reflection;
+using CommunityToolkit.Maui.Storage;
+using Microsoft.Maui.Dispatching;
+
+namespace RC600Editor.Host;
+
+public sealed class AppHost : IDisposable
+{
+    const BindingFlags Internal = BindingFlags.Static | BindingFlags.NonPublic;
+    readonly UiThread ui;
+    readonly TextScreen screen = new();
+    readonly HostPickers pickers = new();
+    readonly List<string> notes = [];
+    MauiApp? mauiApp;
+    volatile Page? topModal;
+    int asyncBaseline;
+
+    /// <param name="home">The folder for the app's data, preferences and cache; default: $RC600_HOME, else ~/.rc600editor.</param>
+    public AppHost(string? home = null)
+    {
+        var env = Environment.GetEnvironmentVariable("RC600_HOME");
+        Home = Path.GetFullPath(home ?? (string.IsNullOrEmpty(env) ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".rc600editor") : env));
+        ui = new UiThread(e => Note(Error(e)));
+    }
+
+    public string Home { get; }
+    /// <summary>The longest a command waits for the app to settle; default 15 s, or $RC600_HOST_WAIT seconds.</summary>
+    public TimeSpan MaxWait { get; set; } = TimeSpan.FromSeconds(int.TryParse(Environment.GetEnvironmentVariable("RC600_HOST_WAIT"), out int s) ? s : 15);
+    public IServiceProvider Services => mauiApp?.Services ?? throw new InvalidOperationException("Start the host first.");
+    public Application? App { get; private set; }
+    public Window? Window { get; private set; }
+    public Shell? Shell => Window?.Page as Shell;
+    /// <summary>True once the user quit or the app closed itself.</summary>
+    public bool IsClosed { get; private set; }
+    /// <summary>What the app asked the launcher to open.</summary>
+    public List<string> Opened { get; } = [];
+    /// <summary>The picker waiting for `pick`, if any.</summary>
+    public string? WaitingPicker => pickers.Waiting;
+
+    /// <summary>Installs the platform services, boots the app, opens its window and returns the first screen.</summary>
+    public string Start()
+    {
+        Directory.CreateDirectory(Home);
+        var store = (string file) => new JsonStore(Path.Combine(Home, file));
+        Install(typeof(Preferences), "SetDefault", new HostPreferences(store("preferences.json")));
+        Install(typeof(SecureStorage), "SetDefault", new HostSecureStorage(store("securestorage.json")));
+        Install(typeof(FileSystem), "SetCurrent", new HostFileSystem(Home));
+        Install(typeof(FilePicker), "SetDefault", pickers);
+        Install(typeof(Clipboard), "SetDefault", new HostClipboard());
+        Install(typeof(Launcher), "SetDefault", new HostLauncher(s => { lock (Opened) Opened.Add(s); Note("> opened " + s); }));
+        Install(typeof(AppInfo), "SetCurrent", new HostAppInfo(typeof(RC600_Editor.MauiProgram).Assembly));
+        Install(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
+        typeof(MainThread).GetMethod("SetCustomImplementation", Internal)!.Invoke(null, [() => ui.IsCurrent, (Action<Action>)(a => ui.Enqueue(a))]);
+        FolderPicker.SetDefault(pickers);
+        DispatcherProvider.SetCurrent(HostDispatcherProvider.Instance);
+        return Act(() =>
+        {
+            mauiApp = RC600_Editor.MauiProgram.CreateMauiApp();
+            IPlatformApplication.Current = new PlatformApplication(mauiApp.Services);
+            App = (Application)mauiApp.Services.GetRequiredService<IApplication>();
+            App.Handler = new ApplicationHandler(this);
+            Window = (Window)((IApplication)App).CreateWindow(null);
+            Window.ModalPushed += (_, _) => topModal = Window.Navigation.ModalStack.LastOrDefault();
+            Window.ModalPopped += (_, _) => topModal = Window.Navigation.ModalStack.LastOrDefault();
+            ((IWindow)Window).Created();
+            ((IWindow)Window).Activated();
+            if (Shell is { } shell) shell.Navigated += (_, _) => ShowCurrentPage();
+            ShowCurrentPage();
+            return null;
+        });
+    }
+
+    static void Install(Type type, string setter, object implementation) => type.GetMethod(setter, Internal)!.Invoke(null, [implementation]);
+
+    /// <summary>Runs one user action (go, tap, type, check, pick, screen, quit) and returns what it said and the screen after it.</summary>
+    public string Run(string commandLine)
+    {
+        var line = commandLine.Trim();
+        int space = line.IndexOf(' ');
+        var (command, arg) = space < 0 ? (line, "") : (line[..space], line[(space + 1)..].Trim());
+        if (IsClosed) return "(the app is closed)";
+        switch (command)
+        {
+            case "" or "screen": return Act(() => null);
+            case "quit": Invoke(() => { Close(); return 0; }); return "(the app is closed)";
+            case "pick": return Act(() => pickers.Answer(arg) ? null : "! no picker is waiting");
+            case "go": return Act(() => Go(arg));
+            case "tap": return Act(() => Find(arg, out var n) is { } error ? error : Tap(n!));
+            case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch or RadioButton) is { } error ? error : Check(n!));
+            case "type":
+                int split = arg.IndexOf(' ');
+                var (target, text) = split < 0 ? (arg, "") : (arg[..split], arg[(split + 1)..]);
+                return Act(() => Find(target, out var n, v => v is InputView or Picker) is { } error ? error : TypeText(n!, text));
+            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, pick [PATH], screen, quit)";
+        }
+    }
+
+    /// <summary>The screen as text: a waiting picker, the top popup (modal page), then the shown page.</summary>
+    public string Screen() => IsClosed ? "(the app is closed)" : Invoke(() =>
+    {
+        ShowCurrentPage();
+        var lines = new List<string>();
+        if (pickers.Waiting is { } picker) lines.Add($"? {picker} is waiting: pick PATH, or pick to cancel");
+        if (Window!.Navigation.ModalStack.LastOrDefault() is { } modal)
+        {
+            lines.Add(string.IsNullOrEmpty(modal.Title) ? "== popup ==" : $"== popup: {modal.Title} ==");
+            lines.Add(TextScreen.Print(screen.Walk(modal)));
+        }
+        var page = ShownPage();
+        lines.Add($"== {page?.Title} ({Shell?.CurrentItem?.CurrentItem?.CurrentItem?.Route ?? page?.GetType().Name}) ==");
+        if (page is not null) lines.Add(TextScreen.Print(screen.Walk(page)));
+        return string.Join("\n", lines.Where(l => l != ""));
+    });
+
+    /// <summary>Runs code on the UI thread (for tests that look at or drive the app's objects) and waits for it.</summary>
+    public T Invoke<T>(Func<T> work) => ui.Invoke(work, MaxWait);
+
+    /// <summary>Waits until the UI thread is idle: no work queued or due soon, and the work the last action started is done
+    /// (or waits for the user: a picker waits, or a new popup opened). Bounded by MaxWait.</summary>
+    public void WaitIdle(Page? popupBefore = null)
+    {
+        var end = DateTime.UtcNow + MaxWait;
+        while (!IsClosed)
+        {
+            long quiet = ui.QuietMs;
+            bool waitingForUser = pickers.Waiting is not null || (topModal is { } top && top != popupBefore);
+            if (quiet >= 30 && ui.PendingDelays == 0 && ThreadPool.PendingWorkItemCount == 0
+                && (ui.AsyncOps <= asyncBaseline || waitingForUser)) break;
+            if (DateTime.UtcNow > end) { Note($"! still busy after {MaxWait.TotalSeconds:0}s"); break; }
+            Thread.Sleep(10);
+        }
+        asyncBaseline = ui.AsyncOps;
+    }
+
+    string Act(Func<string?> action)
+    {
+        asyncBaseline = ui.AsyncOps;
+        string? said;
+        var popupBefore = topModal;
+        try { said = Invoke(action); }
+        catch (Exception e) { said = Error(e); }
+        WaitIdle(popupBefore);
+        string shown = Screen();
+        lock (notes)
+        {
+            var output = string.Join("\n", notes.Append(said).Append(shown).Where(s => !string.IsNullOrEmpty(s)));
+            notes.Clear();
+            return output;
+        }
+    }
+
+    static string Error(Exception e) => e is TargetInvocationException { InnerException: { } inner } ? Error(inner) : $"! {e.GetType().Name}: {e.Message}";
+
+    void Note(string text) { lock (notes) notes.Add(text); }
+
+    /// <summary>Shell makes no page without a platform: make the current content's page, as a platform's shell view does.</summary>
+    void ShowCurrentPage()
+    {
+        if (Shell?.CurrentItem?.CurrentItem?.CurrentItem is IShellContentController content) content.GetOrCreateContent();
+    }
+
+    /// <summary>The page under the popups: the top of the shell section's stack, else its content's page.</summary>
+    Page? ShownPage() => Shell?.CurrentItem?.CurrentItem is { } section
+        ? section.Stack.LastOrDefault() ?? ((IShellContentController?)section.CurrentItem)?.Page
+        : Window?.Page;
+
+    /// <summary>As the menu does: runs the menu item whose CommandParameter is the route; else navigates to //ROUTE.</summary>
+    string? Go(string route)
+    {
+        if (Shell is not { } shell) return "! the window's page is not a Shell";
+        IEnumerable<MenuFlyoutItem> Items(IEnumerable<IMenuElement> items) =>
+            items.OfType<MenuFlyoutItem>().SelectMany(i => i is IEnumerable<IMenuElement> sub ? Items(sub).Prepend(i) : [i]);
+        if (shell.MenuBarItems.SelectMany(Items).FirstOrDefault(i => i.CommandParameter?.ToString() == route) is { } item)
+            ((IMenuItemController)item).Activate();
+        else
+            shell.GoToAsync("//" + route).ContinueWith(t => Note("! " + t.Exception!.InnerException!.Message), TaskContinuationOptions.OnlyOnFaulted);
+        return null;
+    }
+
+    /// <summary>Finds the named element, top popup first; where it is not of the kind wanted (a label beside a check box
+    /// or an entry), the next element of that kind after it.</summary>
+    string? Find(string spec, out Node? node, Func<Element, bool>? wanted = null)
+    {
+        var modal = Window!.Navigation.ModalStack.LastOrDefault();
+        var nodes = (modal is null ? [] : screen.Walk(modal)).Concat(ShownPage() is { } page ? screen.Walk(page) : []).ToList();
+        node = TextScreen.Find(nodes, spec, out var error);
+        if (node is not null && wanted is not null && !wanted(node.View))
+            node = nodes.Skip(nodes.IndexOf(node)).FirstOrDefault(n => wanted(n.View));
+        return node is null ? "! " + (error ?? $"nothing to set at '{spec}'") : null;
+    }
+
+    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture, a check box, else the list row it is in.</summary>
+    static string? Tap(Node node)
+    {
+        if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id ?? node.Text}' is disabled";
+        for (Element? e = node.View; e is not null && e is not Page; e = e.Parent)
+        {
+            if (e is IButtonController button) { button.SendClicked(); return null; }
+            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
+            {
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, null]);
+                return null;
+            }
+            if (e is CheckBox or Switch or RadioButton) return Check(node);
+            if (node.Row is { } row && e == row.Content) return Select(row);
+            if (e is View other && other.GetType().GetMethod("SendClicked") is { } send) { send.Invoke(other, null); return null; }
+        }
+        return $"! nothing to tap at '{node.Id ?? node.Text}'";
+    }
+
+    static string? Select(Row row)
+    {
+        switch (row.List)
+        {
+            case SelectableItemsView { SelectionMode: SelectionMode.Single } list: list.SelectedItem = row.Item; return null;
+            case SelectableItemsView { SelectionMode: SelectionMode.Multiple } list:
+                if (!list.SelectedItems.Remove(row.Item!)) list.SelectedItems.Add(row.Item!);
+                return null;
+            case ListView list: list.NotifyRowTapped(row.Index, row.Content as Cell); return null;
+            default: return $"! row {row.Index} has nothing to tap";
+        }
+    }
+
+    static string? Check(Node node)
+    {
+        if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id}' is disabled";
+        switch (node.View)
+        {
+            case CheckBox c: c.IsChecked = !c.IsChecked; return null;
+            case Switch s: s.IsToggled = !s.IsToggled; return null;
+            case RadioButton r: r.IsChecked = true; return null;
+            default: return $"! '{node.Id ?? node.Text}' is not a check box or switch";
+        }
+    }
+
+    /// <summary>Types into an entry, editor or search box (focus, text, completed, unfocus); picks a picker's option by its text.</summary>
+    static string? TypeText(Node node, string text)
+    {
+        if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id}' is disabled";
+        if (node.View is Picker picker)
+        {
+            int index = picker.Items.IndexOf(text);
+            if (index < 0) return $"! '{text}' is not an option of '{node.Id}'";
+            picker.SelectedIndex = index;
+            return null;
+        }
+        if (node.View is not InputView input) return $"! '{node.Id ?? node.Text}' takes no text";
+        ((IView)input).IsFocused = true;
+        input.Text = text;
+        switch (input)
+        {
+            case Entry entry: ((IEntryController)entry).SendCompleted(); break;
+            case Editor editor: ((IEditorController)editor).SendCompleted(); break;
+            case SearchBar search: ((ISearchBarController)search).OnSearchButtonPressed(); break;
+        }
+        ((IView)input).IsFocused = false;
+        return null;
+    }
+
+    /// <summary>Closes the window as a platform does when the user or the app closes it.</summary>
+    void Close()
+    {
+        if (IsClosed) return;
+        IsClosed = true;
+        if (Window is IWindow w)
+        {
+            try
+            {
+                if (Window.IsActivated) w.Deactivated();
+                w.Stopped();
+                w.Destroying();
+            }
+            catch (Exception e) { Note("! closing: " + e.Message); }
+        }
+        pickers.Answer(null);
+    }
+
+    /// <summary>Closes the app if it is open, stops the UI thread and clears the statics MAUI keeps, so another host can start.</summary>
+    public void Dispose()
+    {
+        try
+        {
+            ui.Invoke(() =>
+            {
+                Close();
+                (mauiApp as IDisposable)?.Dispose();
+                return 0;
+            }, MaxWait);
+        }
+        catch (Exception e) { Console.Error.WriteLine("! disposing: " + e.Message); }
+        ui.Stop();
+        if (Application.Current == App) Application.Current = null;
+        IPlatformApplication.Current = null;
+        typeof(Routing).GetMethod("Clear", Internal)?.Invoke(null, null);
+        typeof(MainThread).GetMethod("ClearCustomImplementation", Internal)?.Invoke(null, null);
+    }
+
+    sealed class PlatformApplication(IServiceProvider services) : IPlatformApplication
+    {
+        public IServiceProvider Services => services;
+        public IApplication Application => services.GetRequiredService<IApplication>();
+    }
+
+    /// <summary>The application's platform side: hears the app quit or close its window.</summary>
+    sealed class ApplicationHandler(AppHost host) : IElementHandler
+    {
+        public object? PlatformView => null;
+        public IElement? VirtualView { get; private set; }
+        public IMauiContext? MauiContext => null;
+        public void SetMauiContext(IMauiContext mauiContext) { }
+        public void SetVirtualView(IElement view) => VirtualView = view;
+        public void UpdateValue(string property) { }
+        public void DisconnectHandler() => VirtualView = null;
+        public void Invoke(string command, object? args = null)
+        {
+            if (command == "Terminate" || (command == "CloseWindow" && args == host.Window)) host.Close();
+        }
+    }
+}

@@ -1,0 +1,183 @@
+// Stand-in for the platform MAUI runs on: draws the shown views as text lines and finds the view a user acts on.
+using System.Collections;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace RC600Editor.Host;
+
+/// <summary>A row of a list: the item, and the view its template made for it.</summary>
+public sealed record Row(Element List, int Index, object? Item, Element Content);
+
+/// <summary>One element on the screen, with the line it prints as.</summary>
+public sealed class Node(Element view, string kind, string? text, int depth, Row? row)
+{
+    public Element View { get; } = view;
+    public string Kind { get; } = kind;
+    public string? Id { get; } = string.IsNullOrEmpty(view.AutomationId) ? view.StyleId : view.AutomationId;
+    public string? Text { get; set; } = text;
+    public string? Extra { get; set; }
+    public int Depth { get; } = depth;
+    public Row? Row { get; } = row;
+    public bool Printed { get; set; } = true;
+
+    public override string ToString() => new StringBuilder(new string(' ', 2 * Depth)).Append(Kind)
+        .Append(Id is null ? "" : " #" + Id).Append(Text is null ? "" : " " + TextScreen.Quote(Text))
+        .Append(Extra is null ? "" : " " + Extra).ToString();
+}
+
+/// <summary>Walks a page's visual tree into nodes. List rows are made from each list's item template, as a platform would.</summary>
+public sealed class TextScreen
+{
+    readonly ConditionalWeakTable<Element, List<Row>> rowCache = new();
+
+    public static string Quote(string s) => "\"" + s.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "").Replace("\n", "\\n") + "\"";
+
+    public List<Node> Walk(Element root)
+    {
+        var nodes = new List<Node>();
+        Walk(root, 0, null, nodes);
+        return nodes;
+    }
+
+    void Walk(Element e, int depth, Row? row, List<Node> nodes)
+    {
+        if (e is VisualElement { IsVisible: false }) return;
+        Node Add(string kind, string? text, string? extra = null)
+        {
+            var n = new Node(e, kind, text, depth, row) { Extra = extra };
+            if (e is VisualElement { IsEnabled: false }) n.Extra = (extra + " (disabled)").Trim();
+            nodes.Add(n);
+            return n;
+        }
+        switch (e)
+        {
+            case Label l:
+                Add("label", l.FormattedText?.ToString() ?? l.Text ?? "", HasTap(l) ? "(tap)" : null).Printed = row is null;
+                return;
+            case Button b: Add("button", b.Text ?? ""); return;
+            case ImageButton: Add("imagebutton", null); return;
+            case Entry x: Add("entry", x.Text ?? "", Placeholder(x)); return;
+            case Editor x: Add("editor", x.Text ?? "", Placeholder(x)); return;
+            case SearchBar x: Add("search", x.Text ?? "", Placeholder(x)); return;
+            case CheckBox c: Add("check", null, c.IsChecked ? "[x]" : "[ ]"); return;
+            case Switch s: Add("switch", null, s.IsToggled ? "[x]" : "[ ]"); return;
+            case ActivityIndicator a:
+                if (a.IsRunning) Add("busy", null);
+                return;
+            case RadioButton r: Add("radio", r.Content?.ToString(), r.IsChecked ? "(o)" : "( )"); return;
+            case Picker p:
+                var items = p.Items.Cast<string>().ToList();
+                Add("picker", p.SelectedIndex >= 0 && p.SelectedIndex < items.Count ? items[p.SelectedIndex] : "",
+                    $"title={Quote(p.Title ?? "")} options: {string.Join(" | ", items.Take(12))}{(items.Count > 12 ? " ..." : "")}");
+                return;
+            case ItemsView or ListView:
+            case Layout when BindableLayout.GetItemsSource(e) is not null:
+                var rows = Rows(e);
+                Add("list", null, $"({rows.Count} rows)");
+                foreach (var r in rows) WalkRow(r, depth + 1, nodes);
+                return;
+            case ViewCell vc:
+                if (vc.View is not null) Walk(vc.View, depth, row, nodes);
+                return;
+            case TextCell tc:
+                Add("label", string.Join(" ", new[] { tc.Text, tc.Detail }.Where(t => !string.IsNullOrEmpty(t)))).Printed = row is null;
+                return;
+        }
+        if (e is View v && v.GetType().Namespace?.StartsWith("Microsoft.Maui") != true && v.GetType().GetProperty("Text")?.GetValue(v) is string text
+            && (v is IButtonController || v.GetType().GetEvent("Clicked") is not null))
+        {
+            Add("button", text);
+            return;
+        }
+        if (e is View tappable && HasTap(tappable) && !string.IsNullOrEmpty(tappable.AutomationId)) Add("tappable", null);
+        foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child, depth, row, nodes);
+    }
+
+    void WalkRow(Row r, int depth, List<Node> nodes)
+    {
+        var rowNode = new Node(r.Content, "row", null, depth, r);
+        nodes.Add(rowNode);
+        int start = nodes.Count;
+        Walk(r.Content, depth + 1, r, nodes);
+        var texts = nodes.Skip(start).Where(n => n.Kind == "label" && n.Row == r && n.Text != "").Select(n => n.Text!).ToList();
+        rowNode.Text = texts.Count > 0 ? string.Join(" | ", texts) : r.Item?.ToString() ?? "";
+        rowNode.Extra = IsSelected(r) ? "(selected)" : null;
+    }
+
+    public static string Print(IEnumerable<Node> nodes) =>
+        string.Join("\n", nodes.Where(n => n.Printed).Select(n => n.Kind == "row" ? new string(' ', 2 * n.Depth) + $"[{n.Row!.Index}] {n.Text}{(n.Extra is null ? "" : " " + n.Extra)}" : n.ToString()));
+
+    static string? Placeholder(InputView v) => string.IsNullOrEmpty(v.Placeholder) ? null : "placeholder=" + Quote(v.Placeholder);
+
+    public static bool HasTap(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+
+    static bool IsSelected(Row r) => r.List switch
+    {
+        SelectableItemsView s => s.SelectionMode == SelectionMode.Multiple ? s.SelectedItems?.Contains(r.Item!) == true : r.Item is not null && Equals(s.SelectedItem, r.Item),
+        ListView l => r.Item is not null && Equals(l.SelectedItem, r.Item),
+        _ => false
+    };
+
+    /// <summary>The rows of a list. CollectionView and ListView make no row views without a platform, so each item gets its template's view here.</summary>
+    List<Row> Rows(Element list)
+    {
+        if (list is Layout layout)
+            return layout.Children.OfType<Element>().Select((c, i) => new Row(list, i, c.BindingContext, c)).ToList();
+        var (source, template) = list is ItemsView iv ? (iv.ItemsSource, iv.ItemTemplate) : (((ListView)list).ItemsSource, ((ListView)list).ItemTemplate);
+        bool grouped = list is GroupableItemsView { IsGrouped: true } || list is ListView { IsGroupingEnabled: true };
+        var items = (source?.Cast<object?>() ?? []).SelectMany(i => grouped && i is IEnumerable g and not string ? g.Cast<object?>() : [i]).ToList();
+        var old = rowCache.TryGetValue(list, out var cached) ? cached : [];
+        var rows = new List<Row>();
+        foreach (var item in items)
+        {
+            var reuse = old.FirstOrDefault(r => ReferenceEquals(r.Item, item) && !rows.Any(n => n.Content == r.Content));
+            rows.Add(new Row(list, rows.Count, item, reuse?.Content ?? MakeRow(list, template, item)));
+        }
+        foreach (var gone in old.Where(o => !rows.Any(r => r.Content == o.Content))) gone.Content.Parent = null;
+        rowCache.AddOrUpdate(list, rows);
+        return rows;
+    }
+
+    static Element MakeRow(Element list, DataTemplate? template, object? item)
+    {
+        Element row;
+        try
+        {
+            var t = template is DataTemplateSelector s ? s.SelectTemplate(item, list) : template;
+            row = t?.CreateContent() as Element ?? new Label { Text = item?.ToString() };
+        }
+        catch (Exception e) { row = new Label { Text = $"(row template failed: {e.Message})" }; }
+        row.Parent = list;
+        row.BindingContext = item;
+        return row;
+    }
+
+    static readonly Regex RowSpec = new(@"^(?<list>[^\[\]/\s]*)\[(?<index>\d+)\](?:/(?<rest>.+))?$");
+
+    /// <summary>Finds what a user names: an AutomationId (or x:Name), else an exact text, else a row holding the text;
+    /// LIST[n] names row n of a list (LIST may be empty for the first list), LIST[n]/X names X within that row.</summary>
+    public static Node? Find(IReadOnlyList<Node> nodes, string spec, out string? error)
+    {
+        error = null;
+        spec = spec.Trim();
+        if (RowSpec.Match(spec) is { Success: true } m)
+        {
+            var list = nodes.FirstOrDefault(n => n.Kind == "list" && (m.Groups["list"].Value == "" || n.Id == m.Groups["list"].Value));
+            int index = int.Parse(m.Groups["index"].Value);
+            var row = list is null ? null : nodes.FirstOrDefault(n => n.Kind == "row" && n.Row!.List == list.View && n.Row.Index == index);
+            if (row is null) { error = $"no row {spec}"; return null; }
+            if (!m.Groups["rest"].Success) return row;
+            var found = Match(nodes.Where(n => n.Row == row.Row && n.Kind != "row").ToList(), m.Groups["rest"].Value);
+            if (found is null) error = $"no '{m.Groups["rest"].Value}' in row {spec}";
+            return found;
+        }
+        var node = Match(nodes, spec);
+        if (node is null) error = $"nothing on the screen is named or reads '{spec}'";
+        return node;
+    }
+
+    static Node? Match(IReadOnlyList<Node> nodes, string s) =>
+        nodes.FirstOrDefault(n => n.Id == s) ?? nodes.FirstOrDefault(n => n.Kind != "row" && n.Text == s)
+        ?? nodes.FirstOrDefault(n => n.Kind == "row" && n.Text!.Contains(s, StringComparison.OrdinalIgnoreCase));
+}
