@@ -109,7 +109,8 @@ public sealed class AppHost : IDisposable
             lines.Add(TextScreen.Print(screen.Walk(modal)));
         }
         var page = ShownPage();
-        lines.Add($"== {page?.Title} ({Shell?.CurrentItem?.CurrentItem?.CurrentItem?.Route ?? page?.GetType().Name}) ==");
+        var title = string.IsNullOrEmpty(page?.Title) ? ((page as ContentPage)?.Content ?? (Element?)page)?.GetType().Name : page.Title;
+        lines.Add($"== {title} ({Shell?.CurrentItem?.CurrentItem?.CurrentItem?.Route ?? page?.GetType().Name}) ==");
         if (page is not null) lines.Add(TextScreen.Print(screen.Walk(page)));
         return string.Join("\n", lines.Where(l => l != ""));
     });

@@ -14,7 +14,7 @@ public class AppTests
     [Fact]
     public void Boot_ShowsHomePageAndEveryMenuRouteShowsItsView()
     {
-        using var host = new AppHost();
+        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
         var home = host.Start();
         Assert.Contains("#ConnectButton", home);
         Assert.Contains("#LocationPathEntry", home);

@@ -1,0 +1,85 @@
+using Microsoft.Extensions.DependencyInjection;
+using RC600_Editor.Classes;
+using RC600_Editor.Services;
+using RC600_Editor.ViewModels;
+using RC600Editor.Host;
+using Xunit;
+
+namespace RC600Editor.Tests;
+
+/// <summary>
+/// MainViewModel and the services as MauiProgram registers them: notifications, logging, the
+/// licence and quitting.
+/// </summary>
+[Collection("host")]
+public class HubTests
+{
+    private static (AppHost host, MainViewModel vm) Boot()
+    {
+        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
+        host.Start();
+        return (host, host.Services.GetRequiredService<MainViewModel>());
+    }
+
+    [Fact]
+    public void Notification_ShowsOnThePage_AndAnErrorWithExceptionPopsAnAlert()
+    {
+        var (host, vm) = Boot();
+        using (host)
+        {
+            host.Invoke(() => { vm.SendNotificationMessage(NotifyMessageLevel.Information, "memory saved"); return 0; });
+            Assert.Contains("#NotificationMessage \"memory saved\"", host.Screen());
+
+            host.Invoke(() => { vm.SendNotificationMessage(NotifyMessageLevel.Error, "disk failed", new IOException("disk failed")); return 0; });
+            host.WaitIdle();
+            var screen = host.Screen();
+            Assert.Contains("== popup ==", screen);
+            Assert.Contains("\"disk failed\"", screen);
+        }
+    }
+
+    [Fact]
+    public void Logging_WritesLogFilesUnderTheCacheFolder_AndTheLogStream()
+    {
+        var (host, vm) = Boot();
+        using (host)
+        {
+            Assert.True(vm.LoggingEnabled);
+            host.Invoke(() => { vm.SendNotificationMessage(NotifyMessageLevel.Warning, "log line 42"); return 0; });
+            var folder = Path.Combine(FileSystem.CacheDirectory, "RcEditorLogs");
+            Assert.Contains(Directory.GetFiles(folder), f => File.ReadAllText(f).Contains("log line 42"));
+            var deadline = DateTime.Now.AddSeconds(5);
+            while (!(vm.LogStreamText ?? "").Contains("log line 42") && DateTime.Now < deadline)
+                Thread.Sleep(100);
+            Assert.Contains("log line 42", vm.LogStreamText);
+        }
+    }
+
+    [Fact]
+    public async Task Licence_AnyKeyIsRefused_SoTheAppStaysInDemoMode()
+    {
+        var (host, vm) = Boot();
+        using (host)
+        {
+            var licensing = host.Services.GetRequiredService<ILicensingService>();
+            await licensing.SetLicenseAsync("ABCD-1234", "user@example.org");
+            Assert.True(licensing.IsDemoMode);
+            Assert.True(vm.IsDemoMode);
+            Assert.Equal("ABCD-1234", await SecureStorage.Default.GetAsync("license_key"));
+            await licensing.RemoveLicenseAsync();
+            Assert.Null(await SecureStorage.Default.GetAsync("license_key"));
+        }
+    }
+
+    [Fact]
+    public void Quit_ClosesTheApp()
+    {
+        var (host, vm) = Boot();
+        using (host)
+        {
+            host.Invoke(() => { vm.QuitCommand.Execute(null); return 0; });
+            host.WaitIdle();
+            Assert.True(host.IsClosed);
+        }
+    }
+}
