@@ -88,7 +88,7 @@ public sealed class AppHost : IDisposable
             case "pick": return Act(() => pickers.Answer(arg) ? null : "! no picker is waiting");
             case "go": return Act(() => Go(arg));
             case "tap": return Act(() => Find(arg, out var n) is { } error ? error : Tap(n!));
-            case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch or RadioButton) is { } error ? error : Check(n!));
+            case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch) is { } error ? error : Check(n!));
             case "type":
                 int split = arg.IndexOf(' ');
                 var (target, text) = split < 0 ? (arg, "") : (arg[..split], arg[(split + 1)..]);
@@ -204,9 +204,8 @@ public sealed class AppHost : IDisposable
                 typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, null]);
                 return null;
             }
-            if (e is CheckBox or Switch or RadioButton) return Check(node);
+            if (e is CheckBox or Switch) return Check(node);
             if (node.Row is { } row && e == row.Content) return Select(row);
-            if (e is View other && other.GetType().GetMethod("SendClicked") is { } send) { send.Invoke(other, null); return null; }
         }
         return $"! nothing to tap at '{node.Id ?? node.Text}'";
     }
@@ -219,7 +218,6 @@ public sealed class AppHost : IDisposable
             case SelectableItemsView { SelectionMode: SelectionMode.Multiple } list:
                 if (!list.SelectedItems.Remove(row.Item!)) list.SelectedItems.Add(row.Item!);
                 return null;
-            case ListView list: list.NotifyRowTapped(row.Index, row.Content as Cell); return null;
             default: return $"! row {row.Index} has nothing to tap";
         }
     }
@@ -231,12 +229,11 @@ public sealed class AppHost : IDisposable
         {
             case CheckBox c: c.IsChecked = !c.IsChecked; return null;
             case Switch s: s.IsToggled = !s.IsToggled; return null;
-            case RadioButton r: r.IsChecked = true; return null;
             default: return $"! '{node.Id ?? node.Text}' is not a check box or switch";
         }
     }
 
-    /// <summary>Types into an entry, editor or search box (focus, text, completed, unfocus); picks a picker's option by its text.</summary>
+    /// <summary>Types into an entry or editor (focus, text, completed, unfocus); picks a picker's option by its text.</summary>
     static string? TypeText(Node node, string text)
     {
         if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id}' is disabled";
@@ -254,7 +251,6 @@ public sealed class AppHost : IDisposable
         {
             case Entry entry: ((IEntryController)entry).SendCompleted(); break;
             case Editor editor: ((IEditorController)editor).SendCompleted(); break;
-            case SearchBar search: ((ISearchBarController)search).OnSearchButtonPressed(); break;
         }
         ((IView)input).IsFocused = false;
         return null;

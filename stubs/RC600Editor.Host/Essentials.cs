@@ -104,9 +104,7 @@ class HostPickers : IFilePicker, IFolderPicker
     public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) =>
         await PickAsync(options) is { } file ? [file] : null;
 
-    public Task<FolderPickerResult> PickAsync(CancellationToken cancellationToken = default) => PickAsync("", cancellationToken);
-
-    public async Task<FolderPickerResult> PickAsync(string initialPath, CancellationToken cancellationToken = default)
+    public async Task<FolderPickerResult> PickAsync(CancellationToken cancellationToken = default)
     {
         var path = await Wait("folder picker", cancellationToken);
         return path is null ? new FolderPickerResult(null, new OperationCanceledException("The folder pick was cancelled."))

@@ -1,7 +1,6 @@
 // Stand-in for the platform MAUI runs on: draws the shown views as text lines and finds the view a user acts on.
 using System.Collections;
 using System.Runtime.CompilerServices;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace RC600Editor.Host;
@@ -21,9 +20,8 @@ public sealed class Node(Element view, string kind, string? text, int depth, Row
     public Row? Row { get; } = row;
     public bool Printed { get; set; } = true;
 
-    public override string ToString() => new StringBuilder(new string(' ', 2 * Depth)).Append(Kind)
-        .Append(Id is null ? "" : " #" + Id).Append(Text is null ? "" : " " + TextScreen.Quote(Text))
-        .Append(Extra is null ? "" : " " + Extra).ToString();
+    public override string ToString() => new string(' ', 2 * Depth) + (Kind == "row" ? $"[{Row!.Index}] {Text}" : Kind + (Id is null ? "" : " #" + Id)
+        + (Text is null ? "" : " " + TextScreen.Quote(Text))) + (Extra is null ? "" : " " + Extra);
 }
 
 /// <summary>Walks a page's visual tree into nodes. List rows are made from each list's item template, as a platform would.</summary>
@@ -59,36 +57,22 @@ public sealed class TextScreen
             case ImageButton: Add("imagebutton", null); return;
             case Entry x: Add("entry", x.Text ?? "", Placeholder(x)); return;
             case Editor x: Add("editor", x.Text ?? "", Placeholder(x)); return;
-            case SearchBar x: Add("search", x.Text ?? "", Placeholder(x)); return;
             case CheckBox c: Add("check", null, c.IsChecked ? "[x]" : "[ ]"); return;
             case Switch s: Add("switch", null, s.IsToggled ? "[x]" : "[ ]"); return;
             case ActivityIndicator a:
                 if (a.IsRunning) Add("busy", null);
                 return;
-            case RadioButton r: Add("radio", r.Content?.ToString(), r.IsChecked ? "(o)" : "( )"); return;
             case Picker p:
                 var items = p.Items.Cast<string>().ToList();
                 Add("picker", p.SelectedIndex >= 0 && p.SelectedIndex < items.Count ? items[p.SelectedIndex] : "",
                     $"title={Quote(p.Title ?? "")} options: {string.Join(" | ", items.Take(12))}{(items.Count > 12 ? " ..." : "")}");
                 return;
-            case ItemsView or ListView:
+            case ItemsView:
             case Layout when BindableLayout.GetItemsSource(e) is not null:
                 var rows = Rows(e);
                 Add("list", null, $"({rows.Count} rows)");
                 foreach (var r in rows) WalkRow(r, depth + 1, nodes);
                 return;
-            case ViewCell vc:
-                if (vc.View is not null) Walk(vc.View, depth, row, nodes);
-                return;
-            case TextCell tc:
-                Add("label", string.Join(" ", new[] { tc.Text, tc.Detail }.Where(t => !string.IsNullOrEmpty(t)))).Printed = row is null;
-                return;
-        }
-        if (e is View v && v.GetType().Namespace?.StartsWith("Microsoft.Maui") != true && v.GetType().GetProperty("Text")?.GetValue(v) is string text
-            && (v is IButtonController || v.GetType().GetEvent("Clicked") is not null))
-        {
-            Add("button", text);
-            return;
         }
         if (e is View tappable && HasTap(tappable) && !string.IsNullOrEmpty(tappable.AutomationId)) Add("tappable", null);
         foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child, depth, row, nodes);
@@ -100,39 +84,38 @@ public sealed class TextScreen
         nodes.Add(rowNode);
         int start = nodes.Count;
         Walk(r.Content, depth + 1, r, nodes);
-        var texts = nodes.Skip(start).Where(n => n.Kind == "label" && n.Row == r && n.Text != "").Select(n => n.Text!).ToList();
+        var own = nodes.Skip(start).Where(n => n.Row == r).ToList();
+        var texts = own.Where(n => n.Kind == "label" && n.Text != "").Select(n => n.Text!).ToList();
         rowNode.Text = texts.Count > 0 ? string.Join(" | ", texts) : r.Item?.ToString() ?? "";
-        rowNode.Extra = IsSelected(r) ? "(selected)" : null;
+        // The row's tappable areas show on its line, as (tap #id).
+        var taps = own.Where(n => n.Kind == "tappable").Select(n => { n.Printed = false; return "#" + n.Id; }).Distinct().ToList();
+        rowNode.Extra = string.Join(" ", new[] { IsSelected(r) ? "(selected)" : null, taps.Count > 0 ? $"(tap {string.Join(" ", taps)})" : null }.OfType<string>());
+        if (rowNode.Extra == "") rowNode.Extra = null;
     }
 
-    public static string Print(IEnumerable<Node> nodes) =>
-        string.Join("\n", nodes.Where(n => n.Printed).Select(n => n.Kind == "row" ? new string(' ', 2 * n.Depth) + $"[{n.Row!.Index}] {n.Text}{(n.Extra is null ? "" : " " + n.Extra)}" : n.ToString()));
+    public static string Print(IEnumerable<Node> nodes) => string.Join("\n", nodes.Where(n => n.Printed));
 
     static string? Placeholder(InputView v) => string.IsNullOrEmpty(v.Placeholder) ? null : "placeholder=" + Quote(v.Placeholder);
 
     public static bool HasTap(View v) => v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
-    static bool IsSelected(Row r) => r.List switch
-    {
-        SelectableItemsView s => s.SelectionMode == SelectionMode.Multiple ? s.SelectedItems?.Contains(r.Item!) == true : r.Item is not null && Equals(s.SelectedItem, r.Item),
-        ListView l => r.Item is not null && Equals(l.SelectedItem, r.Item),
-        _ => false
-    };
+    static bool IsSelected(Row r) => r.List is SelectableItemsView s && r.Item is not null
+        && (s.SelectionMode == SelectionMode.Multiple ? s.SelectedItems?.Contains(r.Item) == true : Equals(s.SelectedItem, r.Item));
 
-    /// <summary>The rows of a list. CollectionView and ListView make no row views without a platform, so each item gets its template's view here.</summary>
+    /// <summary>The rows of a list. A CollectionView makes no row views without a platform, so each item gets its template's view here.</summary>
     List<Row> Rows(Element list)
     {
         if (list is Layout layout)
             return layout.Children.OfType<Element>().Select((c, i) => new Row(list, i, c.BindingContext, c)).ToList();
-        var (source, template) = list is ItemsView iv ? (iv.ItemsSource, iv.ItemTemplate) : (((ListView)list).ItemsSource, ((ListView)list).ItemTemplate);
-        bool grouped = list is GroupableItemsView { IsGrouped: true } || list is ListView { IsGroupingEnabled: true };
-        var items = (source?.Cast<object?>() ?? []).SelectMany(i => grouped && i is IEnumerable g and not string ? g.Cast<object?>() : [i]).ToList();
+        var view = (ItemsView)list;
+        bool grouped = view is GroupableItemsView { IsGrouped: true };
+        var items = (view.ItemsSource?.Cast<object?>() ?? []).SelectMany(i => grouped && i is IEnumerable g and not string ? g.Cast<object?>() : [i]).ToList();
         var old = rowCache.TryGetValue(list, out var cached) ? cached : [];
         var rows = new List<Row>();
         foreach (var item in items)
         {
             var reuse = old.FirstOrDefault(r => ReferenceEquals(r.Item, item) && !rows.Any(n => n.Content == r.Content));
-            rows.Add(new Row(list, rows.Count, item, reuse?.Content ?? MakeRow(list, template, item)));
+            rows.Add(new Row(list, rows.Count, item, reuse?.Content ?? MakeRow(list, view.ItemTemplate, item)));
         }
         foreach (var gone in old.Where(o => !rows.Any(r => r.Content == o.Content))) gone.Content.Parent = null;
         rowCache.AddOrUpdate(list, rows);

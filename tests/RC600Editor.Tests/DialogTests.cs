@@ -1,0 +1,82 @@
+using Microsoft.Extensions.DependencyInjection;
+using RC600_Editor.Services;
+using RC600Editor.Host;
+using Xunit;
+
+namespace RC600Editor.Tests;
+
+/// <summary>
+/// The questions the app asks through DialogService, answered on the screen as a user would.
+/// </summary>
+[Collection("host")]
+public class DialogTests
+{
+    private static (AppHost host, IDialogService dialogs) Boot()
+    {
+        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
+        host.Start();
+        return (host, host.Services.GetRequiredService<IDialogService>());
+    }
+
+    private static T Answer<T>(AppHost host, Task<T> question, params string[] commands)
+    {
+        host.WaitIdle();
+        foreach (var command in commands)
+            host.Run(command);
+        Assert.True(question.Wait(TimeSpan.FromSeconds(10)));
+        return question.Result;
+    }
+
+    [Fact]
+    public void Alert_AcceptGivesTrue_CancelGivesFalse_OneButtonAlertCloses()
+    {
+        var (host, dialogs) = Boot();
+        using (host)
+        {
+            Assert.True(Answer(host, dialogs.DisplayAlert("Save?", "Save memory 1?", "yes", "no"), "tap PopupAccept"));
+            Assert.False(Answer(host, dialogs.DisplayAlert("Save?", "Save memory 1?", "yes", "no"), "tap PopupDecline"));
+            var single = dialogs.DisplayAlert("Done", "Saved", "OK");
+            host.WaitIdle();
+            Assert.DoesNotContain("PopupDecline", host.Screen());
+            host.Run("tap PopupAccept");
+            Assert.True(single.Wait(TimeSpan.FromSeconds(10)));
+            Assert.DoesNotContain("\"Saved\"", host.Screen());
+        }
+    }
+
+    [Fact]
+    public void ActionSheet_GivesTheChosenButton_OrTheCancelText()
+    {
+        var (host, dialogs) = Boot();
+        using (host)
+        {
+            Assert.Equal("Track 2", Answer(host, dialogs.DisplayActionSheet("Track", "Pick one", "cancel", "Track 1", "Track 2"), "tap Track 2"));
+            Assert.Equal("cancel", Answer(host, dialogs.DisplayActionSheet("Track", "Pick one", "cancel", "Track 1", "Track 2"), "tap Cancel"));
+        }
+    }
+
+    [Fact]
+    public void Prompt_GivesTheTypedText_OrNullWhenCancelled()
+    {
+        var (host, dialogs) = Boot();
+        using (host)
+        {
+            Assert.Equal("GROOVE", Answer(host, dialogs.DisplayPromptAsync("Name", "Track name"), "type PromptEntry GROOVE", "tap PopupAccept"));
+            Assert.Null(Answer(host, dialogs.DisplayPromptAsync("Name", "Track name"), "type PromptEntry X", "tap PopupDecline"));
+        }
+    }
+
+    [Fact]
+    public void Pickers_GiveThePickedPath_OrNullWhenCancelled()
+    {
+        var (host, dialogs) = Boot();
+        using (host)
+        {
+            var wav = Path.Combine(host.Home, "tone.wav");
+            File.WriteAllBytes(wav, []);
+            Assert.Equal(wav, Answer(host, dialogs.ShowWavFilePickerAsync(), "pick " + wav));
+            Assert.Null(Answer(host, dialogs.ShowRc0FilePickerAsync(), "pick"));
+            Assert.Equal(host.Home, Answer(host, dialogs.ShowFolderPickerAsync(), "pick " + host.Home));
+        }
+    }
+}
