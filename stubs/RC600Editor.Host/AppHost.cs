@@ -74,7 +74,7 @@ public sealed class AppHost : IDisposable
 
     static void Install(Type type, string setter, object implementation) => type.GetMethod(setter, Internal)!.Invoke(null, [implementation]);
 
-    /// <summary>Runs one user action (go, tap, type, check, pick, screen, quit) and returns what it said and the screen after it.</summary>
+    /// <summary>Runs one user action (go, tap, type, check, drag, pick, screen, quit) and returns what it said and the screen after it.</summary>
     public string Run(string commandLine)
     {
         var line = commandLine.Trim();
@@ -93,7 +93,11 @@ public sealed class AppHost : IDisposable
                 int split = arg.IndexOf(' ');
                 var (target, text) = split < 0 ? (arg, "") : (arg[..split], arg[(split + 1)..]);
                 return Act(() => Find(target, out var n, v => v is InputView or Picker) is { } error ? error : TypeText(n!, text));
-            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, pick [PATH], screen, quit)";
+            case "drag":
+                int onto = arg.IndexOf(" onto ", StringComparison.Ordinal);
+                if (onto < 0) return "! drag FROM onto TO";
+                return Act(() => Find(arg[..onto], out var from) ?? Find(arg[(onto + 6)..], out var to) ?? Drag(from!, to!));
+            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, drag FROM onto TO, pick [PATH], screen, quit)";
         }
     }
 
@@ -208,6 +212,29 @@ public sealed class AppHost : IDisposable
             if (node.Row is { } row && e == row.Content) return Select(row);
         }
         return $"! nothing to tap at '{node.Id ?? node.Text}'";
+    }
+
+    /// <summary>Drags the view with a drag gesture at FROM (or above it) onto the view with a drop gesture at TO, as a platform's drag and drop does.</summary>
+    static string? Drag(Node from, Node to)
+    {
+        static (View, T)? Gesture<T>(Element? e) where T : GestureRecognizer
+        {
+            for (; e is not null and not Page; e = e.Parent)
+                if (e is View v && v.GestureRecognizers.OfType<T>().FirstOrDefault() is { } g) return (v, g);
+            return null;
+        }
+        if (Gesture<DragGestureRecognizer>(from.View) is not var (source, drag)) return $"! '{from.Id ?? from.Text}' cannot be dragged";
+        if (Gesture<DropGestureRecognizer>(to.View) is not var (_, drop)) return $"! '{to.Id ?? to.Text}' takes no drop";
+        object? Send(object target, string name, params object?[] args) =>
+            target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(target, args);
+        var started = (DragStartingEventArgs)Send(drag, "SendDragStarting", source, null, null)!;
+        if (started.Cancel) return "! the drag was cancelled";
+        var over = new DragEventArgs(started.Data);
+        drop.SendDragOver(over);
+        if (over.AcceptedOperation == DataPackageOperation.None) return $"! '{to.Id ?? to.Text}' refuses the drop";
+        Send(drop, "SendDrop", new DropEventArgs(started.Data.View));
+        Send(drag, "SendDropCompleted", new DropCompletedEventArgs());
+        return null;
     }
 
     static string? Select(Row row)

@@ -1,0 +1,59 @@
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace RC600Editor.Tests;
+
+/// <summary>
+/// Makes a looper card folder (ROLAND/DATA, ROLAND/WAVE) from the app's factory templates, as the
+/// device writes it: an A and a B copy of each memory, the newer with the higher count.
+/// </summary>
+public static class LooperFolder
+{
+    public static string Template(string name)
+    {
+        using var reader = new StreamReader(typeof(RC600_Editor.App).Assembly.GetManifestResourceStream(name)!);
+        return reader.ReadToEnd();
+    }
+
+    public static string Create(int memories = 3, string hardware = "600")
+    {
+        var root = Directory.CreateTempSubdirectory("card").FullName;
+        var data = Directory.CreateDirectory(Path.Combine(root, "ROLAND", "DATA")).FullName;
+        Directory.CreateDirectory(Path.Combine(root, "ROLAND", "WAVE"));
+        var template = Template(hardware + "MEMORY.RC0");
+        for (var n = 1; n <= memories; n++)
+        {
+            var xml = WithName(template.Replace(" id=\"0\"", $" id=\"{n - 1}\""), $"MEM {n}");
+            WriteMemory(Path.Combine(data, $"MEMORY{n:D3}A.RC0"), xml, 1);
+            WriteMemory(Path.Combine(data, $"MEMORY{n:D3}B.RC0"), WithName(xml, $"SONG {n}"), 2);
+        }
+        var system = Template(hardware + "SYSTEM.RC0");
+        File.WriteAllText(Path.Combine(data, "SYSTEM1.RC0"), system);
+        File.WriteAllText(Path.Combine(data, "SYSTEM2.RC0"), system);
+        return root;
+    }
+
+    /// <summary>
+    /// Writes a memory copy with its count, padded to the device's file size.
+    /// </summary>
+    public static void WriteMemory(string path, string xml, int count)
+    {
+        xml = Regex.Replace(xml, "<count>[0-9A-F]+</count>", $"<count>{count:X4}</count>");
+        File.WriteAllText(path, xml.PadRight(262_144), Encoding.ASCII);
+    }
+
+    /// <summary>
+    /// Sets the twelve NAME character codes.
+    /// </summary>
+    public static string WithName(string xml, string name)
+    {
+        name = name.PadRight(12);
+        var letter = 'A';
+        foreach (var c in name[..12])
+        {
+            xml = Regex.Replace(xml, $"(<NAME>(?:(?!</NAME>).)*?<{letter}>)\\d+(</{letter}>)", $"${{1}}{(int)c}$2", RegexOptions.Singleline);
+            letter++;
+        }
+        return xml;
+    }
+}
