@@ -87,7 +87,11 @@ public sealed class AppHost : IDisposable
             case "quit": Invoke(() => { Close(); return 0; }); return "(the app is closed)";
             case "pick": return Act(() => pickers.Answer(arg) ? null : "! no picker is waiting");
             case "go": return Act(() => Go(arg));
-            case "tap": return Act(() => Find(arg, out var n) is { } error ? error : Tap(n!));
+            case "tap":
+                // "tap ID at X,Y" touches the view at that point (in the view's own coordinates).
+                var at = System.Text.RegularExpressions.Regex.Match(arg, @"^(.+) at (\d+(?:\.\d+)?),(\d+(?:\.\d+)?)$");
+                Point? point = at.Success ? new Point(double.Parse(at.Groups[2].Value), double.Parse(at.Groups[3].Value)) : null;
+                return Act(() => Find(at.Success ? at.Groups[1].Value : arg, out var n) is { } error ? error : Tap(n!, point));
             case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch) is { } error ? error : Check(n!));
             case "type":
                 int split = arg.IndexOf(' ');
@@ -97,7 +101,7 @@ public sealed class AppHost : IDisposable
                 int onto = arg.IndexOf(" onto ", StringComparison.Ordinal);
                 if (onto < 0) return "! drag FROM onto TO";
                 return Act(() => Find(arg[..onto], out var from) ?? Find(arg[(onto + 6)..], out var to) ?? Drag(from!, to!));
-            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, drag FROM onto TO, pick [PATH], screen, quit)";
+            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID [at X,Y], type ID TEXT, check ID, drag FROM onto TO, pick [PATH], screen, quit)";
         }
     }
 
@@ -196,8 +200,8 @@ public sealed class AppHost : IDisposable
         return node is null ? "! " + (error ?? $"nothing to set at '{spec}'") : null;
     }
 
-    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture, a check box, else the list row it is in.</summary>
-    static string? Tap(Node node)
+    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture (at the point, if given), a check box, else the list row it is in.</summary>
+    static string? Tap(Node node, Point? point = null)
     {
         if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id ?? node.Text}' is disabled";
         for (Element? e = node.View; e is not null && e is not Page; e = e.Parent)
@@ -205,7 +209,7 @@ public sealed class AppHost : IDisposable
             if (e is IButtonController button) { button.SendClicked(); return null; }
             if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
             {
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, null]);
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, point is { } p ? (Func<IElement?, Point?>)(_ => p) : null]);
                 return null;
             }
             if (e is CheckBox or Switch) return Check(node);

@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.Messaging;
-using RC600_Editor.RCDrummer.Enums;
-using RC600_Editor.RCDrummer.Messages;
-using RC600_Editor.RCDrummer.Resources;
-using RC600_Editor.RCDrummer.SettingsData;
 using Syncfusion.Maui.Themes;
 
 using Syncfusion.Maui.Buttons;
 
-using RC600_Editor.RCDrummer.ViewModels;
 using RC600_Editor.RCDrummer.Views;
 using MetroLog.Maui;
 using Microsoft.Maui.Controls.Shapes;

@@ -1,5 +1,3 @@
-using RC600_Editor.RCDrummer.Models;
-using RC600_Editor.RCDrummer.ViewModels;
 
 namespace RC600_Editor.RCDrummer.Views;
 

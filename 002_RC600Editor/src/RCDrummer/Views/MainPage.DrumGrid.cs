@@ -1,6 +1,5 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using RC600_Editor.RCDrummer.Models;
 using RC600_Editor.RCDrummer.Views;
 
 namespace RC600_Editor.RCDrummer.Views
