@@ -124,7 +124,9 @@ public sealed class AppHost : IDisposable
 
     /// <summary>Waits until the UI thread is idle: no work queued or due soon, and the work the last action started is done
     /// (or waits for the user: a picker waits, or a new popup opened). Bounded by MaxWait.</summary>
-    public void WaitIdle(Page? popupBefore = null)
+    public void WaitIdle() => WaitIdle(null);
+
+    void WaitIdle(Page? popupBefore)
     {
         var end = DateTime.UtcNow + MaxWait;
         while (!IsClosed)
@@ -171,14 +173,19 @@ public sealed class AppHost : IDisposable
         ? section.Stack.LastOrDefault() ?? ((IShellContentController?)section.CurrentItem)?.Page
         : Window?.Page;
 
-    /// <summary>As the menu does: runs the menu item whose CommandParameter is the route; else navigates to //ROUTE.</summary>
+    /// <summary>As the menu does: runs the menu item whose CommandParameter is the route, or the menu's navigation
+    /// command with the route; else navigates to //ROUTE.</summary>
     string? Go(string route)
     {
         if (Shell is not { } shell) return "! the window's page is not a Shell";
         IEnumerable<MenuFlyoutItem> Items(IEnumerable<IMenuElement> items) =>
             items.OfType<MenuFlyoutItem>().SelectMany(i => i is IEnumerable<IMenuElement> sub ? Items(sub).Prepend(i) : [i]);
-        if (shell.MenuBarItems.SelectMany(Items).FirstOrDefault(i => i.CommandParameter?.ToString() == route) is { } item)
+        var menu = shell.MenuBarItems.SelectMany(Items).ToList();
+        if (menu.FirstOrDefault(i => i.CommandParameter?.ToString() == route) is { } item)
             ((IMenuItemController)item).Activate();
+        // A route with no menu item of its own goes through the menu's navigation command.
+        else if (menu.FirstOrDefault(i => i.CommandParameter is string && i.Command != null) is { } navigation)
+            navigation.Command.Execute(route);
         else
             shell.GoToAsync("//" + route).ContinueWith(t => Note("! " + t.Exception!.InnerException!.Message), TaskContinuationOptions.OnlyOnFaulted);
         return null;

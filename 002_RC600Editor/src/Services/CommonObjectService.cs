@@ -41,6 +41,8 @@ internal static class CommonObjectService
         _activityIndicatorService = activityIndicatorService ?? throw new ArgumentNullException(nameof(activityIndicatorService));
         _licensingService = licensingService ?? throw new ArgumentNullException(nameof(licensingService));
         _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
+        // The log stream's timer runs on the dispatcher of the app being initialised.
+        _logStreamTimer = null;
     }
 
     private static ILoggerFactory CreateLogger() => LoggerFactory.Create(builder =>

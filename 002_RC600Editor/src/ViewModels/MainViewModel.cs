@@ -53,12 +53,20 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _showRhythmEditor = true;
 
+    /// <summary>
+    /// Shows the route's view: through its shell section where the shell has one, else (LogView)
+    /// on a page of its own over the current one.
+    /// </summary>
     [RelayCommand]
     private async Task Navigate(string route)
     {
         await _navigationService.NavigateToAsync(route);
-        if (Shell.Current != null)
-            await Shell.Current.GoToAsync("//" + route);
+        if (Shell.Current is not { } shell)
+            return;
+        if (shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == route))
+            await shell.GoToAsync("//" + route);
+        else if (_navigationService.CurrentView is { Parent: null } view)
+            await shell.Navigation.PushAsync(new ContentPage { Title = route, Content = view });
     }
 
     [RelayCommand]
