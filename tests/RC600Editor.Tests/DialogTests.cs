@@ -1,5 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
+using NAudio.Wave;
+using RC600_Editor.Classes;
 using RC600_Editor.Services;
+using RC600_Editor.ViewModels;
 using RC600Editor.Host;
 using Xunit;
 
@@ -77,6 +80,33 @@ public class DialogTests
             Assert.Equal(wav, Answer(host, dialogs.ShowWavFilePickerAsync(), "pick " + wav));
             Assert.Null(Answer(host, dialogs.ShowRc0FilePickerAsync(), "pick"));
             Assert.Equal(host.Home, Answer(host, dialogs.ShowFolderPickerAsync(), "pick " + host.Home));
+        }
+    }
+
+    [Fact]
+    public void BpmPicker_OffersTheWavsSuggestions_AndTakesAChosenOrTypedBpmWithin40To300()
+    {
+        var (host, _) = Boot();
+        using (host)
+        {
+            // Two seconds: one bar of 4/4 at 120 BPM.
+            var wav = Path.Combine(host.Home, "loop.wav");
+            using (var writer = new WaveFileWriter(wav, new WaveFormat(44100, 16, 2)))
+                writer.Write(new byte[44100 * 4 * 2], 0, 44100 * 4 * 2);
+            var vm = host.Services.GetRequiredService<MainViewModel>();
+
+            var chosen = host.Invoke(() => vm.GetBpmInfo(new WavInfo(wav), "Import loop.wav", 120, 4));
+            host.WaitIdle();
+            Assert.Contains("\"120\"", host.Screen());
+            Assert.Equal(120, Answer(host, chosen, "tap 120", "tap PopupAccept")!.Bpm);
+
+            var typed = host.Invoke(() => vm.GetBpmInfo(new WavInfo(wav), "Import loop.wav", 120, 4));
+            Assert.Equal(133, Answer(host, typed, "type BpmEntry 133", "tap PopupAccept")!.Bpm);
+
+            var refused = host.Invoke(() => vm.GetBpmInfo(new WavInfo(wav), "Import loop.wav", 120, 4));
+            host.WaitIdle();
+            Assert.Contains("disabled", host.Run("type BpmEntry 39") + host.Run("tap PopupAccept"));
+            Assert.Null(Answer(host, refused, "tap PopupDecline"));
         }
     }
 }
