@@ -84,7 +84,12 @@ public partial class MainViewModel : ObservableObject
     public string HardwareName
     {
         get => _hardwareName ?? _hardwareConnectionService.HardwareName;
-        set => SetProperty(ref _hardwareName, value);
+        set
+        {
+            // The drive reports the card's model here; the value definitions follow it.
+            CommonObjectService.HardwareName = value;
+            SetProperty(ref _hardwareName, value);
+        }
     }
 
     [ObservableProperty]
