@@ -74,7 +74,7 @@ public sealed class AppHost : IDisposable
 
     static void Install(Type type, string setter, object implementation) => type.GetMethod(setter, Internal)!.Invoke(null, [implementation]);
 
-    /// <summary>Runs one user action (go, tap, type, check, drag, pick, screen, quit) and returns what it said and the screen after it.</summary>
+    /// <summary>Runs one user action (go, tap, type, check, drag, pick, clip, screen, quit) and returns what it said and the screen after it.</summary>
     public string Run(string commandLine)
     {
         var line = commandLine.Trim();
@@ -86,6 +86,8 @@ public sealed class AppHost : IDisposable
             case "" or "screen": return Act(() => null);
             case "quit": Invoke(() => { Close(); return 0; }); return "(the app is closed)";
             case "pick": return Act(() => pickers.Answer(arg) ? null : "! no picker is waiting");
+            // What the user copied elsewhere (a file manager's path, say): "\n" parts a line.
+            case "clip": return Act(() => { Clipboard.Default.SetTextAsync(arg.Replace("\\n", "\n")); return null; });
             case "go": return Act(() => Go(arg));
             case "tap": return Act(() => Find(arg, out var n) is { } error ? error : Tap(n!));
             case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch) is { } error ? error : Check(n!));
@@ -97,7 +99,7 @@ public sealed class AppHost : IDisposable
                 int onto = arg.IndexOf(" onto ", StringComparison.Ordinal);
                 if (onto < 0) return "! drag FROM onto TO";
                 return Act(() => Find(arg[..onto], out var from) ?? Find(arg[(onto + 6)..], out var to) ?? Drag(from!, to!));
-            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, drag FROM onto TO, pick [PATH], screen, quit)";
+            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, drag FROM onto TO, pick [PATH], clip TEXT, screen, quit)";
         }
     }
 

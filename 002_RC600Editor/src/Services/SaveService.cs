@@ -36,6 +36,8 @@ namespace RC600_Editor.Services
                 QLPreviewItem item = new QLPreviewItemBundle(filename, filePath);
                 qlPreview.DataSource = new PreviewControllerDS(item);
                 controller.PresentViewController(qlPreview, true, null);
+#else
+                Launcher.Default.OpenAsync(new OpenFileRequest(filename, new ReadOnlyFile(filePath, contentType)));
 #endif
             }
         }

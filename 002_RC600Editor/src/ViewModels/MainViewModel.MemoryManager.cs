@@ -7,20 +7,42 @@ public partial class MainViewModel
     public MemoryManagerSettings MemoryManagerSettings { get; } = new();
 
     /// <summary>
-    /// Puts a value in the settings basket, or takes it out when it is there already.
+    /// Puts a value in the settings basket; one value a key.
     /// </summary>
     public void AddBasketValue(RcValue rcValue)
     {
-        var basket = MemoryManagerSettings.BasketValues;
-        var present = basket.FirstOrDefault(b => b.RcValue == rcValue);
-        if (present != null)
-            basket.Remove(present);
-        else
-            basket.Add(new RcBasketValue(rcValue));
+        if (MemoryManagerSettings.BasketValues.Any(b => b.Key == rcValue.Key)) return;
+        MemoryManagerSettings.BasketValues.Add(new RcBasketValue(rcValue));
+        rcValue.IsBasketValue = true;
+    }
+
+    public void RemoveBasketValue(RcValue rcValue)
+    {
+        var basketValue = MemoryManagerSettings.BasketValues.FirstOrDefault(b => b.Key == rcValue.Key);
+        if (basketValue == null) return;
+        MemoryManagerSettings.BasketValues.Remove(basketValue);
+        basketValue.RcValue.IsBasketValue = false;
+    }
+
+    /// <summary>
+    /// Gives the target memory the basket's values (matched by key) and saves it.
+    /// </summary>
+    public async Task CopyBasketValuesAsync(RcFile target)
+    {
+        target.EnsureInitialized();
+        foreach (var basketValue in MemoryManagerSettings.BasketValues)
+            if (target.GetRcValueByKey(basketValue.Key) is { } value)
+                value.Value = basketValue.RcValue.Value;
+        await target.Save();
     }
 
     /// <summary>
     /// Writes the compare workbook of the drive's compare list.
     /// </summary>
     public Task GenerateCompareDocumentAsync() => Task.Run(() => new DocumentGenerator().GenerateCompareDocument());
+
+    /// <summary>
+    /// Writes the workbook documenting every memory of the drive.
+    /// </summary>
+    public Task GenerateDocumentAsync() => Task.Run(() => new DocumentGenerator().GenerateDocument());
 }

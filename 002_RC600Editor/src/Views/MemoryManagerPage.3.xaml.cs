@@ -1,10 +1,6 @@
 
 using RC600_Editor.Classes;
 
-using RC600_Editor.CustomControls;
-
-using static RC600_Editor.Classes.SharedMethods;
-
 using System.Runtime.CompilerServices;
 
 namespace RC600_Editor.Views;

@@ -21,6 +21,8 @@ public partial class MemoryManagerPage : ContentView, IHostedView
         _mainViewModel = mainViewModel ?? throw new ArgumentNullException(nameof(mainViewModel));
         
         InitializeComponent();
+        SetMemoryManagerSettingsBindings();
+        PedalAssignmentSection.Content = BuildPedalAssignmentSection();
         // Set after InitializeComponent so the XAML bindings resolve against the view model once
         // the elements exist.
         BindingContext = _mainViewModel;
@@ -59,7 +61,7 @@ public partial class MemoryManagerPage : ContentView, IHostedView
                 // Buttons without an RcBasketValue context are ignored.
                 if (imageButton.BindingContext is RcBasketValue bindedItem)
                 {
-                    _mainViewModel.AddBasketValue(bindedItem.RcValue);
+                    _mainViewModel.RemoveBasketValue(bindedItem.RcValue);
                 }
             }
         }
@@ -68,5 +70,43 @@ public partial class MemoryManagerPage : ContentView, IHostedView
             // Reported to the user rather than rethrown out of the event handler.
             _mainViewModel.SendNotificationMessage(NotifyMessageLevel.Error, "Memory basket operation failed", ex);
         }
+    }
+
+    private RcDrive Drive => _mainViewModel.ConnectedDrive;
+
+    /// <summary>
+    /// The memory of the list row the tapped button (or dragged row) belongs to.
+    /// </summary>
+    private static RcFile MemoryOf(object sender) => (sender as BindableObject)?.BindingContext as RcFile;
+
+    private RcFile _draggedMemory;
+
+    private void OnMemoryDragStarting(object sender, DragStartingEventArgs e) => _draggedMemory = MemoryOf(sender);
+
+    private async void OnMemoryDrop(object sender, DropEventArgs e) => await Drive.ReorderMemoryLocations(_draggedMemory, MemoryOf(sender));
+
+    private async void OnMoveUpClicked(object sender, EventArgs e) => await Drive.ReorderMemoryLocation(MemoryOf(sender), -1);
+
+    private async void OnMoveDownClicked(object sender, EventArgs e) => await Drive.ReorderMemoryLocation(MemoryOf(sender), 1);
+
+    /// <summary>
+    /// The clipboard holds RC0 file paths, one a line; they replace this memory and the ones after it.
+    /// </summary>
+    private async void OnPasteClicked(object sender, EventArgs e) => await Drive.PasteLocations(MemoryOf(sender), await Clipboard.Default.GetTextAsync());
+
+    private async void OnResetClicked(object sender, EventArgs e) => await Drive.ResetMemoryLocation(MemoryOf(sender));
+
+    private void OnCompareAddClicked(object sender, EventArgs e) => Drive.CompareAdd(MemoryOf(sender));
+
+    private void OnCompareRunClicked(object sender, EventArgs e) => Drive?.CompareRun();
+
+    private async void OnDocumentClicked(object sender, EventArgs e) => await _mainViewModel.GenerateDocumentAsync();
+
+    private async void OnCopyBasketClicked(object sender, EventArgs e) => await _mainViewModel.CopyBasketValuesAsync(MemoryOf(sender));
+
+    private void OnAddToBasketClicked(object sender, EventArgs e)
+    {
+        if ((sender as BindableObject)?.BindingContext is RcValue rcValue)
+            _mainViewModel.AddBasketValue(rcValue);
     }
 }
