@@ -74,6 +74,12 @@ public sealed class TextScreen
                 foreach (var r in rows) WalkRow(r, depth + 1, nodes);
                 return;
         }
+        // A view that draws itself makes its children when laid out: lay it out at its requested size, as a platform would.
+        if (e is View { Width: < 0 } drawn and IDrawable)
+        {
+            ((IView)drawn).Measure(drawn.WidthRequest > 0 ? drawn.WidthRequest : 800, drawn.HeightRequest > 0 ? drawn.HeightRequest : 600);
+            ((IView)drawn).Arrange(new Rect(0, 0, drawn.DesiredSize.Width, drawn.DesiredSize.Height));
+        }
         if (e is View tappable && HasTap(tappable) && !string.IsNullOrEmpty(tappable.AutomationId)) Add("tappable", null);
         foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child, depth, row, nodes);
     }

@@ -854,8 +854,6 @@ public partial class RcFile
     public void StopAllWavs()
     {
         foreach (var wavFile in WavFiles) wavFile.StopAudio();
-        _playAllState = false;
-        PlayAllWavsLabelText = LocalizationResourceManager.Instance.GetString("AUDIOMANAGER_BUTTON_PLAY_ALL_TEXT");
     }
 
     /// <summary>

@@ -29,6 +29,15 @@ public partial class WavFile : INotifyPropertyChanged
     /// </summary>
     public int Index { get; set; }
 
+    public int TrackNumber => Index + 1;
+
+    public string Name => Path.GetFileName(FileLocation);
+
+    /// <summary>
+    /// The WAV's length in seconds, as the audio manager shows it.
+    /// </summary>
+    public string Length => Exists ? $"{new WavInfo(FileLocation).Duration:0.000} s" : string.Empty;
+
     /// <summary>
     /// The track slot folder, whether or not it exists yet.
     /// </summary>

@@ -534,15 +534,12 @@ public class WavStudioSession : INotifyPropertyChanged
     }
 
 
-    /// <summary>
-    /// The check allows 0 even though the message says 1.
-    /// </summary>
     public int Bars
     {
         get => _bars;
         set
         {
-            if (value < 0 || value > 128)
+            if (value < 1 || value > 128)
             {
                 LastException = new ArgumentOutOfRangeException("Bars must be between 1 and 128");
             }

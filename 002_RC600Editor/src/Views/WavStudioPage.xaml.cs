@@ -295,6 +295,20 @@ public partial class WavStudioPage : ContentView, IHostedView
     }
 
 
+    void Normalize_Clicked(object? sender, EventArgs e)
+    {
+        if ((sender as Element)?.BindingContext is PaletteItem item)
+            _mainViewModel.WavStudio.Session.NormalizeWav(item);
+    }
+
+
+    void TimeStretch_Clicked(object? sender, EventArgs e)
+    {
+        if ((sender as Element)?.BindingContext is PaletteItem item)
+            _mainViewModel.WavStudio.Session.TimeStretchWav(item);
+    }
+
+
     async void AddWav_Clicked(object? sender, EventArgs e)
     {
         var tvi = (sender as Element).BindingContext as Syncfusion.TreeView.Engine.TreeViewNode;
