@@ -507,6 +507,10 @@ public partial class RcFile
                 if (sender != null) DynamicValueDefLookUp(sender, value, sender.DisplayValue);
             }
 
+            // The system file's stored links hold from the start, as a change of them does.
+            foreach (var link in AllValues.Where(v => v.BroadcastKey == "StereoLink"))
+                UpdateStereoLink(link.BroadcastArgument, link.Value == 1);
+
             if (IsMemoryFile && ConnectedDrive?.SystemFile is { } systemFile)
             {
                 StereoLinkMic = systemFile.StereoLinkMic;

@@ -2,6 +2,10 @@ using RC600_Editor.ViewModels;
 
 namespace RC600_Editor.Views;
 
+/// <summary>
+/// The memory editor: the connected drive's memories, and the selected one's section groups,
+/// sections and values, or the task view of it when the drive is in task view.
+/// </summary>
 public partial class MemoryPage
 {
     private readonly MainViewModel _mainViewModel;
@@ -19,7 +23,14 @@ public partial class MemoryPage
     /// </summary>
     public Task OnActivatedAsync()
     {
-        OnPropertyChanged(nameof(BindingContext));
+        BindingContext = null;
+        BindingContext = _mainViewModel;
         return Task.CompletedTask;
+    }
+
+    private async void SaveButton_Clicked(object? sender, EventArgs e)
+    {
+        if (_mainViewModel.ConnectedDrive?.SelectedMemoryLocation is { } memory)
+            await memory.Save();
     }
 }
