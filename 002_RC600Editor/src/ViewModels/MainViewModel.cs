@@ -34,6 +34,12 @@ public partial class MainViewModel : ObservableObject
         _notificationService.NotificationSent += (_, e) => NotificationMessage = e.Message;
         _licensingService.LicenseChanged += (_, _) => OnPropertyChanged(nameof(IsDemoMode));
         activityIndicatorService.ActivityChanged += (_, e) => ShowActivityIndicator = e.IsActive;
+        // A hosted view refreshes each time it is shown.
+        _navigationService.Navigated += async (_, _) =>
+        {
+            if (_navigationService.CurrentView is IHostedView view)
+                await view.OnActivatedAsync();
+        };
         // Drives and set lists send their notifications through the messenger.
         WeakReferenceMessenger.Default.Register<NotificationMessage>(this, (_, m) =>
             SendNotificationMessage(m.Value.NotifyMessageLevel, m.Value.Message, m.Value.Exception));
