@@ -253,7 +253,7 @@ namespace RC600_Editor.Classes
             if (rebase)
             {
                int maxIndex = Entries.Count - 1;
-               if (currentIndex < maxIndex)
+               if (currentIndex <= maxIndex)
                   await ReBaseDirectories(currentIndex, maxIndex);
 
             }
@@ -944,7 +944,8 @@ namespace RC600_Editor.Classes
             lowIndex = Math.Clamp(lowIndex, 0, Entries.Count - 1);
             highIndex = Math.Clamp(highIndex, 0, Entries.Count - 1);
 
-            if (lowIndex == highIndex)
+            // A single entry still needs renumbering when its file number is not its position.
+            if (lowIndex == highIndex && Entries[lowIndex].MemoryId == lowIndex)
                return; // nothing to reorder
 
             if (lowIndex > highIndex)
@@ -1293,7 +1294,8 @@ namespace RC600_Editor.Classes
                string dstStagedPath = Path.Combine(stagingRoot, $"{targetId}_{slot}");
                Directory.CreateDirectory(dstStagedPath);
 
-               foreach (var file in Directory.EnumerateFiles(srcPath, "*.wav"))
+               // The card writes .WAV; the pattern matches either case on every file system.
+               foreach (var file in Directory.EnumerateFiles(srcPath, "*.wav", new EnumerationOptions { MatchCasing = MatchCasing.CaseInsensitive }))
                {
                   // With overwrite false, a file name that is already present in a staged slot
                   // raises an error. The catch block then rolls back any backups already made.
