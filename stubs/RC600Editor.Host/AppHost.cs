@@ -43,6 +43,10 @@ public sealed class AppHost : IDisposable
     public string Start()
     {
         Directory.CreateDirectory(Home);
+        // The app's web site is out of reach: unless a run names one (the stand-in), its address is a port nobody
+        // listens on here, so each call fails at once.
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RC600_WEB_URL")))
+            Environment.SetEnvironmentVariable("RC600_WEB_URL", "http://127.0.0.1:9/");
         var store = (string file) => new JsonStore(Path.Combine(Home, file));
         Install(typeof(Preferences), "SetDefault", new HostPreferences(store("preferences.json")));
         Install(typeof(SecureStorage), "SetDefault", new HostSecureStorage(store("securestorage.json")));
@@ -146,6 +150,9 @@ public sealed class AppHost : IDisposable
         var popupBefore = topModal;
         try { said = Invoke(action); }
         catch (Exception e) { said = Error(e); }
+        WaitIdle(popupBefore);
+        // A page the action navigated to is made now, as a platform shows it; wait for the work its Loaded starts.
+        Invoke(() => { ShowCurrentPage(); return 0; });
         WaitIdle(popupBefore);
         string shown = Screen();
         lock (notes)

@@ -14,11 +14,24 @@ public class CommunitySession
 
     public bool HasCommunityMembers() => Members.Count > 0;
 
+    /// <summary>
+    /// How many times the shared item has been downloaded, by all members together.
+    /// </summary>
+    public int GetDownloadCount(string itemNumber) => DownloadCounts.Where(d => d.ItemNumber == itemNumber).Sum(d => d.DownloadCount);
+
     public async Task FetchCommunityResources()
     {
-        using var http = new HttpClient();
-        Members = JArray.Parse(await http.GetStringAsync(Constants.CommunityMembersUrl));
-        Resources = JArray.Parse(await http.GetStringAsync(Constants.CommunityResourcesUrl));
-        DownloadCounts = JArray.Parse(await http.GetStringAsync(Constants.CommunityDownloadCountsUrl)).ToObject<List<DownloadCountItem>>() ?? [];
+        try
+        {
+            using var http = new HttpClient();
+            async Task<JArray> Get(string url) => JArray.Parse(await http.GetStringAsync(Constants.SiteUrl(url)));
+            // Kept only once all three arrived, so a half fetch doesn't count as fetched.
+            var (members, resources, downloadCounts) = (await Get(Constants.CommunityMembersUrl), await Get(Constants.CommunityResourcesUrl), await Get(Constants.CommunityDownloadCountsUrl));
+            (Members, Resources, DownloadCounts) = (members, resources, downloadCounts.ToObject<List<DownloadCountItem>>() ?? []);
+        }
+        catch (Exception ex)
+        {
+            throw new HttpRequestException("The community resources could not be fetched: " + ex.Message, ex);
+        }
     }
 }

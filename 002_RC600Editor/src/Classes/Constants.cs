@@ -36,6 +36,14 @@ class Constants
     public const string PurchaseProvider = "PayHip.com";
 
     public const string WebUrl = "https://looptool.example/";
+
+    /// <summary>
+    /// A web site address as the app fetches it: where the RC600_WEB_URL setting names another
+    /// base (a run on this machine), the address's path is asked of that base instead.
+    /// </summary>
+    public static string SiteUrl(string url) =>
+        Environment.GetEnvironmentVariable("RC600_WEB_URL") is { Length: > 0 } site ? site.TrimEnd('/') + "/" + url[WebUrl.Length..] : url;
+
     public const string FaceBookUrl = "https://www.facebook.com/groups/looptool-community";
     public const string HelpUrl = "https://looptool.example/help.html";
 

@@ -16,7 +16,7 @@ public partial class MainViewModel
         try
         {
             using var http = new HttpClient();
-            var answer = (await http.GetStringAsync(Constants.VersionCheckUrl)).Trim();
+            var answer = (await http.GetStringAsync(Constants.SiteUrl(Constants.VersionCheckUrl))).Trim();
             if (Version.TryParse(answer, out var latest) && latest > Version.Parse(CurrentVersion))
             {
                 SendNotificationMessage(NotifyMessageLevel.Information, $"RC-Editor {latest} is available (this is {CurrentVersion})");

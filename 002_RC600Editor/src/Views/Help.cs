@@ -1,12 +1,15 @@
 namespace RC600_Editor.Views;
 
 /// <summary>
-/// The Help screen; until its content is written it shows its title.
+/// The Help screen: how the screens are used, and the online help.
 /// </summary>
 public partial class Help : ContentView
 {
     public Help()
     {
-        Content = new Label { Text = "Help" };
+        InitializeComponent();
     }
+
+    private async void Link_Clicked(object? sender, EventArgs e)
+        => await Launcher.Default.OpenAsync((string)((Button)sender!).CommandParameter);
 }

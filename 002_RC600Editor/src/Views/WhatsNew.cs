@@ -1,12 +1,12 @@
 namespace RC600_Editor.Views;
 
 /// <summary>
-/// The What's New screen; until its content is written it shows its title.
+/// The What's New screen: what this version brings.
 /// </summary>
 public partial class WhatsNew : ContentView
 {
     public WhatsNew()
     {
-        Content = new Label { Text = "What's New" };
+        InitializeComponent();
     }
 }
