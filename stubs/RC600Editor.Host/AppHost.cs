@@ -78,7 +78,7 @@ public sealed class AppHost : IDisposable
 
     static void Install(Type type, string setter, object implementation) => type.GetMethod(setter, Internal)!.Invoke(null, [implementation]);
 
-    /// <summary>Runs one user action (go, tap, type, check, drag, pick, screen, quit) and returns what it said and the screen after it.</summary>
+    /// <summary>Runs one user action (go, tap, type, check, drag, pick, clip, screen, quit) and returns what it said and the screen after it.</summary>
     public string Run(string commandLine)
     {
         var line = commandLine.Trim();
@@ -90,8 +90,14 @@ public sealed class AppHost : IDisposable
             case "" or "screen": return Act(() => null);
             case "quit": Invoke(() => { Close(); return 0; }); return "(the app is closed)";
             case "pick": return Act(() => pickers.Answer(arg) ? null : "! no picker is waiting");
+            // What the user copied elsewhere (a file manager's path, say): "\n" parts a line.
+            case "clip": return Act(() => { Clipboard.Default.SetTextAsync(arg.Replace("\\n", "\n")); return null; });
             case "go": return Act(() => Go(arg));
-            case "tap": return Act(() => Find(arg, out var n) is { } error ? error : Tap(n!));
+            case "tap":
+                // "tap ID at X,Y" touches the view at that point (in the view's own coordinates).
+                var at = System.Text.RegularExpressions.Regex.Match(arg, @"^(.+) at (\d+(?:\.\d+)?),(\d+(?:\.\d+)?)$");
+                Point? point = at.Success ? new Point(double.Parse(at.Groups[2].Value), double.Parse(at.Groups[3].Value)) : null;
+                return Act(() => Find(at.Success ? at.Groups[1].Value : arg, out var n) is { } error ? error : Tap(n!, point));
             case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch) is { } error ? error : Check(n!));
             case "type":
                 int split = arg.IndexOf(' ');
@@ -101,7 +107,7 @@ public sealed class AppHost : IDisposable
                 int onto = arg.IndexOf(" onto ", StringComparison.Ordinal);
                 if (onto < 0) return "! drag FROM onto TO";
                 return Act(() => Find(arg[..onto], out var from) ?? Find(arg[(onto + 6)..], out var to) ?? Drag(from!, to!));
-            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID, type ID TEXT, check ID, drag FROM onto TO, pick [PATH], screen, quit)";
+            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID [at X,Y], type ID TEXT, check ID, drag FROM onto TO, pick [PATH], clip TEXT, screen, quit)";
         }
     }
 
@@ -128,7 +134,9 @@ public sealed class AppHost : IDisposable
 
     /// <summary>Waits until the UI thread is idle: no work queued or due soon, and the work the last action started is done
     /// (or waits for the user: a picker waits, or a new popup opened). Bounded by MaxWait.</summary>
-    public void WaitIdle(Page? popupBefore = null)
+    public void WaitIdle() => WaitIdle(null);
+
+    void WaitIdle(Page? popupBefore)
     {
         var end = DateTime.UtcNow + MaxWait;
         while (!IsClosed)
@@ -178,14 +186,19 @@ public sealed class AppHost : IDisposable
         ? section.Stack.LastOrDefault() ?? ((IShellContentController?)section.CurrentItem)?.Page
         : Window?.Page;
 
-    /// <summary>As the menu does: runs the menu item whose CommandParameter is the route; else navigates to //ROUTE.</summary>
+    /// <summary>As the menu does: runs the menu item whose CommandParameter is the route, or the menu's navigation
+    /// command with the route; else navigates to //ROUTE.</summary>
     string? Go(string route)
     {
         if (Shell is not { } shell) return "! the window's page is not a Shell";
         IEnumerable<MenuFlyoutItem> Items(IEnumerable<IMenuElement> items) =>
             items.OfType<MenuFlyoutItem>().SelectMany(i => i is IEnumerable<IMenuElement> sub ? Items(sub).Prepend(i) : [i]);
-        if (shell.MenuBarItems.SelectMany(Items).FirstOrDefault(i => i.CommandParameter?.ToString() == route) is { } item)
+        var menu = shell.MenuBarItems.SelectMany(Items).ToList();
+        if (menu.FirstOrDefault(i => i.CommandParameter?.ToString() == route) is { } item)
             ((IMenuItemController)item).Activate();
+        // A route with no menu item of its own goes through the menu's navigation command.
+        else if (menu.FirstOrDefault(i => i.CommandParameter is string && i.Command != null) is { } navigation)
+            navigation.Command.Execute(route);
         else
             shell.GoToAsync("//" + route).ContinueWith(t => Note("! " + t.Exception!.InnerException!.Message), TaskContinuationOptions.OnlyOnFaulted);
         return null;
@@ -203,8 +216,8 @@ public sealed class AppHost : IDisposable
         return node is null ? "! " + (error ?? $"nothing to set at '{spec}'") : null;
     }
 
-    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture, a check box, else the list row it is in.</summary>
-    static string? Tap(Node node)
+    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture (at the point, if given), a check box, else the list row it is in.</summary>
+    static string? Tap(Node node, Point? point = null)
     {
         if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id ?? node.Text}' is disabled";
         for (Element? e = node.View; e is not null && e is not Page; e = e.Parent)
@@ -212,7 +225,7 @@ public sealed class AppHost : IDisposable
             if (e is IButtonController button) { button.SendClicked(); return null; }
             if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
             {
-                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, null]);
+                typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [v, point is { } p ? (Func<IElement?, Point?>)(_ => p) : null]);
                 return null;
             }
             if (e is CheckBox or Switch) return Check(node);
