@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RC600_Editor.Services;
 using RC600Editor.Host;
 using Xunit;
+using static RC600Editor.Tests.TestApp;
 
 namespace RC600Editor.Tests;
 
@@ -14,8 +15,8 @@ public class AppTests
     [Fact]
     public void Boot_ShowsHomePageAndEveryMenuRouteShowsItsView()
     {
-        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        var home = host.Start();
+        using var host = TestApp.Boot();
+        var home = host.Screen();
         Assert.Contains("#ConnectButton", home);
         Assert.Contains("#LocationPathEntry", home);
 

@@ -3,6 +3,7 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using RC600Editor.Host;
 using Xunit;
+using static RC600Editor.Tests.TestApp;
 
 namespace RC600Editor.Tests;
 
@@ -21,19 +22,9 @@ public class AudioTests
 
     private static AppHost Connect(string card, string route)
     {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
-        if (host.Screen().Contains("PopupAccept")) host.Run("tap PopupAccept");
-        host.Run("type LocationPathEntry " + card);
-        host.Run("tap ConnectButton");
+        var host = TestApp.Connect(card);
         host.Run("go " + route);
         return host;
-    }
-
-    private static void Until(AppHost host, Func<bool> done)
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(15); !done(); Thread.Sleep(50))
-            Assert.True(DateTime.UtcNow < end, host.Screen());
     }
 
     private static string TrackWav(string card, int track) =>

@@ -16,8 +16,7 @@ public class DialogTests
 {
     private static (AppHost host, IDialogService dialogs) Boot()
     {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        var host = TestApp.Boot();
         return (host, host.Services.GetRequiredService<IDialogService>());
     }
 

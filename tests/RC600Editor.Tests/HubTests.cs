@@ -16,8 +16,7 @@ public class HubTests
 {
     private static (AppHost host, MainViewModel vm) Boot()
     {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        var host = TestApp.Boot();
         return (host, host.Services.GetRequiredService<MainViewModel>());
     }
 

@@ -1,5 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using RC600Editor.Host;
+using Xunit;
 
 namespace RC600Editor.Tests;
 
@@ -55,5 +57,38 @@ public static class LooperFolder
             letter++;
         }
         return xml;
+    }
+}
+
+/// <summary>
+/// The app started through the platform host, as a user starts it.
+/// </summary>
+public static class TestApp
+{
+    public static AppHost Boot()
+    {
+        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
+        host.Start();
+        return host;
+    }
+
+    /// <summary>
+    /// Started, with the card connected from the home page.
+    /// </summary>
+    public static AppHost Connect(string card)
+    {
+        var host = Boot();
+        host.Run("type LocationPathEntry " + card);
+        host.Run("tap ConnectButton");
+        return host;
+    }
+
+    /// <summary>
+    /// Waits, up to 15 s, for work the app runs in the background.
+    /// </summary>
+    public static void Until(AppHost host, Func<bool> done)
+    {
+        for (var end = DateTime.UtcNow.AddSeconds(15); !done(); Thread.Sleep(50))
+            Assert.True(DateTime.UtcNow < end, host.Screen());
     }
 }

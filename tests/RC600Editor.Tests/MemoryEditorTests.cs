@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using RC600_Editor.ViewModels;
 using RC600Editor.Host;
 using Xunit;
+using static RC600Editor.Tests.TestApp;
 
 namespace RC600Editor.Tests;
 
@@ -12,15 +13,6 @@ namespace RC600Editor.Tests;
 [Collection("host")]
 public class MemoryEditorTests
 {
-    static AppHost Connect(string card)
-    {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
-        host.Run("type LocationPathEntry " + card);
-        host.Run("tap ConnectButton");
-        return host;
-    }
-
     [Fact]
     public void EditRevertResetAndSave_ReconnectShowsTheSavedValues()
     {

@@ -15,8 +15,7 @@ public class MemoryFileTests
 {
     private static (AppHost host, MainViewModel vm, string screen) Connect(string card)
     {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        var host = TestApp.Boot();
         host.Run("type LocationPathEntry " + card);
         var screen = host.Run("tap ConnectButton");
         return (host, host.Services.GetRequiredService<MainViewModel>(), screen);

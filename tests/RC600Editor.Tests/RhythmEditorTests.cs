@@ -50,8 +50,7 @@ public class RhythmEditorTests
 
     static (AppHost host, RcRhythmEditor editor) Open(string card)
     {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        var host = TestApp.Boot();
         host.Run("tap PopupAccept");
         host.Run("type LocationPathEntry " + card);
         host.Run("tap ConnectButton");

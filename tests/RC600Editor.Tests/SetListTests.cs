@@ -3,6 +3,7 @@ using RC600_Editor.Classes;
 using RC600_Editor.ViewModels;
 using RC600Editor.Host;
 using Xunit;
+using static RC600Editor.Tests.TestApp;
 
 namespace RC600Editor.Tests;
 
@@ -27,7 +28,7 @@ public class SetListTests
         host.Run("tap BrowseButton");
         host.Run("pick " + folder);
         var setList = host.Invoke(() => host.Services.GetRequiredService<MainViewModel>().SetLists[0]);
-        Until(host, () => setList.Entries.Count == 3 && !setList.IsBusy);
+        Until(host, () => host.Invoke(() => setList.Entries.Count == 3 && !setList.IsBusy));
         return (host, setList, folder, card);
     }
 
@@ -35,12 +36,6 @@ public class SetListTests
     {
         var slot = Directory.CreateDirectory(Path.Combine(roland, "WAVE", $"{memory:D3}_1")).FullName;
         File.WriteAllText(Path.Combine(slot, $"{memory:D3}_1.WAV"), $"wav of memory {memory}");
-    }
-
-    private static void Until(AppHost host, Func<bool> done)
-    {
-        for (var i = 0; i < 500 && !host.Invoke(done); i++) Thread.Sleep(20);
-        Assert.True(host.Invoke(done));
     }
 
     private static string[] Names(AppHost host, RcSetList setList) => host.Invoke(() => setList.Entries.Select(e => e.Name).ToArray());
@@ -66,7 +61,7 @@ public class SetListTests
         using (host)
         {
             host.Run("drag SONG 2 onto Entries[0]");
-            Until(host, () => setList.Entries[0].Name == "SONG 2");
+            Until(host, () => host.Invoke(() => setList.Entries[0].Name == "SONG 2"));
             var memory2 = File.ReadAllText(Path.Combine(card, "ROLAND", "DATA", "MEMORY002B.RC0"));
             Assert.Equal(memory2.Replace(" id=\"1\"", " id=\"0\""), Memory(folder, 1));
             Assert.Equal(Memory(folder, 1), Memory(folder, 1, 'B'));
@@ -81,7 +76,7 @@ public class SetListTests
         using (host)
         {
             host.Run("tap Entries[1]/DeleteButton");
-            Until(host, () => setList.Entries.Count == 2 && setList.Entries[1].MemoryId == 1 && !setList.IsBusy);
+            Until(host, () => host.Invoke(() => setList.Entries.Count == 2 && setList.Entries[1].MemoryId == 1 && !setList.IsBusy));
             Assert.Equal(["MEM 1", "MEM 3"], Names(host, setList));
             Assert.False(File.Exists(Path.Combine(folder, "DATA", "MEMORY003A.RC0")));
             Assert.Contains("<mem id=\"1\"", Memory(folder, 2));
@@ -112,7 +107,7 @@ public class SetListTests
         using var again = new AppHost(home);
         again.Start();
         var setList = again.Invoke(() => again.Services.GetRequiredService<MainViewModel>().SetLists[0]);
-        Until(again, () => setList.Entries.Count == 3);
+        Until(again, () => again.Invoke(() => setList.Entries.Count == 3));
         Assert.Equal(folder, setList.Location);
         Assert.Equal("Friday gig", setList.Description);
     }
@@ -121,8 +116,7 @@ public class SetListTests
     public void DropOnSetListWithoutFolder_AsksForOne_AndWritesNothing()
     {
         var card = LooperFolder.Create(2);
-        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        using var host = TestApp.Boot();
         host.Run("type LocationPathEntry " + card);
         host.Run("tap ConnectButton");
         host.Run("go SetManagerPage");

@@ -58,8 +58,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public async Task Licence_AKeyEnteredInSettingsStaysInDemoMode_ThenItIsRemoved()
     {
-        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        using var host = TestApp.Boot();
         host.Run("go SettingsPage");
         host.Run("type LicenseKeyEntry ABCD-1234");
         host.Run("type LicenseUserEntry user@example.org");
@@ -77,8 +76,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public void HelpAboutAndWhatsNew_ShowTheirText_AboutShowsTheVersion()
     {
-        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        using var host = TestApp.Boot();
         Assert.Contains("Connecting: on the Home screen", host.Run("go Help"));
         Assert.Contains("#VersionLabel \"Version 1.0.0\"", host.Run("go AboutPage"));
         Assert.Contains("The Rhythm Editor:", host.Run("go WhatsNew"));
@@ -87,8 +85,7 @@ public class SettingsTests : IDisposable
     [Fact]
     public void Videos_ListTheChosenLoopersVideos_AndASearchFindsLoop()
     {
-        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        using var host = TestApp.Boot();
         Assert.Contains("#VideoList (20 rows)", host.Run("go Video"));
         var screen = host.Run("type DeviceTypePicker RC505mk2");
         Assert.Contains("RC-505mk2 First Look and Review | Electronic Music Hub", screen);
@@ -119,8 +116,7 @@ public class SettingsTests : IDisposable
     public void UpdateCheck_ANewerVersionOffersTheDownload_TheSameIsUpToDate_NoSiteIsNotified()
     {
         var site = Site("9.9.0");
-        using var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        using var host = TestApp.Boot();
         host.Run("go AboutPage");
         Assert.Contains("\"RC-Editor 9.9.0 is available. Download it now?\"", host.Run("tap CheckForUpdatesButton"));
         host.Run("tap PopupAccept");
