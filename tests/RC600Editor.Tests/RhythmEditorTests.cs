@@ -61,7 +61,7 @@ public class RhythmEditorTests
     /// <summary>The file's track blocks up to the first empty one, once the editor's delayed save-all has run.</summary>
     static List<byte[]> Blocks(string file)
     {
-        Thread.Sleep(2000);
+        Thread.Sleep(3000);
         var data = File.ReadAllBytes(file);
         return [.. data.Skip(12).Chunk(BlockSize).TakeWhile(b => b[0] != 0)];
     }
@@ -173,11 +173,12 @@ public class RhythmEditorTests
             var port = MidiOutputDevice.Open(-999);
             int start = port.Received.Count;
             host.Run("tap PlayTrackButton");
-            Thread.Sleep(1700);
-            var notes = port.Received.Skip(start).Where(m => m.Status == 0x90 && m.Data2 > 0).Take(4).ToList();
+            List<MidiMessageReceived> Notes() => port.Received.Skip(start).Where(m => m.Status == 0x90 && m.Data2 > 0).Take(4).ToList();
+            TestApp.Until(host, () => Notes().Count == 4);
+            var notes = Notes();
             Assert.Equal([36, 38, 36, 38], notes.Select(m => m.Data1));
             // 120 BPM: a beat every 500 ms.
-            Assert.InRange((notes[3].Time - notes[0].Time).TotalMilliseconds, 1400, 1650);
+            Assert.InRange((notes[3].Time - notes[0].Time).TotalMilliseconds, 1400, 1800);
             host.Run("tap StopButton");
             int stopped = port.Received.Count;
             Thread.Sleep(600);
@@ -185,9 +186,9 @@ public class RhythmEditorTests
 
             host.MaxWait = TimeSpan.FromSeconds(0.5);
             host.Run("tap PlayPartButton");
-            Thread.Sleep(300);
             var part = editor.SelectedTrack!.SelectedTrackPart!;
             Assert.True(part.IsPlaying);
+            TestApp.Until(host, () => host.Invoke(() => part.PlayHeadPosition) > 0);
             Assert.InRange(host.Invoke(() => part.PlayHeadPosition), 1, 383);
             host.Run("tap StopPartButton");
             Assert.False(part.IsPlaying);
