@@ -48,10 +48,7 @@ public class HubTests
             // The log folder is fixed for the process by the first app started in it.
             var folder = CommonObjectService.LogFolderPath;
             Assert.Contains(Directory.GetFiles(folder), f => File.ReadAllText(f).Contains("log line 42"));
-            var deadline = DateTime.Now.AddSeconds(5);
-            while (!(vm.LogStreamText ?? "").Contains("log line 42") && DateTime.Now < deadline)
-                Thread.Sleep(100);
-            Assert.Contains("log line 42", vm.LogStreamText);
+            TestApp.Until(host, () => (vm.LogStreamText ?? "").Contains("log line 42"));
             host.Invoke(() => { vm.NavigateCommand.Execute("LogView"); return 0; });
             host.WaitIdle();
             Assert.Contains("log line 42", host.Screen());

@@ -55,8 +55,7 @@ public class MemoryManagerTests : IDisposable
     /// <summary>The workbook the app saved and opened (it is written off the UI thread).</summary>
     XLWorkbook OpenedWorkbook()
     {
-        var until = DateTime.UtcNow.AddSeconds(20);
-        while (host.Opened.Count == 0 && DateTime.UtcNow < until) Thread.Sleep(50);
+        TestApp.Until(host, () => host.Opened.Count > 0);
         var path = Assert.Single(host.Opened);
         var workbook = new XLWorkbook(path);
         File.Delete(path);
