@@ -92,8 +92,12 @@ public sealed class AudioOutputDevice : IWavePlayer, IWavePosition
         long segmentBytes = 0;
         try
         {
-            while (_state != PlaybackState.Stopped)
+            while (true)
             {
+                // The thread ends under the lock Play takes: a Play after this starts a new thread,
+                // a Play before it (after a Stop) keeps this one going.
+                lock (_sync)
+                    if (_state == PlaybackState.Stopped) { _thread = null; break; }
                 if (_state == PlaybackState.Paused)
                 {
                     Thread.Sleep(5);
@@ -102,7 +106,11 @@ public sealed class AudioOutputDevice : IWavePlayer, IWavePosition
                     continue;
                 }
                 var read = _source.Read(buffer, 0, buffer.Length);
-                if (read <= 0) break;
+                if (read <= 0)
+                {
+                    lock (_sync) { _state = PlaybackState.Stopped; _thread = null; }
+                    break;
+                }
                 segmentBytes += read;
                 Interlocked.Add(ref _bytesPlayed, read);
                 // Wait until the samples handed over have had their time at the source's rate.
@@ -113,11 +121,7 @@ public sealed class AudioOutputDevice : IWavePlayer, IWavePosition
         catch (Exception ex)
         {
             error = ex;
-        }
-        lock (_sync)
-        {
-            _state = PlaybackState.Stopped;
-            _thread = null;
+            lock (_sync) { _state = PlaybackState.Stopped; _thread = null; }
         }
         PlaybackStopped?.Invoke(this, new StoppedEventArgs(error));
     }

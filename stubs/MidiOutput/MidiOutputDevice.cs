@@ -11,7 +11,6 @@ namespace RC600Editor.MidiOutput;
 public readonly record struct MidiMessageReceived(TimeSpan Time, int Message)
 {
     public int Status => Message & 0xF0;
-    public int Channel => (Message & 0x0F) + 1;
     public int Data1 => (Message >> 8) & 0x7F;
     public int Data2 => (Message >> 16) & 0x7F;
 }

@@ -56,6 +56,7 @@ public sealed class AppHost : IDisposable
         Install(typeof(Launcher), "SetDefault", new HostLauncher(s => { lock (Opened) Opened.Add(s); Note("> opened " + s); }));
         Install(typeof(AppInfo), "SetCurrent", new HostAppInfo(typeof(RC600_Editor.MauiProgram).Assembly));
         Install(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
+        Install(typeof(DeviceDisplay), "SetCurrent", new HostDeviceDisplay());
         typeof(MainThread).GetMethod("SetCustomImplementation", Internal)!.Invoke(null, [() => ui.IsCurrent, (Action<Action>)(a => ui.Enqueue(a))]);
         FolderPicker.SetDefault(pickers);
         DispatcherProvider.SetCurrent(HostDispatcherProvider.Instance);
@@ -216,12 +217,15 @@ public sealed class AppHost : IDisposable
         return node is null ? "! " + (error ?? $"nothing to set at '{spec}'") : null;
     }
 
-    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture (at the point, if given), a check box, else the list row it is in.</summary>
+    /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture (at the point, if given), a check box, a tree row
+    /// (at the point, else the middle of the innermost laid out view, in the row's coordinates), else the list row it is in.</summary>
     static string? Tap(Node node, Point? point = null)
     {
         if (node.View is VisualElement { IsEnabled: false }) return $"! '{node.Id ?? node.Text}' is disabled";
+        var at = point;
         for (Element? e = node.View; e is not null && e is not Page; e = e.Parent)
         {
+            at ??= e is View { Width: > 0 } shown ? new Point(shown.Width / 2, shown.Height / 2) : null;
             if (e is IButtonController button) { button.SendClicked(); return null; }
             if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is { } tap)
             {
@@ -229,7 +233,9 @@ public sealed class AppHost : IDisposable
                 return null;
             }
             if (e is CheckBox or Switch) return Check(node);
+            if (e is Syncfusion.Maui.TreeView.TreeViewItem treeRow) { treeRow.OnTap(new(at ?? Point.Zero)); return null; }
             if (node.Row is { } row && e == row.Content) return Select(row);
+            if (e is View placed) at = at?.Offset(placed.Frame.X, placed.Frame.Y);
         }
         return $"! nothing to tap at '{node.Id ?? node.Text}'";
     }

@@ -1,5 +1,5 @@
 // Stand-in for the platform MAUI runs on: what a platform gives the app's Essentials calls
-// (preferences, secure storage, folders, file and folder pickers, clipboard, app and device info, launcher).
+// (preferences, secure storage, folders, file and folder pickers, clipboard, app and device info, the screen, launcher).
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
@@ -158,4 +158,12 @@ class HostDeviceInfo : IDeviceInfo
     public DevicePlatform Platform { get; } = DevicePlatform.Create(OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux");
     public DeviceIdiom Idiom => DeviceIdiom.Desktop;
     public DeviceType DeviceType => DeviceType.Physical;
+}
+
+/// <summary>A 1280x800 screen at density 1.</summary>
+class HostDeviceDisplay : IDeviceDisplay
+{
+    public bool KeepScreenOn { get; set; }
+    public DisplayInfo MainDisplayInfo { get; } = new(1280, 800, 1, DisplayOrientation.Landscape, DisplayRotation.Rotation0);
+    public event EventHandler<DisplayInfoChangedEventArgs>? MainDisplayInfoChanged { add { } remove { } }
 }

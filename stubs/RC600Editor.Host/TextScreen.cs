@@ -75,7 +75,7 @@ public sealed class TextScreen
                 return;
         }
         // A view that draws itself makes its children when laid out: lay it out at its requested size, as a platform would.
-        if (e is View { Width: < 0 } drawn and IDrawable)
+        if (e is Syncfusion.Maui.Core.SfView { Width: < 0 } drawn)
         {
             ((IView)drawn).Measure(drawn.WidthRequest > 0 ? drawn.WidthRequest : 800, drawn.HeightRequest > 0 ? drawn.HeightRequest : 600);
             ((IView)drawn).Arrange(new Rect(0, 0, drawn.DesiredSize.Width, drawn.DesiredSize.Height));

@@ -69,12 +69,4 @@ namespace Syncfusion.Maui.Core
         {
         }
     }
-
-    /// <summary>
-    /// A view that is told when the size of its content may have changed.
-    /// </summary>
-    public interface INotifyMeasureInvalidated
-    {
-        void MeasureInvaidated();
-    }
 }

@@ -12,13 +12,12 @@ namespace Syncfusion.Maui.Core
     public enum DrawingOrder
     {
         AboveContent,
-        AboveContentWithTouch,
     }
 
     /// <summary>
-    /// A view that holds child views, measures and arranges them, and draws itself with its children.
+    /// A view that holds child views and measures and arranges them.
     /// </summary>
-    public class SfView : View, IDrawable
+    public class SfView : View
     {
         public SfView()
         {
@@ -65,25 +64,6 @@ namespace Syncfusion.Maui.Core
         public void InvalidateDrawable()
         {
             this.Handler?.Invoke(nameof(IGraphicsView.Invalidate));
-        }
-
-        /// <summary>
-        /// Draws the view: its children, then itself above them.
-        /// </summary>
-        public void Draw(ICanvas canvas, RectF dirtyRect)
-        {
-            foreach (var child in this.Children)
-            {
-                if (child is IDrawable drawable && child.Visibility == Visibility.Visible)
-                {
-                    canvas.SaveState();
-                    canvas.Translate((float)child.Frame.X, (float)child.Frame.Y);
-                    drawable.Draw(canvas, new RectF(0, 0, (float)child.Frame.Width, (float)child.Frame.Height));
-                    canvas.RestoreState();
-                }
-            }
-
-            this.OnDraw(canvas, dirtyRect);
         }
 
         protected virtual void OnDraw(ICanvas canvas, RectF dirtyRect)

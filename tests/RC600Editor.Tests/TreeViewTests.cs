@@ -113,6 +113,20 @@ public class TreeViewTests : IDisposable
     }
 
     [Fact]
+    public void SourceMove_MovesTheNodeWithItsStateAndRows()
+    {
+        this.Show();
+        this.tree.ExpandNode(this.tree.Nodes[1]);
+        var bass = this.tree.Nodes[1];
+        this.data.Move(1, 0);
+        Assert.Same(bass, this.tree.Nodes[0]);
+        Assert.Equal(new[] { "Bass", "bass.wav", "Drums", "notes.txt" }, this.Rows());
+
+        this.data.Move(0, 2);
+        Assert.Equal(new[] { "Drums", "notes.txt", "Bass", "bass.wav" }, this.Rows());
+    }
+
+    [Fact]
     public void Selection_SingleMultipleSelectAllAndCancel()
     {
         this.Show();

@@ -1,4 +1,3 @@
-using Microsoft.Maui.Graphics;
 using Syncfusion.Maui.Core;
 
 namespace Syncfusion.Maui.TreeView
@@ -45,25 +44,12 @@ namespace Syncfusion.Maui.TreeView
     }
 
     /// <summary>
-    /// Holds a row's content; without full-row selection it draws the selection behind it.
+    /// Holds a row's content.
     /// </summary>
     internal class ContentView : SfContentView
     {
-        private readonly TreeNodeView treeNodeView;
-
         public ContentView(TreeNodeView treeNodeView)
         {
-            this.treeNodeView = treeNodeView;
-        }
-
-        protected override void OnDraw(ICanvas canvas, RectF dirtyRect)
-        {
-            var info = this.treeNodeView.TreeViewItemInfo;
-            if (info != null && info.IsSelectedItem && !info.TreeView.FullRowSelect)
-            {
-                canvas.SetFillPaint(info.TreeView.SelectionBackground, dirtyRect);
-                canvas.FillRectangle(dirtyRect);
-            }
         }
     }
 }

@@ -24,11 +24,6 @@ namespace Syncfusion.Maui.TreeView
         }
 
         /// <summary>
-        /// Gets whether keys have moved the current item, so its focus border shows.
-        /// </summary>
-        internal bool IsInKeyFocus { get; private set; }
-
-        /// <summary>
         /// Gets what the selection holds for a node's content: the data item in a bound tree,
         /// the node otherwise.
         /// </summary>
@@ -57,7 +52,6 @@ namespace Syncfusion.Maui.TreeView
                 _ => this.treeView.RaiseItemLongPress(node, position),
             };
 
-            this.IsInKeyFocus = false;
             if (canProcess && gesture == this.treeView.SelectionGesture)
             {
                 this.ProcessSelection(node, this.treeView.SelectionMode != TreeViewSelectionMode.Multiple);
@@ -72,7 +66,6 @@ namespace Syncfusion.Maui.TreeView
                 return;
             }
 
-            this.IsInKeyFocus = true;
             int current = rows.IndexOf(this.treeView.CurrentItem);
             var node = current >= 0 ? rows[current] : null;
             int pageSize = Math.Max(1, this.treeView.TreeNodeContainer.ScrollRows.GetVisibleLines().Count - 1);

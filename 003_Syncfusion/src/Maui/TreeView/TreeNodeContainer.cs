@@ -163,14 +163,20 @@ namespace Syncfusion.Maui.TreeView
             }
 
             this.InLayout = true;
-            this.ScrollRows.RenderSize = this.ScrollOwner != null && this.ScrollOwner.Height > 0 ? this.ScrollOwner.Height : layout.TreeView.AvailableHeight;
-            this.ScrollRows.Value = this.ScrollOffset;
-            layout.UpdateRowCount();
-            layout.EnsureItems(this.ScrollRows.GetVisibleLines());
-            layout.MeasureChildren();
-            layout.ValidateAndScroll();
-            this.IsEnsured = true;
-            this.InLayout = false;
+            try
+            {
+                this.ScrollRows.RenderSize = this.ScrollOwner != null && this.ScrollOwner.Height > 0 ? this.ScrollOwner.Height : layout.TreeView.AvailableHeight;
+                this.ScrollRows.Value = this.ScrollOffset;
+                layout.UpdateRowCount();
+                layout.EnsureItems(this.ScrollRows.GetVisibleLines());
+                layout.MeasureChildren();
+                layout.ValidateAndScroll();
+                this.IsEnsured = true;
+            }
+            finally
+            {
+                this.InLayout = false;
+            }
         }
 
         private void ScrollOwner_Scrolled(object? sender, ScrolledEventArgs e)

@@ -15,7 +15,7 @@ namespace Syncfusion.Maui.TreeView
     /// element for platforms other than iOS: the platform hands it taps, long presses and pointer
     /// moves through its public methods.
     /// </summary>
-    public class TreeViewItem : SfContentView, INotifyMeasureInvalidated
+    public class TreeViewItem : SfContentView
     {
         internal bool IsInDragging;
 
@@ -25,24 +25,10 @@ namespace Syncfusion.Maui.TreeView
 
         private double downY;
 
-        public TreeViewItem()
-        {
-            // Selection and the drop indicator are drawn above the item's content.
-            this.DrawingOrder = DrawingOrder.AboveContentWithTouch;
-        }
-
         /// <summary>
         /// Gets or sets the information about the item.
         /// </summary>
         public TreeViewItemInfoBase TreeViewItemInfo { get; internal set; }
-
-        void INotifyMeasureInvalidated.MeasureInvaidated()
-        {
-            if (this.Content != null && this.TreeViewItemInfo != null && this.TreeViewItemInfo.TreeView.LayoutManager != null && this.TreeViewItemInfo.IsEnsured)
-            {
-                this.TreeViewItemInfo.IsDirty = true;
-            }
-        }
 
         /// <summary>
         /// Handles a tap: on the expander it expands or collapses the node, elsewhere it selects.
@@ -68,27 +54,6 @@ namespace Syncfusion.Maui.TreeView
             else if (this.IsTouchInView(e.TapPoint, info.TreeNodeView?.ContentView))
             {
                 info.TreeNodeView!.ProcessTreeViewTouchEvents(false, TreeViewTouchGesture.Tap, e);
-            }
-        }
-
-        /// <summary>
-        /// Handles a double tap.
-        /// </summary>
-        public void OnDoubleTap(TapEventArgs e)
-        {
-            var info = this.TreeViewItemInfo;
-            if (info == null || info.ItemType == TreeViewItemType.EmptyView)
-            {
-                return;
-            }
-
-            if (info.TreeView.FullRowSelect)
-            {
-                info.TreeView.SelectionController?.HandleTouchInteraction(TreeViewTouchGesture.DoubleTap, info, e.TapPoint, false);
-            }
-            else if (this.IsTouchInView(e.TapPoint, info.TreeNodeView?.ContentView))
-            {
-                info.TreeNodeView!.ProcessTreeViewTouchEvents(false, TreeViewTouchGesture.DoubleTap, e);
             }
         }
 
@@ -209,47 +174,6 @@ namespace Syncfusion.Maui.TreeView
             var size = new Size(bounds.Width, bounds.Height);
             this.OnLayoutView(size, false);
             return size;
-        }
-
-        protected override void OnDraw(ICanvas canvas, RectF dirtyRect)
-        {
-            var info = this.TreeViewItemInfo;
-            var treeView = info?.TreeView;
-            if (treeView == null)
-            {
-                return;
-            }
-
-            if (treeView.FullRowSelect && info!.IsSelectedItem)
-            {
-                canvas.SetFillPaint(treeView.SelectionBackground, dirtyRect);
-                canvas.FillRectangle(dirtyRect);
-            }
-
-            var controller = treeView.DragAndDropController;
-            if (controller != null && controller.IsInDragging && controller.TargetNode == info)
-            {
-                canvas.StrokeColor = treeView.DrawLineColor;
-                canvas.StrokeSize = 2;
-                if (controller.ItemDropPosition == DropPosition.DropAsChild)
-                {
-                    canvas.DrawRectangle(dirtyRect.Inflate(-1, -1));
-                }
-                else if (controller.ItemDropPosition != DropPosition.None)
-                {
-                    float y = controller.ItemDropPosition == DropPosition.DropAbove ? 1 : dirtyRect.Height - 1;
-                    canvas.DrawLine(0, y, dirtyRect.Width, y);
-                }
-            }
-        }
-
-        protected override void OnPropertyChanged(string propertyName = null)
-        {
-            base.OnPropertyChanged(propertyName);
-            if (propertyName == "IsSelectedItem" || propertyName == "IsBorderSelected" || propertyName == "IsMouseHover")
-            {
-                this.InvalidateDrawable();
-            }
         }
 
         /// <summary>

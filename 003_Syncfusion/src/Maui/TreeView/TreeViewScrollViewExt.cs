@@ -18,7 +18,7 @@ namespace Syncfusion.Maui.TreeView
         /// <summary>
         /// Measures the content unbounded in the scroll direction.
         /// </summary>
-        public Size CrossPlatformMeasure(double widthConstraint, double heightConstraint)
+        private Size MeasureUnbounded(double widthConstraint, double heightConstraint)
         {
             if (this.Content is not IView content)
             {
@@ -33,7 +33,7 @@ namespace Syncfusion.Maui.TreeView
 
         protected override Size MeasureOverride(double widthConstraint, double heightConstraint)
         {
-            return this.Handler == null ? this.CrossPlatformMeasure(widthConstraint, heightConstraint) : base.MeasureOverride(widthConstraint, heightConstraint);
+            return this.Handler == null ? this.MeasureUnbounded(widthConstraint, heightConstraint) : base.MeasureOverride(widthConstraint, heightConstraint);
         }
 
         protected override Size ArrangeOverride(Rect bounds)

@@ -74,11 +74,11 @@ namespace Syncfusion.TreeView.Engine
             {
                 if (view is TreeUnboundCollectionView)
                 {
-                    nodes.Sort(new TreeViewNodeComparerBase(descriptor, false), isMultiLevelSorting);
+                    nodes.Sort(new TreeViewNodeComparerBase(descriptor, false, ignoreCustomSorting), isMultiLevelSorting);
                 }
                 else
                 {
-                    nodes.Sort(new TreeViewNodeComparerBase(descriptor, true), isMultiLevelSorting);
+                    nodes.Sort(new TreeViewNodeComparerBase(descriptor, true, ignoreCustomSorting), isMultiLevelSorting);
                 }
             }
         }

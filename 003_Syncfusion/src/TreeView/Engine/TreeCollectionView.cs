@@ -83,7 +83,9 @@ namespace Syncfusion.TreeView.Engine
             var parent = nodes.ParentNode;
             bool isShown = parent == null || (parent.IsExpanded && this.IsNodeVisible(parent));
             int parentRow = parent == null ? -1 : this.RootNode?.IndexOf(parent) ?? -1;
-            int oldRows = parent == null ? this.RootNode?.Count ?? 0 : Math.Max(0, parent.VisibleNodesCount);
+
+            // A reset's rows were counted before the change (at Suspend or Clear); any count now is the new one.
+            int oldRows = e.Action == NotifyCollectionChangedAction.Reset ? nodes.OldRows : parent == null ? this.RootNode?.Count ?? 0 : Math.Max(0, parent.VisibleNodesCount);
 
             for (var node = parent; node != null; node = node.ParentNode)
             {
@@ -125,7 +127,9 @@ namespace Syncfusion.TreeView.Engine
                     rowArgs = new NotifyCollectionChangedEventArgs(e.Action, oldNode, firstRow + RowsBefore(nodes, e.OldStartingIndex, oldNode));
                     break;
                 case NotifyCollectionChangedAction.Move when oldNode != null && newRow >= 0:
-                    rowArgs = new NotifyCollectionChangedEventArgs(e.Action, oldNode, newRow, firstRow + RowsBefore(nodes, e.OldStartingIndex, oldNode));
+                    // A node moved up stands before its old place now: count one node more.
+                    int before = e.OldStartingIndex + (e.NewStartingIndex < e.OldStartingIndex ? 1 : 0);
+                    rowArgs = new NotifyCollectionChangedEventArgs(e.Action, oldNode, newRow, firstRow + RowsBefore(nodes, before, oldNode));
                     break;
                 case NotifyCollectionChangedAction.Replace when newRow >= 0:
                     rowArgs = new NotifyCollectionChangedEventArgs(e.Action, newNode!, oldNode!, newRow);
@@ -145,11 +149,21 @@ namespace Syncfusion.TreeView.Engine
         {
             var parent = nodes.ParentNode;
             int level = parent == null ? 0 : parent.Level + 1;
-            if ((e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Replace || e.Action == NotifyCollectionChangedAction.Move) && e.OldItems != null)
+
+            // The node of an item is the one at its source index; sorted nodes stand elsewhere, so
+            // there the node is found by its item.
+            TreeViewNode? NodeOf(object? item, int index) =>
+                index >= 0 && index < nodes.Count && Equals(nodes[index].Content, item) ? nodes[index] : nodes.FirstOrDefault(n => Equals(n.Content, item));
+            if (e.Action == NotifyCollectionChangedAction.Move && NodeOf(e.OldItems?[0], e.OldStartingIndex) is { } moved)
+            {
+                // The node moves, keeping its children and state.
+                nodes.Move(nodes.IndexOf(moved), Math.Min(e.NewStartingIndex, nodes.Count - 1));
+            }
+            else if ((e.Action == NotifyCollectionChangedAction.Remove || e.Action == NotifyCollectionChangedAction.Replace) && e.OldItems != null)
             {
                 foreach (var item in e.OldItems)
                 {
-                    var node = nodes.FirstOrDefault(n => Equals(n.Content, item));
+                    var node = NodeOf(item, e.OldStartingIndex);
                     if (node != null)
                     {
                         nodes.Remove(node);
@@ -160,7 +174,7 @@ namespace Syncfusion.TreeView.Engine
             if ((e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace || e.Action == NotifyCollectionChangedAction.Move) && e.NewItems != null)
             {
                 int index = e.NewStartingIndex < 0 ? nodes.Count : e.NewStartingIndex;
-                foreach (var item in e.NewItems)
+                foreach (var item in e.Action == NotifyCollectionChangedAction.Move ? Array.Empty<object>() : e.NewItems)
                 {
                     var node = this.CreateTreeNode(item, index, false, parent!, level);
                     nodes.Insert(Math.Min(index++, nodes.Count), node);

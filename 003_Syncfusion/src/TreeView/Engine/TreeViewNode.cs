@@ -249,6 +249,24 @@ namespace Syncfusion.TreeView.Engine
             return rows;
         }
 
+        /// <summary>
+        /// Hooks (again) or unhooks the data item's and the children's changes, as the node joins or
+        /// leaves a tree.
+        /// </summary>
+        internal void Listen(bool on)
+        {
+            if (this.content is INotifyPropertyChanged item)
+            {
+                item.PropertyChanged -= this.Content_PropertyChanged;
+                if (on)
+                {
+                    item.PropertyChanged += this.Content_PropertyChanged;
+                }
+            }
+
+            this.ChildNodes.Listen(on);
+        }
+
         private void OnPropertyChanged(string propertyName, PropertyChangeNotificationSource source)
         {
             var args = new PropertyChangedEventArgs(propertyName);

@@ -50,7 +50,10 @@ namespace Syncfusion.TreeView.Engine
         /// </summary>
         internal TreeCollectionView? View { get; set; }
 
-        internal bool IsSuspended => this.isSuspended;
+        /// <summary>
+        /// Gets the rows the nodes took before the change a reset reports (counted at Suspend or Clear).
+        /// </summary>
+        internal int OldRows { get; private set; }
 
         /// <summary>
         /// Gets or sets the data items the nodes are built from; changes of an observable source
@@ -79,6 +82,7 @@ namespace Syncfusion.TreeView.Engine
         /// </summary>
         public void Suspend()
         {
+            this.OldRows = this.isSuspended ? this.OldRows : this.Rows();
             this.isSuspended = true;
         }
 
@@ -100,7 +104,27 @@ namespace Syncfusion.TreeView.Engine
             this.ChildItems = null;
             foreach (var node in this)
             {
-                node.ChildNodes.Dispose();
+                node.Listen(false);
+            }
+        }
+
+        /// <summary>
+        /// Hooks (again) or unhooks the source's changes and, down the tree, the nodes' data items.
+        /// </summary>
+        internal void Listen(bool on)
+        {
+            if (this.childItems is INotifyCollectionChanged source)
+            {
+                source.CollectionChanged -= this.ChildItems_CollectionChanged;
+                if (on)
+                {
+                    source.CollectionChanged += this.ChildItems_CollectionChanged;
+                }
+            }
+
+            foreach (var node in this)
+            {
+                node.Listen(on);
             }
         }
 
@@ -131,6 +155,7 @@ namespace Syncfusion.TreeView.Engine
 
         protected override void ClearItems()
         {
+            this.OldRows = this.isSuspended ? this.OldRows : this.Rows();
             foreach (var node in this)
             {
                 this.Detach(node);
@@ -165,6 +190,7 @@ namespace Syncfusion.TreeView.Engine
 
         private void Attach(TreeViewNode node)
         {
+            node.Listen(true);
             node.Owner = this;
             node.ParentNode = this.ParentNode;
             SetLevel(node, this.ParentNode == null ? 0 : this.ParentNode.Level + 1);
@@ -175,8 +201,11 @@ namespace Syncfusion.TreeView.Engine
             if (node.Owner == this)
             {
                 node.Owner = null;
+                node.Listen(false);
             }
         }
+
+        private int Rows() => this.Sum(node => node.GetYAmountCache());
 
         private static void SetLevel(TreeViewNode node, int level)
         {

@@ -4,8 +4,9 @@ using Syncfusion.Maui.Data;
 namespace Syncfusion.TreeView.Engine
 {
     /// <summary>
-    /// Orders nodes by the property a sort descriptor names, read from the node's data item for a
-    /// bound tree and from the node itself otherwise.
+    /// Orders nodes by the descriptor's comparer, or (without one, or when custom sorting is ignored)
+    /// by the property it names, read from the node's data item for a bound tree and from the node
+    /// itself otherwise.
     /// </summary>
     internal class TreeViewNodeComparerBase : IComparer<TreeViewNode>
     {
@@ -13,10 +14,13 @@ namespace Syncfusion.TreeView.Engine
 
         private readonly bool isBound;
 
-        public TreeViewNodeComparerBase(SortDescriptor descriptor, bool isBound = false)
+        private readonly bool ignoreCustomSorting;
+
+        public TreeViewNodeComparerBase(SortDescriptor descriptor, bool isBound = false, bool ignoreCustomSorting = false)
         {
             this.descriptor = descriptor;
             this.isBound = isBound;
+            this.ignoreCustomSorting = ignoreCustomSorting;
         }
 
         public int Compare(TreeViewNode? x, TreeViewNode? y)
@@ -24,7 +28,7 @@ namespace Syncfusion.TreeView.Engine
             object? first = this.isBound ? x?.Content : x;
             object? second = this.isBound ? y?.Content : y;
             int result;
-            if (this.descriptor.Comparer != null)
+            if (this.descriptor.Comparer != null && !this.ignoreCustomSorting)
             {
                 result = this.descriptor.Comparer.Compare(first!, second!);
             }
