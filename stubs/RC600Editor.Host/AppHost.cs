@@ -47,6 +47,9 @@ public sealed class AppHost : IDisposable
         // listens on here, so each call fails at once.
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RC600_WEB_URL")))
             Environment.SetEnvironmentVariable("RC600_WEB_URL", "http://127.0.0.1:9/");
+        // This machine has no way out: a web request to any other host goes to a proxy nobody listens on, and fails at
+        // once (the licence server among them).
+        HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9") { BypassProxyOnLocal = true };
         var store = (string file) => new JsonStore(Path.Combine(Home, file));
         Install(typeof(Preferences), "SetDefault", new HostPreferences(store("preferences.json")));
         Install(typeof(SecureStorage), "SetDefault", new HostSecureStorage(store("securestorage.json")));

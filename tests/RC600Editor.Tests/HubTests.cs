@@ -8,8 +8,8 @@ using Xunit;
 namespace RC600Editor.Tests;
 
 /// <summary>
-/// MainViewModel and the services as MauiProgram registers them: notifications, logging, the
-/// licence and quitting.
+/// MainViewModel and the services as MauiProgram registers them: notifications, logging and
+/// quitting (the licence: SettingsTests).
 /// </summary>
 [Collection("host")]
 public class HubTests
@@ -30,7 +30,8 @@ public class HubTests
             Assert.Contains("#NotificationMessage \"memory saved\"", host.Screen());
 
             host.Invoke(() => { vm.SendNotificationMessage(NotifyMessageLevel.Error, "disk failed", new IOException("disk failed")); return 0; });
-            host.WaitIdle();
+            // The alert is raised from a background task.
+            TestApp.Until(host, () => host.Screen().Contains("\"disk failed\"\nbutton"));
             var screen = host.Screen();
             Assert.Contains("== popup ==", screen);
             Assert.Contains("\"disk failed\"", screen);
@@ -52,22 +53,6 @@ public class HubTests
             host.Invoke(() => { vm.NavigateCommand.Execute("LogView"); return 0; });
             host.WaitIdle();
             Assert.Contains("log line 42", host.Screen());
-        }
-    }
-
-    [Fact]
-    public async Task Licence_AnyKeyIsRefused_SoTheAppStaysInDemoMode()
-    {
-        var (host, vm) = Boot();
-        using (host)
-        {
-            var licensing = host.Services.GetRequiredService<ILicensingService>();
-            await licensing.SetLicenseAsync("ABCD-1234", "user@example.org");
-            Assert.True(licensing.IsDemoMode);
-            Assert.True(vm.IsDemoMode);
-            Assert.Equal("ABCD-1234", await SecureStorage.Default.GetAsync("license_key"));
-            await licensing.RemoveLicenseAsync();
-            Assert.Null(await SecureStorage.Default.GetAsync("license_key"));
         }
     }
 

@@ -15,10 +15,8 @@ public class MemoryFileTests
 {
     private static (AppHost host, MainViewModel vm, string screen) Connect(string card)
     {
-        var host = TestApp.Boot();
-        host.Run("type LocationPathEntry " + card);
-        var screen = host.Run("tap ConnectButton");
-        return (host, host.Services.GetRequiredService<MainViewModel>(), screen);
+        var host = TestApp.Connect(card);
+        return (host, host.Services.GetRequiredService<MainViewModel>(), host.Screen());
     }
 
     private static RcValue Value(RcFile memory, string parent, string name) =>

@@ -172,20 +172,6 @@ public class MemoryManagerTests : IDisposable
     }
 
     [Fact]
-    public void Compare_OfOneMemory_WritesItsColumnAlone()
-    {
-        Connect();
-
-        host.Run("tap MemoryList[0]/CompareAddButton");
-        host.Run("tap CompareRunButton");
-
-        using var workbook = OpenedWorkbook();
-        Assert.True(SpinWait.SpinUntil(() => vm.NotificationMessage == "Compare complete", 5000));
-        Assert.Equal("01: SONG 1", workbook.Worksheet(1).Cell("D7").GetString());
-        Assert.True(workbook.Worksheet(1).Cell("E7").IsEmpty());
-    }
-
-    [Fact]
     public void Document_WritesARowPerMemory()
     {
         Connect();

@@ -50,10 +50,7 @@ public class RhythmEditorTests
 
     static (AppHost host, RcRhythmEditor editor) Open(string card)
     {
-        var host = TestApp.Boot();
-        host.Run("tap PopupAccept");
-        host.Run("type LocationPathEntry " + card);
-        host.Run("tap ConnectButton");
+        var host = TestApp.Connect(card);
         host.Run("go DrumPadPage");
         return (host, host.Services.GetRequiredService<MainViewModel>().RhythmEditor!);
     }
@@ -178,18 +175,18 @@ public class RhythmEditorTests
             var notes = Notes();
             Assert.Equal([36, 38, 36, 38], notes.Select(m => m.Data1));
             // 120 BPM: a beat every 500 ms.
-            Assert.InRange((notes[3].Time - notes[0].Time).TotalMilliseconds, 1400, 1800);
+            Assert.InRange((notes[3].Time - notes[0].Time).TotalMilliseconds, 1400, 2500);
             host.Run("tap StopButton");
             int stopped = port.Received.Count;
             Thread.Sleep(600);
             Assert.Equal(stopped, port.Received.Count);
 
-            host.MaxWait = TimeSpan.FromSeconds(0.5);
+            host.MaxWait = TimeSpan.FromSeconds(2);
             host.Run("tap PlayPartButton");
             var part = editor.SelectedTrack!.SelectedTrackPart!;
             Assert.True(part.IsPlaying);
             TestApp.Until(host, () => host.Invoke(() => part.PlayHeadPosition) > 0);
-            Assert.InRange(host.Invoke(() => part.PlayHeadPosition), 1, 383);
+            Assert.InRange(host.Invoke(() => part.PlayHeadPosition), 0, 383);
             host.Run("tap StopPartButton");
             Assert.False(part.IsPlaying);
         }

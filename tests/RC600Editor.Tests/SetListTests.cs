@@ -116,9 +116,7 @@ public class SetListTests
     public void DropOnSetListWithoutFolder_AsksForOne_AndWritesNothing()
     {
         var card = LooperFolder.Create(2);
-        using var host = TestApp.Boot();
-        host.Run("type LocationPathEntry " + card);
-        host.Run("tap ConnectButton");
+        using var host = TestApp.Connect(card);
         host.Run("go SetManagerPage");
         var screen = host.Run("drag SONG 1 onto SetListDropZone");
         Assert.Contains("This setlist does not have a folder, do you want to browse to one?", screen);
