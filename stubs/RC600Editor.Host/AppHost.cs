@@ -52,7 +52,7 @@ public sealed class AppHost : IDisposable
         HttpClient.DefaultProxy = new System.Net.WebProxy("http://127.0.0.1:9") { BypassProxyOnLocal = true };
         var store = (string file) => new JsonStore(Path.Combine(Home, file));
         Install(typeof(Preferences), "SetDefault", new HostPreferences(store("preferences.json")));
-        Install(typeof(SecureStorage), "SetDefault", new HostSecureStorage(store("securestorage.json")));
+        Install(typeof(SecureStorage), "SetDefault", new HostSecureStorage());
         Install(typeof(FileSystem), "SetCurrent", new HostFileSystem(Home));
         Install(typeof(FilePicker), "SetDefault", pickers);
         Install(typeof(Clipboard), "SetDefault", new HostClipboard());

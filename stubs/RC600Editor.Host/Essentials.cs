@@ -58,12 +58,14 @@ class HostPreferences(JsonStore store) : IPreferences
     }
 }
 
-class HostSecureStorage(JsonStore store) : ISecureStorage
+/// <summary>Kept in memory only: a platform's secure store is not a file that anything outside the app can read or write.</summary>
+class HostSecureStorage : ISecureStorage
 {
-    public Task<string?> GetAsync(string key) => Task.FromResult(store.Get(key));
-    public Task SetAsync(string key, string value) { store.Set(key, value); return Task.CompletedTask; }
-    public bool Remove(string key) => store.Remove(key);
-    public void RemoveAll() => store.RemoveWhere(_ => true);
+    readonly Dictionary<string, string> values = [];
+    public Task<string?> GetAsync(string key) { lock (values) return Task.FromResult(values.GetValueOrDefault(key)); }
+    public Task SetAsync(string key, string value) { lock (values) values[key] = value; return Task.CompletedTask; }
+    public bool Remove(string key) { lock (values) return values.Remove(key); }
+    public void RemoveAll() { lock (values) values.Clear(); }
 }
 
 class HostFileSystem(string home) : IFileSystem

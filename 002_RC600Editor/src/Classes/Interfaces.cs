@@ -3,8 +3,8 @@ global using static RC600_Editor.Classes.Interfaces;
 namespace RC600_Editor.Classes
 {
     /// <summary>
-    /// Interfaces are nested in this class, so implementers refer to them as Interfaces.IRcFile and
-    /// so on, not as namespace-level types.
+    /// Interfaces are nested in this class; the global using static above lets their users name
+    /// them plainly (IRcFile).
     /// </summary>
     public class Interfaces
     {

@@ -805,6 +805,8 @@ public partial class RcFile
     /// </summary>
     public void GetWavs()
     {
+        // The list is built anew, so the old entries let go of their files first.
+        if (_wavFiles != null) DisconnectWavFiles();
         var wavFiles = new List<WavFile>();
         for (var track = 1; track <= TrackCount; track++)
         {

@@ -20,7 +20,6 @@ public class WavInfo
 {
     public WavInfo(string fileName)
     {
-        FileName = fileName;
         Name = Path.GetFileName(fileName);
         try
         {
@@ -46,7 +45,6 @@ public class WavInfo
 
     private readonly double _fileBpm;
 
-    public string FileName { get; }
     public string Name { get; }
     public int SampleRate { get; }
     public int Channels { get; }

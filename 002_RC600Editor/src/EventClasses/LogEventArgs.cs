@@ -1,13 +1,8 @@
-using RC600_Editor.Classes;
-
 namespace RC600_Editor.EventClasses;
 
 /// <summary>
-/// A message a file or drive logs, with its level and optional exception.
+/// The arguments of a logged message; RcFile imports its static members.
 /// </summary>
-public class LogEventArgs(NotifyMessageLevel level, string message, Exception? exception = null) : EventArgs
+public class LogEventArgs : EventArgs
 {
-    public NotifyMessageLevel Level { get; } = level;
-    public string Message { get; } = message;
-    public Exception? Exception { get; } = exception;
 }

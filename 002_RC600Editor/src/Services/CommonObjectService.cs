@@ -42,6 +42,7 @@ internal static class CommonObjectService
         _licensingService = licensingService ?? throw new ArgumentNullException(nameof(licensingService));
         _dialogService = dialogService ?? throw new ArgumentNullException(nameof(dialogService));
         // The log stream's timer runs on the dispatcher of the app being initialised.
+        _logStreamTimer?.Stop();
         _logStreamTimer = null;
     }
 

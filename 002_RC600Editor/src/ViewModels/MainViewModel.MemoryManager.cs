@@ -39,10 +39,25 @@ public partial class MainViewModel
     /// <summary>
     /// Writes the compare workbook of the drive's compare list.
     /// </summary>
-    public Task GenerateCompareDocumentAsync() => Task.Run(() => new DocumentGenerator().GenerateCompareDocument());
+    public Task GenerateCompareDocumentAsync() => RunDocumentAsync(generator => generator.GenerateCompareDocument());
 
     /// <summary>
     /// Writes the workbook documenting every memory of the drive.
     /// </summary>
-    public Task GenerateDocumentAsync() => Task.Run(() => new DocumentGenerator().GenerateDocument());
+    public Task GenerateDocumentAsync() => RunDocumentAsync(generator => generator.GenerateDocument());
+
+    /// <summary>
+    /// Workbooks are written off the UI thread; a failure is reported, not lost.
+    /// </summary>
+    private Task RunDocumentAsync(Action<DocumentGenerator> generate) => Task.Run(() =>
+    {
+        try
+        {
+            generate(new DocumentGenerator());
+        }
+        catch (Exception ex)
+        {
+            SendNotificationMessage(NotifyMessageLevel.Error, "Writing the workbook failed", ex);
+        }
+    });
 }

@@ -35,10 +35,17 @@ public partial class MainViewModel : ObservableObject
         _licensingService.LicenseChanged += (_, _) => OnPropertyChanged(nameof(IsDemoMode));
         activityIndicatorService.ActivityChanged += (_, e) => ShowActivityIndicator = e.IsActive;
         // A hosted view refreshes each time it is shown.
-        _navigationService.Navigated += async (_, _) =>
+        _navigationService.Navigated += async (_, e) =>
         {
-            if (_navigationService.CurrentView is IHostedView view)
-                await view.OnActivatedAsync();
+            try
+            {
+                if (_navigationService.CurrentView is IHostedView view)
+                    await view.OnActivatedAsync();
+            }
+            catch (Exception ex)
+            {
+                SendNotificationMessage(NotifyMessageLevel.Error, $"Showing {e.ToRoute} failed", ex);
+            }
         };
         // Drives and set lists send their notifications through the messenger.
         WeakReferenceMessenger.Default.Register<NotificationMessage>(this, (_, m) =>
@@ -71,8 +78,13 @@ public partial class MainViewModel : ObservableObject
             return;
         if (shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == route))
             await shell.GoToAsync("//" + route);
-        else if (_navigationService.CurrentView is { Parent: null } view)
+        else if (_navigationService.CurrentView is { } view)
+        {
+            // The view may still sit on the page it was shown on last time.
+            if (view.Parent is ContentPage previous)
+                previous.Content = null;
             await shell.Navigation.PushAsync(new ContentPage { Title = route, Content = view });
+        }
     }
 
     [RelayCommand]

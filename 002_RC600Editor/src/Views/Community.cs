@@ -22,25 +22,22 @@ public partial class Community : ContentView
     private async void Community_Loaded(object? sender, EventArgs e)
     {
         var session = _mainViewModel.CommunitySession ??= new CommunitySession();
-        if (!session.HasCommunityMembers())
+        try
         {
-            try
-            {
+            if (!session.HasCommunityMembers())
                 await session.FetchCommunityResources();
-            }
-            catch (Exception ex)
+            var names = session.Members.ToDictionary(m => (int)m["MemberId"]!, m => (string?)m["Name"]);
+            MemberList.ItemsSource = names.Values;
+            ResourceList.ItemsSource = session.Resources.Select(r => new
             {
-                _mainViewModel.SendNotificationMessage(NotifyMessageLevel.Warning, ex.Message);
-                return;
-            }
+                Title = (string?)r["Title"],
+                Member = names.GetValueOrDefault((int)r["MemberId"]!),
+                Downloads = session.GetDownloadCount((string)r["ItemNumber"]!)
+            }).ToList();
         }
-        var names = session.Members.ToDictionary(m => (int)m["MemberId"]!, m => (string?)m["Name"]);
-        MemberList.ItemsSource = names.Values;
-        ResourceList.ItemsSource = session.Resources.Select(r => new
+        catch (Exception ex)
         {
-            Title = (string?)r["Title"],
-            Member = names.GetValueOrDefault((int)r["MemberId"]!),
-            Downloads = session.GetDownloadCount((string)r["ItemNumber"]!)
-        }).ToList();
+            _mainViewModel.SendNotificationMessage(NotifyMessageLevel.Warning, ex.Message);
+        }
     }
 }
