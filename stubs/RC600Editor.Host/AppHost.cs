@@ -1,8 +1,11 @@
 // Stand-in for the platform MAUI runs on: boots the app's MauiProgram on a UI thread of its own, opens the App's
 // window, shows the shown page (and an open popup) as text, and plays a user's actions given as command lines.
 using System.Reflection;
+using AudioOutput;
 using CommunityToolkit.Maui.Storage;
 using Microsoft.Maui.Dispatching;
+using NAudio.Wave;
+using RC600Editor.MidiOutput;
 
 namespace RC600Editor.Host;
 
@@ -16,6 +19,10 @@ public sealed class AppHost : IDisposable
     MauiApp? mauiApp;
     volatile Page? topModal;
     int asyncBaseline;
+    HashSet<object> playersBefore = [];
+    // What the stand-in devices received that was already shown: messages per MIDI port, sounds playing.
+    readonly Dictionary<MidiOutputDevice, int> midiShown = [];
+    readonly HashSet<AudioOutputDevice> audioSeen = [], audioPlaying = [];
 
     /// <param name="home">The folder for the app's data, preferences and cache; default: $RC600_HOME, else ~/.rc600editor.</param>
     public AppHost(string? home = null)
@@ -43,6 +50,9 @@ public sealed class AppHost : IDisposable
     public string Start()
     {
         Directory.CreateDirectory(Home);
+        // What the devices received before this start (an earlier host in this process) is not shown.
+        Devices();
+        lock (notes) notes.Clear();
         // The app's web site is out of reach: unless a run names one (the stand-in), its address is a port nobody
         // listens on here, so each call fails at once.
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("RC600_WEB_URL")))
@@ -60,7 +70,7 @@ public sealed class AppHost : IDisposable
         Install(typeof(AppInfo), "SetCurrent", new HostAppInfo(typeof(RC600_Editor.MauiProgram).Assembly));
         Install(typeof(DeviceInfo), "SetCurrent", new HostDeviceInfo());
         Install(typeof(DeviceDisplay), "SetCurrent", new HostDeviceDisplay());
-        typeof(MainThread).GetMethod("SetCustomImplementation", Internal)!.Invoke(null, [() => ui.IsCurrent, (Action<Action>)(a => ui.Enqueue(a))]);
+        typeof(MainThread).GetMethod("SetCustomImplementation", Internal)!.Invoke(null, [() => ui.IsCurrent, (Action<Action>)(a => ui.Enqueue(a, counts: ui.IsCurrent || Players().Count == 0))]);
         FolderPicker.SetDefault(pickers);
         DispatcherProvider.SetCurrent(HostDispatcherProvider.Instance);
         return Act(() =>
@@ -101,7 +111,7 @@ public sealed class AppHost : IDisposable
                 // "tap ID at X,Y" touches the view at that point (in the view's own coordinates).
                 var at = System.Text.RegularExpressions.Regex.Match(arg, @"^(.+) at (\d+(?:\.\d+)?),(\d+(?:\.\d+)?)$");
                 Point? point = at.Success ? new Point(double.Parse(at.Groups[2].Value), double.Parse(at.Groups[3].Value)) : null;
-                return Act(() => Find(at.Success ? at.Groups[1].Value : arg, out var n) is { } error ? error : Tap(n!, point));
+                return Act(() => Find(at.Success ? at.Groups[1].Value : arg, out var n) is { } error ? error : n!.Kind == "menu" ? Click(n.View) : Tap(n, point));
             case "check": return Act(() => Find(arg, out var n, v => v is CheckBox or Switch) is { } error ? error : Check(n!));
             case "type":
                 int split = arg.IndexOf(' ');
@@ -111,7 +121,11 @@ public sealed class AppHost : IDisposable
                 int onto = arg.IndexOf(" onto ", StringComparison.Ordinal);
                 if (onto < 0) return "! drag FROM onto TO";
                 return Act(() => Find(arg[..onto], out var from) ?? Find(arg[(onto + 6)..], out var to) ?? Drag(from!, to!));
-            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID [at X,Y], type ID TEXT, check ID, drag FROM onto TO, pick [PATH], clip TEXT, screen, quit)";
+            case "scroll":
+                var by = System.Text.RegularExpressions.Regex.Match(arg, @"^(\S+) (-?\d+(?:\.\d+)?)$");
+                if (!by.Success) return "! scroll ID DY";
+                return Act(() => Find(by.Groups[1].Value, out var n) ?? Scroll(n!.View, double.Parse(by.Groups[2].Value)));
+            default: return $"! unknown command '{command}' (go ROUTE, tap TEXT-or-ID [at X,Y], type ID TEXT, check ID, drag FROM onto TO, scroll ID DY, pick [PATH], clip TEXT, screen, quit)";
         }
     }
 
@@ -126,6 +140,7 @@ public sealed class AppHost : IDisposable
             lines.Add(string.IsNullOrEmpty(modal.Title) ? "== popup ==" : $"== popup: {modal.Title} ==");
             lines.Add(TextScreen.Print(screen.Walk(modal)));
         }
+        lines.AddRange(MenuLines());
         var page = ShownPage();
         var title = string.IsNullOrEmpty(page?.Title) ? ((page as ContentPage)?.Content ?? (Element?)page)?.GetType().Name : page.Title;
         lines.Add($"== {title} ({Shell?.CurrentItem?.CurrentItem?.CurrentItem?.Route ?? page?.GetType().Name}) ==");
@@ -146,7 +161,9 @@ public sealed class AppHost : IDisposable
         while (!IsClosed)
         {
             long quiet = ui.QuietMs;
-            bool waitingForUser = pickers.Waiting is not null || (topModal is { } top && top != popupBefore);
+            Devices();
+            // Playing the action started goes on after it: what the player posts doesn't count (see Start), nor does the task playing.
+            bool waitingForUser = pickers.Waiting is not null || (topModal is { } top && top != popupBefore) || !Players().IsSubsetOf(playersBefore);
             if (quiet >= 30 && ui.PendingDelays == 0 && ThreadPool.PendingWorkItemCount == 0
                 && (ui.AsyncOps <= asyncBaseline || waitingForUser)) break;
             if (DateTime.UtcNow > end) { Note($"! still busy after {MaxWait.TotalSeconds:0}s"); break; }
@@ -158,6 +175,7 @@ public sealed class AppHost : IDisposable
     string Act(Func<string?> action)
     {
         asyncBaseline = ui.AsyncOps;
+        playersBefore = Players();
         string? said;
         var popupBefore = topModal;
         try { said = Invoke(action); }
@@ -166,6 +184,7 @@ public sealed class AppHost : IDisposable
         // A page the action navigated to is made now, as a platform shows it; wait for the work its Loaded starts.
         Invoke(() => { ShowCurrentPage(); return 0; });
         WaitIdle(popupBefore);
+        Devices();
         string shown = Screen();
         lock (notes)
         {
@@ -173,6 +192,66 @@ public sealed class AppHost : IDisposable
             notes.Clear();
             return output;
         }
+    }
+
+    /// <summary>What plays now: the audio devices playing, and the app's MIDI player (its playback's token) while it runs.</summary>
+    static HashSet<object> Players()
+    {
+        var players = AudioOutputDevice.Open.Where(d => d.PlaybackState == PlaybackState.Playing).ToHashSet<object>();
+        if (typeof(RC600_Editor.Classes.MidiHelper).GetField("_playback", Internal)?.GetValue(null) is CancellationTokenSource { IsCancellationRequested: false } midi) players.Add(midi);
+        return players;
+    }
+
+    /// <summary>Notes what the stand-in devices received since last time: a line for each MIDI message, and for each sound started and stopped.</summary>
+    void Devices()
+    {
+        var ports = (Dictionary<int, MidiOutputDevice>)typeof(MidiOutputDevice).GetField("_ports", Internal)!.GetValue(null)!;
+        lock (ports)
+            foreach (var port in ports.Values)
+            {
+                var received = port.Received;
+                foreach (var m in received.Skip(midiShown.GetValueOrDefault(port))) Note($"midi {m.Time.TotalSeconds:0.000}s: " + Midi(m));
+                midiShown[port] = received.Count;
+            }
+        foreach (var device in AudioOutputDevice.Open)
+        {
+            lock (audioPlaying)
+            {
+                if (audioSeen.Add(device)) device.PlaybackStopped += (_, _) =>
+                {
+                    lock (audioPlaying) if (!audioPlaying.Remove(device)) Note("audio started " + Sound(device));
+                    Note($"audio stopped {Sound(device)} after {device.GetPosition() / device.OutputWaveFormat.BlockAlign} frames");
+                };
+                if (device.PlaybackState == PlaybackState.Playing && audioPlaying.Add(device)) Note("audio started " + Sound(device));
+            }
+        }
+    }
+
+    static string Midi(MidiMessageReceived m)
+    {
+        int channel = (m.Message & 0x0F) + 1;
+        return m.Status switch
+        {
+            0x90 when m.Data2 > 0 => $"note on ch {channel} note {m.Data1} velocity {m.Data2}",
+            0x80 or 0x90 => $"note off ch {channel} note {m.Data1} velocity {m.Data2}",
+            0xB0 => $"controller ch {channel} #{m.Data1} value {m.Data2}" + (m.Data1 == 123 ? " (All Notes Off)" : ""),
+            _ => $"message {m.Message & 0xFFFFFF:X6}",
+        };
+    }
+
+    /// <summary>The sound a device plays: the file its wave provider reads, with its rate and channels.</summary>
+    static string Sound(AudioOutputDevice device)
+    {
+        static string? File(object? o, int depth) => o switch
+        {
+            FileStream f => f.Name,
+            null or string or Delegate or Thread => null,
+            _ when depth > 6 || o.GetType().IsValueType => null,
+            _ => o.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Select(f => File(f.GetValue(o), depth + 1)).FirstOrDefault(n => n is not null),
+        };
+        var format = device.OutputWaveFormat;
+        var source = typeof(AudioOutputDevice).GetField("_source", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(device);
+        return $"{File(source, 0) ?? "(a stream)"} ({format.SampleRate} Hz, {format.Channels} ch)";
     }
 
     static string Error(Exception e) => e is TargetInvocationException { InnerException: { } inner } ? Error(inner) : $"! {e.GetType().Name}: {e.Message}";
@@ -195,6 +274,11 @@ public sealed class AppHost : IDisposable
     string? Go(string route)
     {
         if (Shell is not { } shell) return "! the window's page is not a Shell";
+        // A route is the shell's, or one the app's navigation shows on a page of its own (LogView).
+        var routes = Services.GetRequiredService<RC600_Editor.Services.INavigationService>();
+        if (!shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == route)
+            && !routes.GetRoutesInSection(routes.GetSectionForRoute(route)).Contains(route))
+            return $"! no screen has the route '{route}'";
         IEnumerable<MenuFlyoutItem> Items(IEnumerable<IMenuElement> items) =>
             items.OfType<MenuFlyoutItem>().SelectMany(i => i is IEnumerable<IMenuElement> sub ? Items(sub).Prepend(i) : [i]);
         var menu = shell.MenuBarItems.SelectMany(Items).ToList();
@@ -208,16 +292,61 @@ public sealed class AppHost : IDisposable
         return null;
     }
 
-    /// <summary>Finds the named element, top popup first; where it is not of the kind wanted (a label beside a check box
-    /// or an entry), the next element of that kind after it.</summary>
+    /// <summary>Finds the named element: in the top popup alone while one is open (it is modal), else on the page, then
+    /// in the menus; where it is not of the kind wanted (a label beside a check box or an entry), the next element of
+    /// that kind after it.</summary>
     string? Find(string spec, out Node? node, Func<Element, bool>? wanted = null)
     {
         var modal = Window!.Navigation.ModalStack.LastOrDefault();
-        var nodes = (modal is null ? [] : screen.Walk(modal)).Concat(ShownPage() is { } page ? screen.Walk(page) : []).ToList();
+        var page = ShownPage() is { } shown ? screen.Walk(shown) : [];
+        var nodes = modal is null ? page.Concat(MenuNodes().Where(n => n.Kind == "menu")).ToList() : screen.Walk(modal);
         node = TextScreen.Find(nodes, spec, out var error);
+        if (node is null && modal is not null && TextScreen.Find(page, spec, out _) is not null)
+            error = $"'{spec}' is under the open popup";
         if (node is not null && wanted is not null && !wanted(node.View))
             node = nodes.Skip(nodes.IndexOf(node)).FirstOrDefault(n => wanted(n.View));
         return node is null ? "! " + (error ?? $"nothing to set at '{spec}'") : null;
+    }
+
+    /// <summary>The menu bar's items, then the flyout's entries (as the flyout shows them), each as a node named by its text.</summary>
+    List<Node> MenuNodes()
+    {
+        if (Shell is not { } shell) return [];
+        IEnumerable<Node> Items(IEnumerable<IMenuElement> items, int depth) => items.OfType<MenuFlyoutItem>().Where(i => i is not MenuFlyoutSeparator).SelectMany(i =>
+            i is MenuFlyoutSubItem sub ? Items(sub, depth + 1).Prepend(new Node(i, "submenu", i.Text, depth, null)) : [new Node(i, "menu", i.Text, depth, null)]);
+        var bar = shell.MenuBarItems.SelectMany(m => Items(m, 1).Prepend(new Node(m, "menubar", m.Text, 0, null)));
+        var flyout = ((IShellController)shell).GenerateFlyoutGrouping().SelectMany((group, g) => group.Select(e =>
+            new Node(e, "menu", (e as BaseShellItem)?.Title ?? (e as MenuItem)?.Text, g, null) { Extra = "flyout" }));
+        return bar.Concat(flyout).ToList();
+    }
+
+    /// <summary>The menus as a short block: a line for each menu of the menu bar, and one for the flyout.</summary>
+    IEnumerable<string> MenuLines()
+    {
+        var nodes = MenuNodes();
+        string Entry(Node n) => n.Text + (n.View is MenuItem { IsEnabled: false } ? " (disabled)" : "") + (n.Kind == "submenu" ? ":" : "");
+        foreach (var menu in nodes.Where(n => n.Kind == "menubar"))
+            yield return $"menu {menu.Text}: " + string.Join(" | ", nodes.SkipWhile(n => n != menu).Skip(1).TakeWhile(n => n.Extra is null && n.Kind != "menubar").Select(Entry));
+        var flyout = nodes.Where(n => n.Extra == "flyout").ToList();
+        if (flyout.Count > 0) yield return "flyout: " + string.Join(" ; ", flyout.GroupBy(n => n.Depth).Select(g => string.Join(" | ", g.Select(Entry))));
+    }
+
+    /// <summary>A click on a menu item runs its Command with its CommandParameter; on a flyout entry, shows it as the flyout does.</summary>
+    string? Click(Element item)
+    {
+        if (item is MenuItem { IsEnabled: false } disabled) return $"! '{disabled.Text}' is disabled";
+        if (item is MenuFlyoutItem menu) ((IMenuItemController)menu).Activate();
+        else ((IShellController)Shell!).OnFlyoutItemSelected(item);
+        return null;
+    }
+
+    /// <summary>Scrolls the scroll view at or inside the element by DY, as a user's wheel or swipe does.</summary>
+    static string? Scroll(Element view, double dy)
+    {
+        var scroller = view as ScrollView ?? ((IVisualTreeElement)view).GetVisualTreeDescendants().OfType<ScrollView>().FirstOrDefault();
+        if (scroller?.Content is not { } content) return $"! '{view.AutomationId}' does not scroll";
+        ((IScrollViewController)scroller).SetScrolledPosition(scroller.ScrollX, Math.Clamp(scroller.ScrollY + dy, 0, Math.Max(0, content.Height - scroller.Height)));
+        return null;
     }
 
     /// <summary>A tap hits the innermost tappable thing: a button, a tap gesture (at the point, if given), a check box, a tree row

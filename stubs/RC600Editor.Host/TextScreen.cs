@@ -81,7 +81,13 @@ public sealed class TextScreen
             ((IView)drawn).Arrange(new Rect(0, 0, drawn.DesiredSize.Width, drawn.DesiredSize.Height));
         }
         if (e is View tappable && HasTap(tappable) && !string.IsNullOrEmpty(tappable.AutomationId)) Add("tappable", null);
-        foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>()) Walk(child, depth, row, nodes);
+        // A view whose content is taller than its area shows part of it: `scroll ID DY` moves it.
+        if (e is ScrollView { Height: > 0, Content.Height: var full } scroller && full > scroller.Height)
+            nodes.Add(new Node(Scrollable(scroller), "scroll", null, depth, row) { Extra = $"({scroller.ScrollY:0} of {full - scroller.Height:0})" });
+        // Children print in the order they are laid out, top to bottom, where they are laid out.
+        var children = ((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().ToList();
+        if (children.All(c => c is VisualElement { Width: >= 0 })) children = children.OrderBy(c => ((VisualElement)c).Y).ToList();
+        foreach (var child in children) Walk(child, depth, row, nodes);
     }
 
     void WalkRow(Row r, int depth, List<Node> nodes)
@@ -92,11 +98,21 @@ public sealed class TextScreen
         Walk(r.Content, depth + 1, r, nodes);
         var own = nodes.Skip(start).Where(n => n.Row == r).ToList();
         var texts = own.Where(n => n.Kind == "label" && n.Text != "").Select(n => n.Text!).ToList();
+        // A row of buttons alone (an item with no text of its own) reads as its buttons.
+        if (texts.Count == 0) texts = own.Where(n => n.Kind == "button" && n.Text != "").Select(n => n.Text!).ToList();
         rowNode.Text = texts.Count > 0 ? string.Join(" | ", texts) : r.Item?.ToString() ?? "";
         // The row's tappable areas show on its line, as (tap #id).
         var taps = own.Where(n => n.Kind == "tappable").Select(n => { n.Printed = false; return "#" + n.Id; }).Distinct().ToList();
         rowNode.Extra = string.Join(" ", new[] { IsSelected(r) ? "(selected)" : null, taps.Count > 0 ? $"(tap {string.Join(" ", taps)})" : null }.OfType<string>());
         if (rowNode.Extra == "") rowNode.Extra = null;
+    }
+
+    /// <summary>The element a user names a scroll view by: itself, else the nearest element above it with an id.</summary>
+    static Element Scrollable(ScrollView view)
+    {
+        for (Element? e = view; e is not null and not Page; e = e.Parent)
+            if (!string.IsNullOrEmpty(e.AutomationId) || !string.IsNullOrEmpty(e.StyleId)) return e;
+        return view;
     }
 
     public static string Print(IEnumerable<Node> nodes) => string.Join("\n", nodes.Where(n => n.Printed));

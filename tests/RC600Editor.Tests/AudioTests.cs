@@ -38,6 +38,9 @@ public class AudioTests
         using var host = Connect(card, "AudioPage");
         host.Run("tap TrackList[1]/ImportButton");
         Assert.Contains("120.0 BPM: 1 bar of 4/4", host.Run("pick " + mono));
+        // The BPM picker is modal: another track's Import under it is out of reach.
+        Assert.Contains("! 'TrackList[2]/ImportButton' is under the open popup", host.Run("tap TrackList[2]/ImportButton"));
+        Assert.Null(host.WaitingPicker);
         host.Run("tap 240");
         host.Run("tap PopupAccept");
         Until(host, () => host.Screen().Contains("Track 2 | 001_2.WAV | 2.00"));

@@ -62,8 +62,8 @@ public class HubTests
         var (host, vm) = Boot();
         using (host)
         {
-            host.Invoke(() => { vm.QuitCommand.Execute(null); return 0; });
-            host.WaitIdle();
+            // The menu's Quit runs MainViewModel.QuitCommand, as a click does.
+            host.Run("tap Quit");
             Assert.True(host.IsClosed);
         }
     }

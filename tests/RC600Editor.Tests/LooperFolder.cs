@@ -65,10 +65,11 @@ public static class LooperFolder
 /// </summary>
 public static class TestApp
 {
-    public static AppHost Boot()
+    public static AppHost Boot(string? home = null)
     {
-        var host = new AppHost(Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        var host = new AppHost(home ?? Directory.CreateTempSubdirectory("rc600").FullName);
+        // The start-up alert (the web site is out of reach here) is modal: the user closes it first.
+        if (host.Start().StartsWith("== popup")) host.Run("tap PopupAccept");
         return host;
     }
 

@@ -20,8 +20,7 @@ public class SetListTests
         AddWav(Path.Combine(card, "ROLAND"), 2);
         var folder = Path.Combine(LooperFolder.Create(3), "ROLAND");
         AddWav(folder, 3);
-        var host = new AppHost(home ?? Directory.CreateTempSubdirectory("rc600").FullName);
-        host.Start();
+        var host = TestApp.Boot(home);
         host.Run("type LocationPathEntry " + card);
         host.Run("tap ConnectButton");
         host.Run("go SetManagerPage");
@@ -104,8 +103,7 @@ public class SetListTests
         using (host)
             host.Run("type SetListDescription Friday gig");
 
-        using var again = new AppHost(home);
-        again.Start();
+        using var again = TestApp.Boot(home);
         var setList = again.Invoke(() => again.Services.GetRequiredService<MainViewModel>().SetLists[0]);
         Until(again, () => again.Invoke(() => setList.Entries.Count == 3));
         Assert.Equal(folder, setList.Location);

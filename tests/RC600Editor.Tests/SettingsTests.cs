@@ -35,9 +35,8 @@ public class SettingsTests : IDisposable
         var home = Directory.CreateTempSubdirectory("rc600").FullName;
         var card = LooperFolder.Create(2);
         var settings = new[] { "AutoConnectOnStartup", "OnConnectPerformIntegrityChecks", "LoggingEnabled" };
-        using (var host = new AppHost(home))
+        using (var host = TestApp.Boot(home))
         {
-            host.Start();
             host.Run("type LocationPathEntry " + card);
             host.Run("tap ConnectButton");
             host.Run("go SettingsPage");
