@@ -67,16 +67,17 @@ public class MemoryManagerTests : IDisposable
     [Fact]
     public void MoveUp_RenumbersFilesWavesIdsAndNotes_AndMoveDownPutsItBack()
     {
-        // As on the device, each memory has its track folders.
-        foreach (var memory in new[] { "001", "002", "003" })
-            Directory.CreateDirectory(Path.Combine(card, "ROLAND", "WAVE", memory + "_1"));
+        // Only memory 3 has a track folder, as where the app imported a WAV; 002_1 doesn't exist.
+        Directory.CreateDirectory(Path.Combine(card, "ROLAND", "WAVE", "003_1"));
         File.WriteAllText(Path.Combine(card, "ROLAND", "WAVE", "003_1", "THREE.WAV"), "3");
         Connect();
         host.Invoke(() => Memory(2).EditorNote = "note three");
 
         host.Run("tap MemoryList[2]/MoveUpButton");
         Assert.True(File.Exists(Path.Combine(card, "ROLAND", "WAVE", "002_1", "THREE.WAV")));
+        Assert.False(File.Exists(Path.Combine(card, "ROLAND", "WAVE", "003_1", "THREE.WAV")));
         Assert.Contains("<mem id=\"1\">", File.ReadAllText(Data("MEMORY002B.RC0")));
+        Assert.Empty(Directory.GetFiles(Data(""), "*.tmp"));
         Reconnect();
         Assert.Equal(["SONG 1", "SONG 3", "SONG 2"], vm.ConnectedDrive.MemoryCollection.Select(m => m.Name.Trim()));
         Assert.Equal("note three", Memory(1).EditorNote);
@@ -155,13 +156,17 @@ public class MemoryManagerTests : IDisposable
     }
 
     [Fact]
-    public void Compare_WritesAWorkbookWithBothMemoriesValues()
+    public void Compare_WritesAWorkbookWithTheListedMemoriesValues_AfterClearAndRemove()
     {
         SetPlayLevel(2, 1, 55);
         Connect();
 
-        host.Run("tap MemoryList[0]/CompareAddButton");
         host.Run("tap MemoryList[1]/CompareAddButton");
+        host.Run("tap CompareClearButton");
+        host.Run("tap MemoryList[0]/CompareAddButton");
+        host.Run("tap MemoryList[2]/CompareAddButton");
+        host.Run("tap MemoryList[1]/CompareAddButton");
+        host.Run("tap MemoryList[2]/CompareRemoveButton");
         host.Run("tap CompareRunButton");
 
         using var workbook = OpenedWorkbook();

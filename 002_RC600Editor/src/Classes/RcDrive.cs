@@ -1016,6 +1016,7 @@ public sealed class RcDrive : INotifyPropertyChanged
                         if (!wf.Exists) continue;
                         if (MemoryCollection[i].WavFiles.Count == 0) MemoryCollection[i].GetWavs();
                         var tmpDir = MemoryCollection[i].WavFiles[wf.Index].DirectoryName;
+                        Directory.CreateDirectory(tmpDir);
                         var tmpFile = Path.Combine(tmpDir, Path.GetFileName(wf.FileLocation) + ".tmp");
                         if (wf.FileLocation != null) File.Copy(wf.FileLocation, tmpFile, true);
                     }

@@ -7,21 +7,20 @@ public partial class MainViewModel
     public MemoryManagerSettings MemoryManagerSettings { get; } = new();
 
     /// <summary>
-    /// Puts a value in the settings basket; one value a key.
+    /// Puts a value in the settings basket (one value a key), or takes it out when its key is
+    /// already there.
     /// </summary>
     public void AddBasketValue(RcValue rcValue)
     {
-        if (MemoryManagerSettings.BasketValues.Any(b => b.Key == rcValue.Key)) return;
+        var basketValue = MemoryManagerSettings.BasketValues.FirstOrDefault(b => b.Key == rcValue.Key);
+        if (basketValue != null)
+        {
+            MemoryManagerSettings.BasketValues.Remove(basketValue);
+            basketValue.RcValue.IsBasketValue = false;
+            return;
+        }
         MemoryManagerSettings.BasketValues.Add(new RcBasketValue(rcValue));
         rcValue.IsBasketValue = true;
-    }
-
-    public void RemoveBasketValue(RcValue rcValue)
-    {
-        var basketValue = MemoryManagerSettings.BasketValues.FirstOrDefault(b => b.Key == rcValue.Key);
-        if (basketValue == null) return;
-        MemoryManagerSettings.BasketValues.Remove(basketValue);
-        basketValue.RcValue.IsBasketValue = false;
     }
 
     /// <summary>

@@ -61,7 +61,7 @@ public partial class MemoryManagerPage : ContentView, IHostedView
                 // Buttons without an RcBasketValue context are ignored.
                 if (imageButton.BindingContext is RcBasketValue bindedItem)
                 {
-                    _mainViewModel.RemoveBasketValue(bindedItem.RcValue);
+                    _mainViewModel.AddBasketValue(bindedItem.RcValue);
                 }
             }
         }
@@ -97,6 +97,12 @@ public partial class MemoryManagerPage : ContentView, IHostedView
     private async void OnResetClicked(object sender, EventArgs e) => await Drive.ResetMemoryLocation(MemoryOf(sender));
 
     private void OnCompareAddClicked(object sender, EventArgs e) => Drive.CompareAdd(MemoryOf(sender));
+
+    private void OnCompareSetFirstClicked(object sender, EventArgs e) => Drive.CompareSetFirst(MemoryOf(sender));
+
+    private void OnCompareRemoveClicked(object sender, EventArgs e) => Drive.CompareRemove(MemoryOf(sender));
+
+    private void OnCompareClearClicked(object sender, EventArgs e) => Drive?.CompareClear();
 
     private void OnCompareRunClicked(object sender, EventArgs e) => Drive?.CompareRun();
 
