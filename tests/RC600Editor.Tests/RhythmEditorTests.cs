@@ -108,7 +108,7 @@ public class RhythmEditorTests
     }
 
     [Fact]
-    public void PatternEdit_NoteVelocityAndBars_GoIntoTheTrackBytes_SaveAllInDemoKeepsTheFile()
+    public void PatternEdit_NoteVelocityAndBars_GoIntoTheTrackBytes_SaveAllInDemoKeepsTheFile_EvenWithTheEditPasted()
     {
         var (card, file) = Card();
         var (host, editor) = Open(card);
@@ -130,7 +130,10 @@ public class RhythmEditorTests
             Assert.Equal(4, written.Bars);
             Assert.Equal(Describe(edited), Describe(written.Notes));
 
-            // Save all writes each track as loaded (or as a single-track save left it), and that save is refused in demo mode.
+            // Save all writes each track as loaded (or as a single-track save left it), and that save is refused in demo mode;
+            // pasted over WALTZ, the edit is not saved either.
+            host.Run("tap TrackList[0]/Copy");
+            host.Run("tap TrackList[1]/Paste");
             host.Run("tap SaveAllButton");
             Thread.Sleep(2000);
             Assert.Equal(before, File.ReadAllBytes(file));
@@ -201,8 +204,8 @@ public class RhythmEditorTests
         {
             (string meter, string grid)[] expected =
             [
-                ("4/4", "\"Coarse (12 slots/beat)\" title=\"Grid\" options: 12 ticks (8 slots/beat) | Coarse (12 slots/beat) | Straight (16 slots/beat) | Fine (24 slots/beat) | Ultra (32 slots/beat) | Ultra-Fine (48 slots/beat) | Max (96 slots/beat)"),
-                ("3/4", "\"Coarse (12 slots/beat)\" title=\"Grid\" options: 12 ticks (8 slots/beat) | Coarse (12 slots/beat) | Straight (16 slots/beat) | Fine (24 slots/beat) | Ultra (32 slots/beat) | Ultra-Fine (48 slots/beat) | Max (96 slots/beat)"),
+                ("4/4", "\"Straight (16 slots/beat)\" title=\"Grid\" options: 12 ticks (8 slots/beat) | Coarse (12 slots/beat) | Straight (16 slots/beat) | Fine (24 slots/beat) | Ultra (32 slots/beat) | Ultra-Fine (48 slots/beat) | Max (96 slots/beat)"),
+                ("3/4", "\"Straight (16 slots/beat)\" title=\"Grid\" options: 12 ticks (8 slots/beat) | Coarse (12 slots/beat) | Straight (16 slots/beat) | Fine (24 slots/beat) | Ultra (32 slots/beat) | Ultra-Fine (48 slots/beat) | Max (96 slots/beat)"),
                 ("6/8", "\"Triplet (18 slots/beat)\" title=\"Grid\" options: 12 ticks (12 slots/beat) | Triplet (18 slots/beat) | Straight (24 slots/beat) | Fine (36 slots/beat) | Ultra (48 slots/beat) | Ultra-Fine (72 slots/beat) | Max (144 slots/beat)"),
                 ("7/8", "\"Straight (8 slots/beat)\" title=\"Grid\" options: 12 ticks (4 slots/beat) | Coarse (6 slots/beat) | Straight (8 slots/beat) | Fine (12 slots/beat) | Ultra (16 slots/beat) | Ultra-Fine (24 slots/beat) | Max (48 slots/beat)"),
             ];

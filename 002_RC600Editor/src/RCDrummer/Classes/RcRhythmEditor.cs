@@ -243,6 +243,7 @@ public partial class RcRhythmEditor : INotifyPropertyChanged
                         RcRhythmTrack newTrack = new(copyTrackBytes);
                         AddTrackCommands(newTrack);
                         newTrack.IsDirty = true;
+                        newTrack.OriginalTrackData = track.OriginalTrackData; // Save All writes the replaced track until this one is saved.
                         // An index assignment raises Replace, which the collection handler
                         // ignores, so a paste is not auto-saved.
                         Tracks[index] = newTrack;

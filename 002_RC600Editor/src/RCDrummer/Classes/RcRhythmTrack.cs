@@ -91,7 +91,7 @@ public class RcRhythmTrack : INotifyPropertyChanged
     /// <summary>The track's bytes as last loaded or saved through SaveTrack.</summary>
     public byte[] TrackData { get; set; }
 
-    /// <summary>What RcRhythmEditor.SaveAllTracks writes: the bytes as loaded, or as OnSaved left them.</summary>
+    /// <summary>What RcRhythmEditor.SaveAllTracks writes: the bytes as loaded (a pasted track's: the replaced track's), or as OnSaved left them.</summary>
     public byte[] OriginalTrackData { get; set; }
 
     /// <summary>

@@ -52,10 +52,11 @@ namespace RC600_Editor.RCDrummer.Classes {
         public IReadOnlyList<int> BarAccentPattern { get; init; } = Array.Empty<int>();
 
         /// <summary>
-        /// Throws if no mode is marked default; GetInfo guarantees one by its fallback in
-        /// BuildGridModes.
+        /// The default of the feel's kind (triplet for a triplet feel, straight otherwise), or the
+        /// other default when its kind has none. Throws if no mode is marked default; GetInfo
+        /// guarantees one by its fallback in BuildGridModes.
         /// </summary>
-        public GridMode DefaultGridMode => SupportedGridModes.First(x => x.IsDefault);
+        public GridMode DefaultGridMode => SupportedGridModes.Where(x => x.IsDefault).OrderBy(x => x.IsTriplet != (Feel == RhythmFeel.Triplet)).First();
 
         public IReadOnlyList<GridMode> SupportedGridModes { get; init; } = Array.Empty<GridMode>();
 
