@@ -41,6 +41,18 @@ public class MemoryEditorTests
     }
 
     [Fact]
+    public void NoteTypedJustBeforeSave_IsKept()
+    {
+        var card = LooperFolder.Create(1);
+        using var host = Connect(card);
+        host.Run("go MemoryPage");
+        host.Run("tap SectionList[1]");
+        host.Run("type ValueList[0]/NoteEntry hello");
+        Assert.Contains("#NoteEntry \"hello\"", host.Run("tap SaveButton"));
+        Assert.Contains("<EditorNote>hello</EditorNote>", File.ReadAllText(Path.Combine(card, "ROLAND", "DATA", "EDITOR.RCE")));
+    }
+
+    [Fact]
     public void FxTypeChange_ShowsTheNewTypesValues()
     {
         using var host = Connect(LooperFolder.Create(1));

@@ -345,6 +345,8 @@ public partial class RcFile
     {
         try
         {
+            // A note still waiting for its one-second timer goes to the editor file first.
+            foreach (var note in AllValues.Where(v => v.IsNote && v.Note != GetNoteValue(v.Name))) NoteUpdated(note);
             foreach (var value in AllValues.Concat(DirtyValues).Distinct().Where(v => v.IsDirty && !v.IsNote))
             {
                 var element = GetRootElement(value.RootNodeName)?.Element(value.ParentNodeName)?.Element(value.Name);

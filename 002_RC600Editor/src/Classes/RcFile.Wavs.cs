@@ -32,7 +32,7 @@ public partial class RcFile
         var rcWav = source;
         try
         {
-            var wavInfo = new WavInfo(source);
+            var wavInfo = new WavInfo(source) { Name = Path.GetFileName(fileName) };
             if (wavInfo.LastException != null) throw wavInfo.LastException;
             EnsureInitialized();
             var bpm = wavInfo.GetBpm();

@@ -743,6 +743,7 @@ namespace RC600_Editor.Classes
                     var tfxValue = TFxFrag;
                     var ifxValue = IFxFrag;
 
+                    UnhookValues();
                     DirtyValues.Clear();
                     AllValues.Clear();
 

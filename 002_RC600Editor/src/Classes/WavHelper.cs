@@ -201,8 +201,8 @@ public static class WavHelper
     }
 
     /// <summary>
-    /// Decodes an MP3 file (NLayer, a managed decoder) to a 32-bit float WAV in the temp folder and
-    /// returns its path; null for any other format or a failure.
+    /// Decodes an MP3 file (NLayer, a managed decoder) to a 32-bit float WAV in a temp file of its
+    /// own and returns its path; null for any other format or a failure.
     /// </summary>
     public static string? ConvertToWav(string sourceFileName)
     {
@@ -211,8 +211,8 @@ public static class WavHelper
             LastException = null;
             if (!sourceFileName.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
                 throw new NotSupportedException("Only MP3 files can be converted to WAV: " + Path.GetFileName(sourceFileName));
-            var target = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(sourceFileName) + ".wav");
             using var mpeg = new NLayer.MpegFile(sourceFileName);
+            var target = Path.GetTempFileName();
             using var writer = new WaveFileWriter(target, WaveFormat.CreateIeeeFloatWaveFormat(mpeg.SampleRate, mpeg.Channels));
             var buffer = new float[mpeg.SampleRate * mpeg.Channels];
             int read;

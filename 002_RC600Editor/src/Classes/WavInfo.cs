@@ -45,7 +45,7 @@ public class WavInfo
 
     private readonly double _fileBpm;
 
-    public string Name { get; }
+    public string Name { get; set; }
     public int SampleRate { get; }
     public int Channels { get; }
     public int BitsPerSample { get; }

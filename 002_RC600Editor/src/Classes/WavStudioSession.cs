@@ -298,6 +298,7 @@ public class WavStudioSession : INotifyPropertyChanged
     private async void ImportFile(string wavFileName)
     {
         var converted = false;
+        var name = Path.GetFileName(wavFileName);
         if (!wavFileName.EndsWith(".wav", StringComparison.InvariantCultureIgnoreCase))
         {
             wavFileName = ConvertToWav(wavFileName);
@@ -335,7 +336,7 @@ public class WavStudioSession : INotifyPropertyChanged
         {
             WavHelper.PackWavFile512(wavFileName);
         }
-        await AddPaletteItem(wavFileName);
+        await AddPaletteItem(wavFileName, 0, converted ? name : null);
     }
 
     private string ConvertToWav(string sourceFileName)
@@ -713,15 +714,16 @@ public class WavStudioSession : INotifyPropertyChanged
     /// <summary>
     /// An existing entry for the same path is returned as it is. With no bpm given, a suggestion
     /// equal to the session tempo is used; otherwise the user is asked. The result is null if the
-    /// user cancels. The first clip sets the session tempo.
+    /// user cancels. The first clip sets the session tempo. A given name is the one it shows.
     /// </summary>
-    internal async Task<PaletteItem> AddPaletteItem(string fileName, double bpm = 0)
+    internal async Task<PaletteItem> AddPaletteItem(string fileName, double bpm = 0, string name = null)
     {
         if (PaletteItems == null)
             PaletteItems = new ObservableCollection<PaletteItem>();
         if (PaletteItems.Any(p => p.FileName == fileName))
             return PaletteItems.FirstOrDefault(p => p.FileName == fileName);
         var pItem = new PaletteItem(fileName);
+        if (name != null) pItem.WavInfo.Name = name;
 
         if (bpm == 0)
         {
