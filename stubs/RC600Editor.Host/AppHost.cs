@@ -298,10 +298,10 @@ public sealed class AppHost : IDisposable
     string? Find(string spec, out Node? node, Func<Element, bool>? wanted = null)
     {
         var modal = Window!.Navigation.ModalStack.LastOrDefault();
-        var page = ShownPage() is { } shown ? screen.Walk(shown) : [];
-        var nodes = modal is null ? page.Concat(MenuNodes().Where(n => n.Kind == "menu")).ToList() : screen.Walk(modal);
+        var window = (ShownPage() is { } page ? screen.Walk(page) : []).Concat(MenuNodes().Where(n => n.Kind == "menu")).ToList();
+        var nodes = modal is null ? window : screen.Walk(modal);
         node = TextScreen.Find(nodes, spec, out var error);
-        if (node is null && modal is not null && TextScreen.Find(page, spec, out _) is not null)
+        if (node is null && modal is not null && TextScreen.Find(window, spec, out _) is not null)
             error = $"'{spec}' is under the open popup";
         if (node is not null && wanted is not null && !wanted(node.View))
             node = nodes.Skip(nodes.IndexOf(node)).FirstOrDefault(n => wanted(n.View));
