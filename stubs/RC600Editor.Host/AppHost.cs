@@ -279,9 +279,7 @@ public sealed class AppHost : IDisposable
         if (!shell.Items.SelectMany(i => i.Items).SelectMany(s => s.Items).Any(c => c.Route == route)
             && !routes.GetRoutesInSection(routes.GetSectionForRoute(route)).Contains(route))
             return $"! no screen has the route '{route}'";
-        IEnumerable<MenuFlyoutItem> Items(IEnumerable<IMenuElement> items) =>
-            items.OfType<MenuFlyoutItem>().SelectMany(i => i is IEnumerable<IMenuElement> sub ? Items(sub).Prepend(i) : [i]);
-        var menu = shell.MenuBarItems.SelectMany(Items).ToList();
+        var menu = MenuNodes().Where(n => n.Kind == "menu" && n.Extra is null).Select(n => (MenuFlyoutItem)n.View).ToList();
         if (menu.FirstOrDefault(i => i.CommandParameter?.ToString() == route) is { } item)
             ((IMenuItemController)item).Activate();
         // A route with no menu item of its own goes through the menu's navigation command.
