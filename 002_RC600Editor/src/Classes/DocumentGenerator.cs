@@ -44,6 +44,7 @@ public class DocumentGenerator
 			different = "Non";
 		}
 		
+		if (CommonObjectService.ConnectedDrive == null) return;
 		var compareRcFiles = CommonObjectService.ConnectedDrive.CompareRcFiles;
 		// The header layout has to match the column formula further down. It is Group, Section,
 		// Parameter, then the first file, then for each later file its name followed by a " = "
