@@ -21,7 +21,7 @@ namespace RC600_Editor.Classes
                 if (string.IsNullOrWhiteSpace(programPath))
                     programPath = "-e";                        // just pass "e" for testedit because we must preceed the program name by -a
                 else if (!programPath.Trim().StartsWith("-"))  // make sure the program path preceeds by "-a"
-                    programPath = "-a " + programPath;
+                    programPath = "-a \"" + programPath.Replace("\"", "\\\"") + "\"";
                 // Embedded double quotes in the path are backslash-escaped so the quoted argument
                 // stays one token; a null filePath yields an empty quoted argument.
                 arguments = programPath + " \"" + filePath?.Replace("\"", "\\\"") + "\"";  // preceed the filepath by the program name
