@@ -46,12 +46,11 @@ namespace RC600_Editor.Classes
             // For delays > 15ms, use Task.Delay for most of the wait then fine-tune
             if (remainingMs > 15)
             {
-                // E.g. 40ms remaining: Task.Delay waits 38ms, then about 2ms is finished more
-                // precisely; Task.Delay overshoot is not measured, so the 2ms step can end past
-                // the target.
+                // E.g. 40ms remaining: Task.Delay waits 38ms, then the time still left is
+                // measured again and finished more precisely.
                 var taskDelayMs = remainingMs - 2; // Leave 2ms for precise timing
                 await Task.Delay(TimeSpan.FromMilliseconds(taskDelayMs));
-                remainingMs = 2;
+                remainingMs = targetTimeMs - GetCurrentTimeMs();
             }
 
             await PreciseDelayAsync(remainingMs);
