@@ -76,10 +76,19 @@ public class HyperlinkLabel : Label
         {
         };
         GestureRecognizers.Add(pointerGestureRecognizer);
-        // Tapping with a null or invalid Url makes the awaited OpenAsync throw inside the command.
+        // Tapping with a null or invalid Url opens nothing; the command catches what OpenAsync throws.
         GestureRecognizers.Add(new TapGestureRecognizer
         {
-            Command = new Command(async () => await Launcher.OpenAsync(Url))
+            Command = new Command(async () =>
+            {
+                try
+                {
+                    await Launcher.OpenAsync(Url);
+                }
+                catch (Exception)
+                {
+                }
+            })
         });
         // CursorBehavior shows the hand cursor over the label.
         CursorBehavior.SetCursor(this, CursorIcon.Hand);
