@@ -954,7 +954,7 @@ public sealed class RcDrive : INotifyPropertyChanged
             try { targetMemory.DisconnectWavFiles(); } catch { }
 
             ActiveTaskName = "Reordering Memory Locations";
-            IsReordering = false;
+            IsReordering = true;
 
             var currentSelected = SelectedMemoryLocation;
 
@@ -1140,6 +1140,7 @@ public sealed class RcDrive : INotifyPropertyChanged
                 }
             }).ContinueWith(task =>
             {
+                task.GetAwaiter().GetResult();
                 var messageText2 = $"{droppedMemory.Name.Trim()} moved from memory location {droppedIndex + 1} to {targetIndex + 1}";
                 SendNotificationMessage(NotifyMessageLevel.Information, messageText2);
                 CommonObjectService.LogMessage(NotifyMessageLevel.Information, messageText2);
