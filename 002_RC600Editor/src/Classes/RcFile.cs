@@ -510,7 +510,7 @@ public partial class RcFile : INotifyPropertyChanged, IRcFile
             var bankDetails = parentNodeName.Substring(0, 2);
             var bank = AllValues.FirstOrDefault(v =>
                 v.RootNodeName == "mem" && v.ParentNodeName == "Bank" && v.Name == bankDetails)!;
-            rcValue = bank.ValueSection.AllValues.FirstOrDefault(v =>
+            rcValue = bank?.ValueSection?.AllValues.FirstOrDefault(v =>
                 v.RootNodeName == rootNodeName && v.ParentNodeName == parentNodeName &&
                 v.Name == name);
 
