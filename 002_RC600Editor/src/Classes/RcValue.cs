@@ -575,6 +575,12 @@ namespace RC600_Editor.Classes
                     OnPropertyChanged("Value");
                     OnPropertyChanged("DisplayValue");
 
+                    if (_isCheckable && _isChecked != (_value == ValueDef.MaxValue))
+                    {
+                        _isChecked = _value == ValueDef.MaxValue;
+                        OnPropertyChanged("IsChecked");
+                    }
+
                     if (BroadcastOnChange) BroadcastChange();
                 }
 
