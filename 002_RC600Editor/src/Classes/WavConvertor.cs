@@ -183,8 +183,11 @@ namespace RC600_Editor.Classes
                 }
 
                 // When every format value already matched, no work file exists and workFile is
-                // still empty, so File.Exists returns false and nothing is copied. The method then
-                // returns false even though the source was already suitable.
+                // still empty, so the source file itself is copied to the destination.
+                if (workFile == string.Empty)
+                {
+                    workFile = sourceFilePath;
+                }
                 if (File.Exists(destinationFilePath) == false)
                 {
                     // The destination file is a copy of the last work file.
