@@ -201,8 +201,9 @@ public class WavSlot : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Assigning a clip enables the start level and sets both levels to the clip's play level. This
-    /// spreads that level to the following slots. Assigning null leaves the levels unchanged.
+    /// Assigning a clip enables the start level and sets it, and the end level unless that is
+    /// enabled, to the clip's play level. This spreads that level to the following slots.
+    /// Assigning null leaves the levels unchanged.
     /// </summary>
     public PaletteItem PaletteItem
     {
@@ -217,7 +218,6 @@ public class WavSlot : INotifyPropertyChanged
                 PlayLevelStart = value.PlayLevel;
                 if (!PlayLevelEndEnabled)
                     PlayLevelEnd = value.PlayLevel;
-                PlayLevelEnd = value.PlayLevel;
             }
             OnPropertyChanged();
         }
