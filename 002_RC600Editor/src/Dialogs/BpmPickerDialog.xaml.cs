@@ -325,12 +325,12 @@ public partial class BpmPickerDialog : SfPopup
     {
         if (WavInfo != null && MemoryTimeSignature != null)
         {
-            // Suggestions are recomputed for the current time signature. If none result, a single
-            // entry is built from Tempo.
-            WavInfo.GetBpmSuggestions(MemoryTimeSignature.Numerator, MemoryTimeSignature.Denominator);
+            // Suggestions are recomputed for the beats in the bar and the time signature's beat
+            // unit. If none result, a single entry is built from Tempo.
+            WavInfo.GetBpmSuggestions(BeatsInTheBar, MemoryTimeSignature.Denominator);
 
             if (WavInfo.SuggestedBpms.Count == 0)
-                WavInfo.SetManualBpm(Tempo, MemoryTimeSignature.Numerator, MemoryTimeSignature.Denominator);
+                WavInfo.SetManualBpm(Tempo, BeatsInTheBar, MemoryTimeSignature.Denominator);
 
             if (WavInfo?.SuggestedBpms.Count > 0)
             {
