@@ -20,6 +20,7 @@ namespace RC600_Editor.RCDrummer.Classes
         private bool _isSelected;
         private int _grooveTicksOffset;
         private int _grooveVelocityOffset;
+        private int _appliedVelocityOffset;
 
         public RcMidiNote(int note, int velocity, int duration, long playPosition, int barNumber, int beatNumber, int beatTicks)
         {
@@ -49,6 +50,7 @@ namespace RC600_Editor.RCDrummer.Classes
             BeatTicks = beatTicks;
             _grooveTicksOffset = grooveTicksOffset;
             _grooveVelocityOffset = grooveVelocityOffset;
+            _appliedVelocityOffset = grooveVelocityOffset;
         }
 
         public byte[] ToByteArray()
@@ -193,18 +195,20 @@ namespace RC600_Editor.RCDrummer.Classes
             {
 
                 // undo previous offset before applying new one
-                if (_grooveVelocityOffset != 0)
+                if (_appliedVelocityOffset != 0)
                 {
-                    // Subtracting from the clamped value means that after clamping has happened,
-                    // undoing the offset does not give back the original velocity.
-                    velocity -= _grooveVelocityOffset;
+                    // The change actually applied after clamping is removed, which gives back the
+                    // original velocity.
+                    velocity -= _appliedVelocityOffset;
                 }
 
                 _grooveVelocityOffset = value;
                 OnPropertyChanged();   // keep UI binding fresh
 
                 // actively apply new offset to velocity
-                Velocity = Math.Clamp(velocity + _grooveVelocityOffset, 1, 127);
+                var newVelocity = Math.Clamp(velocity + _grooveVelocityOffset, 1, 127);
+                _appliedVelocityOffset = newVelocity - velocity;
+                Velocity = newVelocity;
             }
         }
 
@@ -225,8 +229,10 @@ namespace RC600_Editor.RCDrummer.Classes
 
         public RcMidiNote Clone()
         {
-            return new RcMidiNote(
+            var clone = new RcMidiNote(
                 Note, Velocity, Duration, PlayPosition, BarNumber, BeatNumber, BeatTicks, GrooveTicksOffset, GrooveVelocityOffset);
+            clone._appliedVelocityOffset = _appliedVelocityOffset;
+            return clone;
         }
 
         /// <summary>
