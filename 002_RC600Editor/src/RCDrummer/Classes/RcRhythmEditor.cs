@@ -582,7 +582,7 @@ public partial class RcRhythmEditor : INotifyPropertyChanged
 
     private async void NewTrack()
     {
-        await Task.Run(() =>
+        await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() =>
         {
             // 50 matches the fixed slot count of the file; a 51st track would be dropped by
             // SaveAllTracks.
@@ -704,7 +704,7 @@ public partial class RcRhythmEditor : INotifyPropertyChanged
 
             if (string.IsNullOrWhiteSpace(RhythmFileName) || !File.Exists(RhythmFileName)) return;
 
-            await Task.Run(() =>
+            await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() =>
             {
                 const int fixedPatternCount = 50;
                 // The file is always written at a fixed size of 12 + 50 * 40184 = 2009212 bytes;
