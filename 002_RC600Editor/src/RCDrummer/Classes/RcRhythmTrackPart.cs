@@ -347,9 +347,9 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
                 IsPlaying = false;
             }
             var copyNotes = RcRhythmEditor.CopiedPartBeatSelection;
-            // The copied length in beats is read from the final note in the list. CanPaste
+            // The copied length in beats is read from the latest note in time. CanPaste
             // guarantees the list is not empty.
-            var lastNote = copyNotes.Last();
+            var lastNote = copyNotes.OrderBy(n => n.TotalBeatNumber(TimeSignatureBeats)).Last();
             var copyNotesBeatCount = lastNote.TotalBeatNumber(TimeSignatureBeats);
             var selectionFrom = Math.Min(SelectionToBeat, SelectionFromBeat);
             var selectionTo = Math.Max(SelectionToBeat, SelectionFromBeat);
@@ -365,7 +365,7 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
             int copyBeatNo = 0;
             for (int targetBeatNo = 1; targetBeatNo <= selectionBeatCount; targetBeatNo++)
             {
-                if (targetBeatNo > copyNotesBeatCount)
+                if (copyBeatNo >= copyNotesBeatCount)
                 {
                     copyBeatNo = 0;
                 }
@@ -420,8 +420,8 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
                     }
                     if (targetRow != null)
                     {
-                        var targetRowEditNotes = targetRow.Notes.Where(n => n.TotalBeatNumber(TimeSignatureBeats) >= SelectionFromBeat
-                                                                            && n.TotalBeatNumber(TimeSignatureBeats) <= SelectionToBeat
+                        var targetRowEditNotes = targetRow.Notes.Where(n => n.TotalBeatNumber(TimeSignatureBeats) >= selectionFrom
+                                                                            && n.TotalBeatNumber(TimeSignatureBeats) <= selectionFrom + selectionBeatCount - 1
                                                                             && copyInstruments.Contains(n.Note)).ToList();
                         foreach (var note in targetRowEditNotes)
                         {
@@ -606,7 +606,7 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
 
             MainThread.BeginInvokeOnMainThread(() =>
             {
-                var barCount = CopyNotes.Max(x => x.BarNumber);
+                var barCount = CopyNotes.Select(x => x.BarNumber).DefaultIfEmpty(1).Max();
                 // The Bars setter resizes the old row notes, but the rows are cleared just below,
                 // so only the cropped notes remain.
                 Bars = Math.Min(barCount, MaxBars);
@@ -661,8 +661,8 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
         Track.ExportMidiPartCommand.Execute(this);
     }
     /// <summary>
-    /// Opening and closing the file checks read permission before the import. Only
-    /// UnauthorizedAccessException is handled here.
+    /// Opening and closing the file checks read permission before the import.
+    /// UnauthorizedAccessException and IOException are handled here.
     /// </summary>
     private async void ImportMidi()
     {
@@ -680,6 +680,12 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
             {
                 CommonObjectService.ViewModel.SendNotificationMessage(NotifyMessageLevel.Error,
                     "You do not have permission to read this MIDI file.");
+                return;
+            }
+            catch (IOException)
+            {
+                CommonObjectService.ViewModel.SendNotificationMessage(NotifyMessageLevel.Error,
+                    "Failed to import MIDI file.");
                 return;
             }
             await ImportMidiFile(midiFile);
@@ -822,6 +828,11 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
             });
 
             await UpdateShowAllAsync();
+        }
+        catch (Exception ex)
+        {
+            CommonObjectService.ViewModel.LastException = ex;
+            CommonObjectService.ViewModel.SendNotificationMessage(NotifyMessageLevel.Error, "Failed to import MIDI file.");
         }
         finally
         {
@@ -1461,10 +1472,10 @@ public class RcRhythmTrackPart : INotifyPropertyChanged, IPlayHeadReceiver
         {
             BarRangeSliderMax = _bars;
         }
-        // Set only while the end is still 0, which happens on the first Bars assignment.
-        if (PlayRangeEnd == 0)
+        // Set on the first Bars assignment, and whenever the range covered the whole part.
+        if (PlayRangeEnd == 0 || !HasRangeSelection)
         {
-            PlayRangeEnd = _bars * TicksPerBar;
+            PlayRangeEnd = (_bars * TicksPerBar) - 1;
         }
     }
 
