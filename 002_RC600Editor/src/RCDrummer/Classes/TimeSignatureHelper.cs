@@ -52,11 +52,10 @@ namespace RC600_Editor.RCDrummer.Classes {
         public IReadOnlyList<int> BarAccentPattern { get; init; } = Array.Empty<int>();
 
         /// <summary>
-        /// The default of the feel's kind (triplet for a triplet feel, straight otherwise), or the
-        /// other default when its kind has none. Throws if no mode is marked default; GetInfo
-        /// guarantees one by its fallback in BuildGridModes.
+        /// Throws if no mode is marked default; GetInfo guarantees one by its fallback in
+        /// BuildGridModes.
         /// </summary>
-        public GridMode DefaultGridMode => SupportedGridModes.Where(x => x.IsDefault).OrderBy(x => x.IsTriplet != (Feel == RhythmFeel.Triplet)).First();
+        public GridMode DefaultGridMode => SupportedGridModes.First(x => x.IsDefault);
 
         public IReadOnlyList<GridMode> SupportedGridModes { get; init; } = Array.Empty<GridMode>();
 
@@ -341,7 +340,9 @@ namespace RC600_Editor.RCDrummer.Classes {
                 var name = GetGridModeName(ticksPerSlot, slotsPerBeat, feel);
                 // Matching is by display name, which contains the slot count, so a saved name only
                 // matches meters with the same slots per beat.
-                var isDefault = isTripletGrid ? name == DefaultGridModeTriplet : name == DefaultGridModeStandard;
+                var isDefault = feel == RhythmFeel.Triplet
+                    ? isTripletGrid && name == DefaultGridModeTriplet
+                    : !isTripletGrid && name == DefaultGridModeStandard;
 
                 result.Add(new GridMode {
                     Name = name,
