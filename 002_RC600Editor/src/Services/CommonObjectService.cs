@@ -310,16 +310,15 @@ internal static class CommonObjectService
     /// <summary>
     /// Changing the hardware name always drops the reset XML and node definition caches, so the
     /// next reads load the resources for the new prefix. The factory defaults cache and documents
-    /// are cleared only when the new value differs from _previousHardwareName, which holds the name
-    /// from before the last set. That field is null on the first set, so the first set never clears
-    /// them.
+    /// are cleared only when the new value differs from the current hardware name, including on
+    /// the first set.
     /// </summary>
     internal static string HardwareName
     {
         get => _hardwareName;
         set
         {
-            if (_previousHardwareName != null && _previousHardwareName != value)
+            if (_hardwareName != value)
             {
                 // Hardware changed - our cache is definitively invalid, clear immediately
                 FactoryDefaultsCache.Clear();
@@ -330,8 +329,7 @@ internal static class CommonObjectService
             {
                 // Same hardware - keep cache for performance
             }
-            // Order matters: the outgoing name is remembered before the new one is stored, because
-            // the comparison above on the next set depends on it.
+            // The outgoing name is remembered before the new one is stored.
             _previousHardwareName = _hardwareName;
             _hardwareName = value;
             _memoryResetXml = null;
