@@ -509,7 +509,7 @@ public class HardwareConnectionService : IHardwareConnectionService, System.Comp
             ? StringComparison.OrdinalIgnoreCase
             : StringComparison.Ordinal;
 
-        if (string.Equals(looperVolume, connectedVolume, comparison))
+        if (looperVolume != "/" && string.Equals(looperVolume, connectedVolume, comparison))
             return true;
 
         // Fall back to a full path prefix check for network shares / non-standard mounts.
