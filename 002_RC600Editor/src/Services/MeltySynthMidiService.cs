@@ -24,7 +24,7 @@ namespace RC600_Editor.Services
 {
     /// <summary>
     /// Plays rhythm tracks through a MeltySynth synthesizer that feeds an AVAudioEngine source
-    /// node. Every synthesizer call made outside the render callback holds _synthLock.
+    /// node. Every synthesizer call, the render callback's included, holds _synthLock.
     /// </summary>
     public class MeltySynthMidiService : IDisposable
     {
@@ -240,7 +240,10 @@ namespace RC600_Editor.Services
                                 // far. They are never shrunk.
                                 EnsureBuffers(frames);
                                 var localSynth = _synthesizer; // Capture reference
-                                localSynth?.Render(_leftBuffer!.AsSpan(0, frames), _rightBuffer!.AsSpan(0, frames));
+                                lock (_synthLock)
+                                {
+                                    localSynth?.Render(_leftBuffer!.AsSpan(0, frames), _rightBuffer!.AsSpan(0, frames));
+                                }
 
                                 // Two buffers mean non-interleaved stereo, one float channel per
                                 // buffer. A single buffer gets the samples interleaved as L,R,L,R.
@@ -494,7 +497,7 @@ namespace RC600_Editor.Services
             var msPerTick = microsecondsPerQuarterNote / (1000.0 * ticksPerQuarter);
 
             // Determine loop length from the file (max absolute time)
-            var loopLengthTicks = playEvents.Max(e => e.AbsTime);
+            var loopLengthTicks = allEvents.Max(e => e.AbsTime);
 
             // Prepare playhead looping state
             var stopField = typeof(MidiHelper).GetField("stop", BindingFlags.Static | BindingFlags.NonPublic);
@@ -567,9 +570,16 @@ namespace RC600_Editor.Services
 
                 if (idx >= playEvents.Count)
                 {
-                    // The next pass is timed from when the last note fired, not from the exact
-                    // loop length. Any drift therefore resets at each loop.
-                    loopStartMs = sw.ElapsedMilliseconds;
+                    // The next pass starts at the loop end, which is the file's last event, so
+                    // the whole pattern length is kept.
+                    var loopEndMs = loopStartMs + (long)(loopLengthTicks * msPerTick);
+                    var untilEndMs = loopEndMs - sw.ElapsedMilliseconds;
+                    if (untilEndMs > 0)
+                    {
+                        await Task.Delay((int)Math.Min(untilEndMs, 50)).ConfigureAwait(false);
+                        continue;
+                    }
+                    loopStartMs = loopEndMs;
                     idx = 0;
                     continue;
                 }
@@ -631,13 +641,13 @@ namespace RC600_Editor.Services
 
                         case NAudio.Midi.ControlChangeEvent controlChange:
                             if (controlChange.Channel >= 0 && controlChange.Channel < 16)
-                                _synthesizer.ProcessMidiMessage(controlChange.Channel, (0xB0 | controlChange.Channel),
+                                _synthesizer.ProcessMidiMessage(controlChange.Channel, 0xB0,
                                     (int)controlChange.Controller, controlChange.ControllerValue);
                             break;
 
                         case NAudio.Midi.PatchChangeEvent patchChange:
                             if (patchChange.Channel >= 0 && patchChange.Channel < 16)
-                                _synthesizer.ProcessMidiMessage(patchChange.Channel, (0xC0 | patchChange.Channel),
+                                _synthesizer.ProcessMidiMessage(patchChange.Channel, 0xC0,
                                     patchChange.Patch, 0);
                             break;
                     }
@@ -686,7 +696,7 @@ namespace RC600_Editor.Services
                     // Send All Notes Off (0x7B) on all channels
                     for (int channel = 0; channel < 16; channel++)
                     {
-                        _synthesizer.ProcessMidiMessage(channel, (0xB0 | channel), 123, 0); // All Notes Off
+                        _synthesizer.ProcessMidiMessage(channel, 0xB0, 123, 0); // All Notes Off
                     }
                 }
             }
