@@ -131,9 +131,8 @@ public partial class WavStudioPage : ContentView, IHostedView
                     // assignment lands on whatever object now sits at that position rather than on
                     // the dragged-over binding context.
                     slot = _mainViewModel.WavStudio.Session.WavSlots[index];
-                    // Reading Result blocks the UI thread until the add finishes, because this
-                    // branch does not await the task.
-                    slot.PaletteItem = pItemTask.Result;
+                    // The add is awaited here, so the UI thread stays free while it finishes.
+                    slot.PaletteItem = await pItemTask;
                     _mainViewModel.WavStudio.Session.SelectedWavSlot = slot;
                     slotsList.RefreshItem(index, index, true);
                 }
@@ -160,6 +159,8 @@ public partial class WavStudioPage : ContentView, IHostedView
             if (sourceSlot == null)
                 return;
             var targetslot = (WavSlot)senderElement.BindingContext;
+            if (ReferenceEquals(sourceSlot, targetslot))
+                return;
             // Palette item and enable flags are copied before the source is cleared, so the target
             // gets the original values and the source ends up empty.
             targetslot.PaletteItem = sourceSlot.PaletteItem;
