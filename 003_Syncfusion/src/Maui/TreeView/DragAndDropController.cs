@@ -1130,6 +1130,27 @@ namespace Syncfusion.Maui.TreeView
                 parentNode = targetNode;
             }
 
+            bool hasDescriptors = hierarchyPropertyDescriptors != null && hierarchyPropertyDescriptors.Count > 0;
+            IList? targetList = null;
+            if (dropPosition == DropPosition.DropAsChild)
+            {
+                targetList = SfTreeViewHelper.GetSourceListCollection(GetCollection(targetNode, hasDescriptors, rootView));
+            }
+            else if (targetNode.ParentNode != null)
+            {
+                targetList = SfTreeViewHelper.GetSourceListCollection(GetCollection(targetNode.ParentNode, hasDescriptors, rootView));
+            }
+            else if (rootView is TreeQueryableCollectionView dropRootView)
+            {
+                targetList = SfTreeViewHelper.GetSourceListCollection(dropRootView.Source);
+            }
+
+            // A target list that cannot take inserts keeps the dragged items where they are.
+            if (targetList != null && (targetList.IsReadOnly || targetList.IsFixedSize))
+            {
+                return;
+            }
+
             ProcessDragSourceOnDrop(sourceTreeView, nodes);
 
             IList? sourceCollection = null;
