@@ -92,9 +92,12 @@ namespace Syncfusion.Maui.TreeView
                     }
 
                     // A filtered-out child can still keep the expander visible if one of its own
-                    // descendants passed the filter. The loop then moves on to the next sibling,
-                    // so a later sibling's result replaces this one.
-                    isVisible = IsExpanderViewVisibility(childNode);
+                    // descendants passed the filter. The loop stops at the first such child.
+                    if (IsExpanderViewVisibility(childNode))
+                    {
+                        isVisible = true;
+                        break;
+                    }
                 }
             }
 
@@ -375,11 +378,12 @@ namespace Syncfusion.Maui.TreeView
                         break;
                     }
 
-                    // Recursion is skipped for leaf children. A later sibling's result overwrites
-                    // an earlier one, as in UpdateExpanderVisibility.
-                    if (node.ChildNodes != null && node.ChildNodes.Count > 0)
+                    // Recursion is skipped for leaf children. The search stops at the first match,
+                    // as in UpdateExpanderVisibility.
+                    if (node.ChildNodes != null && node.ChildNodes.Count > 0 && IsExpanderViewVisibility(node))
                     {
-                        isVisible = IsExpanderViewVisibility(node);
+                        isVisible = true;
+                        break;
                     }
                 }
             }
