@@ -10,8 +10,7 @@ namespace Syncfusion.Maui.TreeView
     public class ItemLongPressEventArgs : EventArgs
     {
         /// <summary>
-        /// Handled is get-only with no backing assignment, so it is always false whatever a
-        /// subscriber does.
+        /// The tree node of the long pressed item.
         /// </summary>
         private TreeViewNode node;
 
@@ -34,8 +33,8 @@ namespace Syncfusion.Maui.TreeView
         }
 
         /// <summary>
-        /// Gets the value indicating whether the item long pressed event is handled or not.
+        /// Gets or sets the value indicating whether the item long pressed event is handled or not.
         /// </summary>
-        public bool Handled { get; }
+        public bool Handled { get; set; }
     }
 }
