@@ -10,8 +10,8 @@ namespace Syncfusion.Maui.TreeView
     public class ItemTappedEventArgs : EventArgs
     {
         /// <summary>
-        /// Node and position are only written from inside the assembly; Handled has no setter, so
-        /// it always stays false.
+        /// Node and position are only written from inside the assembly; Handled can be set by
+        /// subscribers.
         /// </summary>
         private TreeViewNode node;
 
@@ -34,8 +34,8 @@ namespace Syncfusion.Maui.TreeView
         }
 
         /// <summary>
-        /// Gets the value indicating whether the item tapped event is handled or not.
+        /// Gets or sets the value indicating whether the item tapped event is handled or not.
         /// </summary>
-        public bool Handled { get; }
+        public bool Handled { get; set; }
     }
 }
