@@ -34,9 +34,9 @@ namespace Syncfusion.Maui.TreeView
         #region Public Properties
 
         /// <summary>
-        /// Gets the handled.
+        /// Gets or sets the handled.
         /// </summary>
-        public bool Handled { get; }
+        public bool Handled { get; set; }
 
         #endregion
 
