@@ -9,7 +9,7 @@ namespace Syncfusion.Maui.TreeView
     public class QueryNodeSizeEventArgs : EventArgs
     {
         /// <summary>
-        /// Height is the only value a subscriber can write back; node and item view are set
+        /// Height and Handled are the values a subscriber can write back; node and item view are set
         /// internally.
         /// </summary>
         private TreeViewNode node;
@@ -33,9 +33,9 @@ namespace Syncfusion.Maui.TreeView
         public double Height { get; set; }
 
         /// <summary>
-        /// Gets the value indicating whether the query node size event is handled or not.
+        /// Gets or sets the value indicating whether the query node size event is handled or not.
         /// </summary>
-        public bool Handled { get; }
+        public bool Handled { get; set; }
 
         /// <summary>
         /// Sets the tree node information.
