@@ -3364,9 +3364,12 @@ namespace Syncfusion.Maui.TreeView
             if (!IsViewLoaded)
                 return;
 
-            // With FilterMode None, this returns without clearing any earlier filter state.
+            // With FilterMode None, any earlier filter state is cleared.
             if (this.FilterMode == TreeViewFilterMode.None)
+            {
+                ClearFilter();
                 return;
+            }
 
             // Blank or whitespace text clears the filter, except in Custom mode, where the
             // predicate can match without text.
