@@ -115,6 +115,7 @@ namespace Syncfusion.Maui.TreeView
 			if (!this.canProcessTouch)
 			{
 				this.canProcessTouch = true;
+				this.IsExpanderView = false;
 				return;
 			}
 
