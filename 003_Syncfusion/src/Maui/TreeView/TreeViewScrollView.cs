@@ -93,8 +93,8 @@ namespace Syncfusion.Maui.TreeView
                     InvalidateMeasure();
                 }
 
-                // A platform cannot be both iOS and MacCatalyst, so this block never runs.
-                if (DeviceInfo.Platform == DevicePlatform.iOS && DeviceInfo.Platform == DevicePlatform.MacCatalyst)
+                // On iOS or MacCatalyst, the container is re-measured and, on a content-size change, re-arranged.
+                if (DeviceInfo.Platform == DevicePlatform.iOS || DeviceInfo.Platform == DevicePlatform.MacCatalyst)
                 {
                     Container.Measure(Width, Height);
 
