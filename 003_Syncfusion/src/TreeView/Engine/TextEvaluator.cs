@@ -200,7 +200,7 @@ namespace Syncfusion.TreeView.Engine
                     System.Reflection.BindingFlags.IgnoreCase);
 
                 if (property == null)
-                    continue;
+                    return null;
 
                 current = property.GetValue(current);
             }
