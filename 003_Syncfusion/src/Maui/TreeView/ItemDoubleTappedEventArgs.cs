@@ -10,7 +10,7 @@ namespace Syncfusion.Maui.TreeView
     public class ItemDoubleTappedEventArgs : EventArgs
     {
         /// <summary>
-        /// Same shape as the tapped args; Handled is get-only and so is always false.
+        /// Same shape as the tapped args.
         /// </summary>
         private TreeViewNode node;
 
@@ -33,8 +33,8 @@ namespace Syncfusion.Maui.TreeView
         }
 
         /// <summary>
-        /// Gets the value indicating whether the item double tapped event is handled or not.
+        /// Gets or sets the value indicating whether the item double tapped event is handled or not.
         /// </summary>
-        public bool Handled { get; }
+        public bool Handled { get; set; }
     }
 }
