@@ -112,6 +112,8 @@ public class AudioTests
         var screen = host.Run("drag paletteList[1]/paletteListItem onto slotsList[4]/slotsListItem");
         Assert.Contains("[0] Beat 1 | 001_1.WAV", screen);
         Assert.Contains("[4] Beat 5 | clip_rc.WAV", screen);
+        // A slot dropped back onto itself keeps its clip.
+        Assert.Contains("[4] Beat 5 | clip_rc.WAV", host.Run("drag slotsList[4]/slotsListItem onto slotsList[4]/slotsListItem"));
 
         host.Run("tap Generate");
         var generated = Directory.GetFiles(output, "ws_120_4_0_*.wav").Single();
