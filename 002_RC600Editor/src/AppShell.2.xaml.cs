@@ -13,7 +13,7 @@ public partial class AppShell : Shell
 	/// <summary>
 	/// Each call builds new labels, so no view instance is shared.
 	/// </summary>
-	private static object LoadFlyoutHeaderTemplate()
+	private static object LoadFlyoutFooterTemplate()
 	{
 		var titleLabel = new Label
 		{

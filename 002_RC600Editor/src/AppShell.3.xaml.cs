@@ -5,7 +5,7 @@ namespace RC600_Editor
     public partial class AppShell : Shell
     {
         // Flyout entry: icon in the narrow first column, title in the wide second column. Applies to
-        // every flyout entry, replacing the default item look (the cb loader builds it).
+        // every flyout entry, replacing the default item look (FlyoutItemTemplateLoader builds it).
         private static DataTemplate CreateFlyoutItemTemplate()
         {
             return new DataTemplate(() =>

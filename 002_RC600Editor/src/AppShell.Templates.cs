@@ -7,17 +7,17 @@ public partial class AppShell
     /// <summary>
     /// Flyout footer template loader: the title and version labels.
     /// </summary>
-    private sealed class ca
+    private sealed class FlyoutFooterTemplateLoader
     {
         public AppShell root;
         public object[] parentValues;
-        public object LoadDataTemplate() => LoadFlyoutHeaderTemplate();
+        public object LoadDataTemplate() => LoadFlyoutFooterTemplate();
     }
 
     /// <summary>
     /// Flyout item template loader: icon and title.
     /// </summary>
-    private sealed class cb
+    private sealed class FlyoutItemTemplateLoader
     {
         public AppShell root;
         public object[] parentValues;
@@ -27,7 +27,7 @@ public partial class AppShell
     /// <summary>
     /// Flyout menu item template loader: the menu item's icon and text, laid out as the items are.
     /// </summary>
-    private sealed class cc
+    private sealed class MenuItemTemplateLoader
     {
         public AppShell root;
         public object[] parentValues;

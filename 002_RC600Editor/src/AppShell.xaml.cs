@@ -73,19 +73,19 @@ public partial class AppShell : Shell
 
         // Templates
         var footerTemplate = new DataTemplate();
-        var footerLoader = new ca { root = this };
+        var footerLoader = new FlyoutFooterTemplateLoader { root = this };
         footerLoader.parentValues = new object[] { footerTemplate, this };
         footerTemplate.LoadTemplate = footerLoader.LoadDataTemplate;
         FlyoutFooterTemplate = footerTemplate;
 
         var itemTemplate = new DataTemplate();
-        var itemLoader = new cb { root = this };
+        var itemLoader = new FlyoutItemTemplateLoader { root = this };
         itemLoader.parentValues = new object[] { itemTemplate, this };
         itemTemplate.LoadTemplate = itemLoader.LoadDataTemplate;
         ItemTemplate = itemTemplate;
 
         var menuItemTemplate = new DataTemplate();
-        var menuItemLoader = new cc { root = this };
+        var menuItemLoader = new MenuItemTemplateLoader { root = this };
         menuItemLoader.parentValues = new object[] { menuItemTemplate, this };
         menuItemTemplate.LoadTemplate = menuItemLoader.LoadDataTemplate;
         MenuItemTemplate = menuItemTemplate;
