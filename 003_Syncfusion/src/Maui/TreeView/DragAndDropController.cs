@@ -1130,15 +1130,15 @@ namespace Syncfusion.Maui.TreeView
                 parentNode = targetNode;
             }
 
-            bool hasDescriptors = hierarchyPropertyDescriptors != null && hierarchyPropertyDescriptors.Count > 0;
+            bool hasHierarchyItemPropertyDescriptors = (hierarchyPropertyDescriptors != null && hierarchyPropertyDescriptors.Count > 0) ? true : false;
             IList? targetList = null;
             if (dropPosition == DropPosition.DropAsChild)
             {
-                targetList = SfTreeViewHelper.GetSourceListCollection(GetCollection(targetNode, hasDescriptors, rootView));
+                targetList = SfTreeViewHelper.GetSourceListCollection(GetCollection(targetNode, hasHierarchyItemPropertyDescriptors, rootView));
             }
             else if (targetNode.ParentNode != null)
             {
-                targetList = SfTreeViewHelper.GetSourceListCollection(GetCollection(targetNode.ParentNode, hasDescriptors, rootView));
+                targetList = SfTreeViewHelper.GetSourceListCollection(GetCollection(targetNode.ParentNode, hasHierarchyItemPropertyDescriptors, rootView));
             }
             else if (rootView is TreeQueryableCollectionView dropRootView)
             {
@@ -1159,23 +1159,10 @@ namespace Syncfusion.Maui.TreeView
             // not reinserted.
             try
             {
-                IEnumerable? tempSource = null;
-                bool hasHierarchyItemPropertyDescriptors = (hierarchyPropertyDescriptors != null && hierarchyPropertyDescriptors.Count > 0) ? true : false;
                 if (dropPosition == DropPosition.DropBelow || dropPosition == DropPosition.DropAbove)
                 {
-                    if (targetNode.ParentNode != null)
-                    {
-                        tempSource = GetCollection(targetNode.ParentNode, hasHierarchyItemPropertyDescriptors, rootView);
-
-                        sourceCollection = SfTreeViewHelper.GetSourceListCollection(tempSource);
-                    }
-                    else
-                    {
-                        if (rootView is TreeQueryableCollectionView unboundView)
-                        {
-                            sourceCollection = SfTreeViewHelper.GetSourceListCollection(unboundView.Source);
-                        }
-                    }
+                    // The parent's list, or the root source for a top-level target, found above.
+                    sourceCollection = targetList;
 
                     if (sourceCollection != null)
                     {
@@ -1207,9 +1194,7 @@ namespace Syncfusion.Maui.TreeView
                 {
                     var content = targetNode.Content;
 
-                    tempSource = GetCollection(targetNode, hasHierarchyItemPropertyDescriptors, rootView);
-
-                    sourceCollection = SfTreeViewHelper.GetSourceListCollection(tempSource);
+                    sourceCollection = targetList;
 
                     // When the target has no child collection yet, a new list of the child
                     // property type is created and set, so the first child drop can succeed.
