@@ -1138,13 +1138,11 @@ public sealed class RcDrive : INotifyPropertyChanged
                             SelectedMemoryLocation = currentSelected;
                     });
                 }
-            }).ContinueWith(task =>
-            {
-                task.GetAwaiter().GetResult();
-                var messageText2 = $"{droppedMemory.Name.Trim()} moved from memory location {droppedIndex + 1} to {targetIndex + 1}";
-                SendNotificationMessage(NotifyMessageLevel.Information, messageText2);
-                CommonObjectService.LogMessage(NotifyMessageLevel.Information, messageText2);
             });
+
+            var messageText2 = $"{droppedMemory.Name.Trim()} moved from memory location {droppedIndex + 1} to {targetIndex + 1}";
+            SendNotificationMessage(NotifyMessageLevel.Information, messageText2);
+            CommonObjectService.LogMessage(NotifyMessageLevel.Information, messageText2);
         }
         catch (Exception e)
         {
