@@ -67,7 +67,6 @@ internal static class CommonObjectService
     });
 
     private static string _hardwareName = "RC-600";
-    private static string _previousHardwareName;
     /// <summary>
     /// Runs during static initialisation, so the first factory writes to the default LogFolderPath
     /// under the app cache directory.
@@ -325,12 +324,7 @@ internal static class CommonObjectService
                 _factoryMemoryDocument = null;
                 _factorySystemDocument = null;
             }
-            else if (_previousHardwareName == value)
-            {
-                // Same hardware - keep cache for performance
-            }
-            // The outgoing name is remembered before the new one is stored.
-            _previousHardwareName = _hardwareName;
+            // With the same hardware the cache is kept, for performance.
             _hardwareName = value;
             _memoryResetXml = null;
             _systemResetXml = null;
