@@ -17,9 +17,9 @@ public static class LooperFolder
         return reader.ReadToEnd();
     }
 
-    public static string Create(int memories = 3, string hardware = "600")
+    public static string Create(int memories = 3, string hardware = "600", string prefix = "card")
     {
-        var root = Directory.CreateTempSubdirectory("card").FullName;
+        var root = Directory.CreateTempSubdirectory(prefix).FullName;
         var data = Directory.CreateDirectory(Path.Combine(root, "ROLAND", "DATA")).FullName;
         Directory.CreateDirectory(Path.Combine(root, "ROLAND", "WAVE"));
         var template = Template(hardware + "MEMORY.RC0");

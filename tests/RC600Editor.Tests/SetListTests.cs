@@ -14,11 +14,11 @@ namespace RC600Editor.Tests;
 [Collection("host")]
 public class SetListTests
 {
-    private static (AppHost host, RcSetList setList, string folder, string card) Open(string? home = null)
+    private static (AppHost host, RcSetList setList, string folder, string card) Open(string? home = null, string prefix = "card")
     {
         var card = LooperFolder.Create(3);
         AddWav(Path.Combine(card, "ROLAND"), 2);
-        var folder = Path.Combine(LooperFolder.Create(3), "ROLAND");
+        var folder = Path.Combine(LooperFolder.Create(3, prefix: prefix), "ROLAND");
         AddWav(folder, 3);
         var host = TestApp.Boot(home);
         host.Run("type LocationPathEntry " + card);
@@ -80,6 +80,34 @@ public class SetListTests
             Assert.False(File.Exists(Path.Combine(folder, "DATA", "MEMORY003A.RC0")));
             Assert.Contains("<mem id=\"1\"", Memory(folder, 2));
             Assert.Equal("wav of memory 3", File.ReadAllText(Path.Combine(folder, "WAVE", "002_1", "003_1.WAV")));
+        }
+    }
+
+    [Fact]
+    public void DeleteFirst_InAFolderWhosePathHoldsAMemoryNumber_RenumbersTheFilesInIt()
+    {
+        var (host, setList, folder, _) = Open(prefix: "gig002_");
+        using (host)
+        {
+            host.Run("tap Entries[0]/DeleteButton");
+            Until(host, () => host.Invoke(() => setList.Entries.Count == 2 && setList.Entries[0].MemoryId == 0 && !setList.IsBusy));
+            Assert.Equal(["MEM 2", "MEM 3"], Names(host, setList));
+            Assert.Contains("<mem id=\"0\"", Memory(folder, 1));
+        }
+    }
+
+    [Fact]
+    public async Task MemoryLeftUnderATempNameByAFailedRebase_IsRestoredAtTheNextOne()
+    {
+        var (host, setList, folder, _) = Open();
+        using (host)
+        {
+            foreach (var copy in "AB")
+                File.Move(Path.Combine(folder, "DATA", $"MEMORY003{copy}.RC0"), Path.Combine(folder, "DATA", $"TMP_MEMORY003{copy}.RC0"));
+            await host.Invoke(() => setList.FetchEntries());
+            host.Run("tap Entries[0]/DeleteButton");
+            Until(host, () => host.Invoke(() => setList.Entries.Count == 2 && !setList.IsBusy));
+            Assert.Equal(["MEM 2", "MEM 3"], Names(host, setList));
         }
     }
 

@@ -956,9 +956,16 @@ namespace RC600_Editor.Classes
             _isReOrdering = true;
             await RunOnUiAsync(() => IsBusy = true);
 
-            // Guard: clean up any orphaned TMP_ files left by a previous mid-move crash
-            foreach (string orphan in Directory.GetFiles(DataFolderPath, "TMP_*"))
-               File.Delete(orphan);
+            // Guard: restore any orphaned TMP_ files left by a previous mid-move crash, and list
+            // them again before anything is renumbered
+            var orphans = Directory.GetFiles(DataFolderPath, "TMP_*");
+            foreach (string orphan in orphans)
+               File.Move(orphan, Path.Combine(DataFolderPath, Path.GetFileName(orphan)[4..]));
+            if (orphans.Length > 0)
+            {
+               reloadRequired = true;
+               return;
+            }
 
             // Preflight lock check for all files in range
             for (int i = lowIndex; i <= highIndex; i++)
@@ -994,12 +1001,11 @@ namespace RC600_Editor.Classes
                string newNo = newOrdinal.ToString("000");
                string oldNo = ml.MemoryNumber.PadLeft(3, '0');
 
-               // Renumbers the path by text replacement of the three-digit memory number, e.g.
-               // TMP_MEMORY005A.RC0 at index 1 becomes MEMORY002A.RC0. Every occurrence of the old
-               // digits in the full path is replaced, so a DATA folder path that contains the same
-               // three digits would also be rewritten.
-               tmpMap[tmpA] = tmpA.Replace("TMP_", "").Replace(oldNo, newNo);
-               tmpMap[tmpB] = tmpB.Replace("TMP_", "").Replace(oldNo, newNo);
+               // Renumbers the file name by text replacement of the three-digit memory number, e.g.
+               // TMP_MEMORY005A.RC0 at index 1 becomes MEMORY002A.RC0. The folder path is left as
+               // it is, even where it contains the same three digits.
+               tmpMap[tmpA] = Path.Combine(DataFolderPath, Path.GetFileName(ml.FileNameA).Replace(oldNo, newNo));
+               tmpMap[tmpB] = Path.Combine(DataFolderPath, Path.GetFileName(ml.FileNameB).Replace(oldNo, newNo));
             }
 
             // The second pass runs only after all pairs in the range are under TMP_ names, so no
