@@ -171,6 +171,16 @@ public class TreeViewTests : IDisposable
     }
 
     [Fact]
+    public void CheckBoxes_WithoutCheckedItemsList_ReplacedNodeIsShown()
+    {
+        this.tree.CheckBoxMode = TreeNodeCheckBoxMode.Recursive;
+        this.tree.CheckedItems = null!;
+        this.Show();
+        this.tree.Nodes[1] = new TreeViewNode { Content = new Entry("Keys") };
+        Assert.Equal(new[] { "Drums", "Keys", "notes.txt" }, this.Rows());
+    }
+
+    [Fact]
     public void DragAndDrop_MovesIntoAboveAndBelowInTheBoundCollections()
     {
         this.tree.AllowDragging = true;

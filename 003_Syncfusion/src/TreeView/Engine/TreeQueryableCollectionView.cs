@@ -300,8 +300,7 @@ namespace Syncfusion.TreeView.Engine
             }
             else if (action == NotifyCollectionChangedAction.Replace)
             {
-                // Unlike Add, this case assumes CheckedItems is not null.
-                if (CheckedItems!.Contains(oldItem.Content!))
+                if (CheckedItems != null && CheckedItems.Contains(oldItem.Content!))
                 {
                     SuspendPropertyChangeProcess = true;
                     oldItem.SetIsChecked(true, false);
