@@ -44,8 +44,8 @@ public class WavStudioSession : INotifyPropertyChanged
     private PaletteItem _selectedPaletteItem;
     private string _outputFileName;
     private string _outputFolder;
-    private ObservableCollection<PaletteItem> _paletteItems;
-    private ObservableCollection<WavSlot> _wavSlots;
+    private ObservableCollection<PaletteItem> _paletteItems = new();
+    private ObservableCollection<WavSlot> _wavSlots = new();
     private WavFile _wavFile;
 
     private int _bars = 4;
@@ -279,7 +279,7 @@ public class WavStudioSession : INotifyPropertyChanged
                 if (fileName.EndsWith("wav", StringComparison.InvariantCultureIgnoreCase) || fileName.EndsWith("mp3", StringComparison.InvariantCultureIgnoreCase) ||
                     fileName.EndsWith("m4a", StringComparison.InvariantCultureIgnoreCase))
                     if (File.Exists(fileName))
-                        ImportFile(fileName);
+                        await ImportFile(fileName);
             return fileName;
         }
         catch (Exception e)
@@ -295,7 +295,7 @@ public class WavStudioSession : INotifyPropertyChanged
     /// stereo and 32-bit is converted again to a "_rc" copy. The temporary wav is deleted only when
     /// it was made from another format.
     /// </summary>
-    private async void ImportFile(string wavFileName)
+    private async Task ImportFile(string wavFileName)
     {
         var converted = false;
         var name = Path.GetFileName(wavFileName);
