@@ -364,6 +364,8 @@ namespace RC600_Editor.RCDrummer.Views
                 // ── Measure / beat header labels ───────────────────────────────
                 if (IsHeader)
                 {
+                    // Filled before the labels, so a selected beat's label stays readable.
+                    DrawSelectionBackground();
                     canvas.FontSize = 12;
                     canvas.FontColor = Colors.White;
                     float barStride = TicksPerBeat * BeatsPerBar;
@@ -395,9 +397,6 @@ namespace RC600_Editor.RCDrummer.Views
                         }
                     }
 
-                    // Called after the labels, so a selected beat's fill is painted over its label
-                    // text.
-                    DrawSelectionBackground();
                     if (ShowBottomSeparator)
                     {
                         canvas.StrokeColor = BottomSeparatorColor;
@@ -415,6 +414,9 @@ namespace RC600_Editor.RCDrummer.Views
 
                 int slotsInWindow = slotsPerBar * barsToDraw;
                 float slotWidth = drawWidth / slotsInWindow;
+
+                // Filled before the grid lines and notes, so selected beats keep them visible.
+                DrawSelectionBackground();
 
                 // Uses <= so the closing bar line at the right edge is also drawn. The check order
                 // decides priority: bar line, then accent boundary, then beat, then major group,
@@ -550,10 +552,6 @@ namespace RC600_Editor.RCDrummer.Views
                         canvas.RestoreState();
                     }
                 }
-
-                // Selection is filled after the notes, so selected beats cover the notes drawn
-                // under them.
-                DrawSelectionBackground();
 
                 if (ShowBottomSeparator)
                 {
