@@ -18,9 +18,9 @@ namespace RC600_Editor.Classes
         public RcValueGroup(string name, int order, List<RcValue> rcValues)
         {
             Name = name;
+            Values = rcValues;
             DisplayName = name;
             Order = order;
-            Values = rcValues;
         }
 
 
